@@ -4,6 +4,7 @@ using Android.OS;
 using Android.Views;
 using AndroidX.DrawerLayout.Widget;
 using Java.Lang;
+using View = Android.Views.View;
 
 namespace MobileClientV2;
 

@@ -4,13 +4,10 @@ using MobileClientV2.Services;
 using MobileClientV2.Interfaces;
 using MobileClientV2.ViewModels;
 using MobileClientV2.Views;
-using MobileClientV2.Code;
 using MobileClientV2.Graphics.Common;
-using MobileClientV2.Models.DALBERIA;
 using CommunityToolkit.Maui;
 
 using System.Net.Http.Headers;
-using MobileClientV2.Services.Interfaces;
 using MobileClientV2.Platforms.Android;
 using Android.Graphics.Drawables;
 using Android.Content.Res;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Android.Util;
 using Android.Views;
 using AndroidX.RecyclerView.Widget;
 using Microsoft.Maui;

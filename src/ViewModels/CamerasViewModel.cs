@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CSPE;
 using MobileClientV2.Enums;
 using MobileClientV2.Localization;
 using MobileClientV2.Models;

@@ -12,7 +12,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Storage;
-using CommunityToolkit.Maui.Core.Platform;
 using Platform = Microsoft.Maui.ApplicationModel.Platform;
 using View = Android.Views.View;
 using LinearLayout = Android.Widget.LinearLayout;

@@ -8,8 +8,6 @@ using MobileClientV2.Graphics.Common;
 using MobileClientV2.Interfaces;
 using MobileClientV2.Services;
 using System.Globalization;
-using MobileClientV2.Helpers;
-using CommunityToolkit.Maui.Core.Primitives;
 using Microsoft.Maui.Graphics;
 using Android.Views;
 using Android.OS;

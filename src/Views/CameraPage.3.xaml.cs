@@ -3,7 +3,6 @@ using Microsoft.Maui.Graphics;
 using MobileClientV2.Enums;
 using MobileClientV2.Models;
 using MobileClientV2.Models.CSPE;
-using MobileClientV2.Locales;
 using MobileClientV2.Services;
 using MobileClientV2.ViewModels;
 using Application = Microsoft.Maui.Controls.Application;

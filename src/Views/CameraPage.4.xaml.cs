@@ -2,16 +2,12 @@ using Android.Content.Res;
 using Android.Graphics;
 using Android.Media;
 using Android.OS;
-using Android.Util;
 using Android.Views;
 using Microsoft.Maui.ApplicationModel;
-using MobileClientV2.Audio;
-using MobileClientV2.Audio.Common;
 using MobileClientV2.Extensions;
 using MobileClientV2.Graphics.Common;
 using MobileClientV2.Models;
 using MobileClientV2.Services;
-using static MobileClientV2.Audio.Common.AudioServiceOpenH264;
 using PixelFormat = Android.Graphics.PixelFormat;
 
 namespace MobileClientV2.Views;

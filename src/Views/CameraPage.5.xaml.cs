@@ -1,5 +1,4 @@
 using MobileClientV2.Services;
-using MobileClientV2.Repositories;
 using MobileClientV2.Models;
 using MobileClientV2.Views;
 using System.Text.Json;

@@ -8,7 +8,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Primitives;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.ApplicationModel;
-using MobileClientV2.Controllers;
 using MobileClientV2.Models;
 using MobileClientV2.Graphics.Common;
 using MobileClientV2.Services;
@@ -38,13 +37,10 @@ using Uri = System.Uri;
 using Console = System.Console;
 using Math = System.Math;
 using Camera = MobileClientV2.Models.Camera;
-using Android.Media.Tv;
-using Org.Xmlpull.V1;
 
 
 namespace MobileClientV2.Views;
 
-[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class CameraPage : ContentPage
 {
 private sealed class PhysicalOrientationEventListener : OrientationEventListener

@@ -1,11 +1,9 @@
 using Android.OS;
 using Android.Content.PM;
 using Android.Runtime;
-using CommunityToolkit.Maui.Core.Extensions;
 using MobileClientV2.Graphics.Common;
 using MobileClientV2.Interfaces;
 using MobileClientV2.Models;
-using MobileClientV2.Models.DALBERIA;
 using MobileClientV2.Services;
 using Microsoft.Maui.Dispatching;
 using System.Buffers;
@@ -13,8 +11,7 @@ using System.Diagnostics;
 using System.IO;
 using Android.Media;
 using Debug = System.Diagnostics.Debug;
-using Share = MobileClientV2.Resources.Share;
-using PLanguage = MobileClientV2.Resources.Language.Message.PLanguage;
+using Stream = System.IO.Stream;
 
 namespace MobileClientV2.Views;
 

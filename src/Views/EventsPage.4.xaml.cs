@@ -9,14 +9,6 @@ namespace MobileClientV2.Views;
 
 public partial class EventsPage : ContentPage
 {
-    private const string DebugTag = nameof(MainPage);
-
-    public EventsPage(EventsPageViewModel vm)
-    {
-        InitializeComponent();
-        BindingContext = vm;
-    }
-
     private DataTemplate CreateQuickIntervalTemplate()
     {
         return new DataTemplate(() =>

@@ -10,6 +10,8 @@ using MobileClientV2.Models;
 using MobileClientV2.Platforms.Android;
 using System;
 using System.Threading;
+using Button = Android.Widget.Button;
+using View = Android.Views.View;
 
 namespace MobileClientV2.Platforms.Android;
 

@@ -9,6 +9,8 @@ using Java.Lang;
 using MobileClientV2.Interfaces;
 using MobileClientV2.Models;
 using Views = Android.Views;
+using Button = Android.Widget.Button;
+using View = Android.Views.View;
 using System;
 
 namespace MobileClientV2.Platforms.Android
@@ -524,7 +526,7 @@ namespace MobileClientV2.Platforms.Android
             return (int)System.MathF.Round(value * density);
         }
 
-        private sealed class OverlayClickListener : Java.Lang.Object, Views.View.IOnClickListener
+        private sealed class OverlayClickListener : Java.Lang.Object, View.IOnClickListener
         {
             private readonly System.Action _action;
 
@@ -533,7 +535,7 @@ namespace MobileClientV2.Platforms.Android
                 _action = action;
             }
 
-            public void OnClick(Views.View view)
+            public void OnClick(View view)
             {
                 _action();
             }

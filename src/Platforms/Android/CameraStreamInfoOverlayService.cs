@@ -5,6 +5,7 @@ using Android.Graphics.Drawables;
 using Android.Views;
 using Android.Widget;
 using MobileClientV2.Interfaces;
+using View = Android.Views.View;
 
 namespace MobileClientV2.Platforms.Android
 {
