@@ -594,7 +594,7 @@ public partial class AppShell : Shell
         if (!IsAndroidTv())
             return;
 
-        var activity = Platform.CurrentActivity;
+        var activity = MainActivity.Instance;
         if (activity?.Window?.DecorView is null)
             return;
 

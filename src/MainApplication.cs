@@ -37,7 +37,7 @@ public class MainApplication : MauiApplication
 
                 try
                 {
-                    var entryEditText = entryHandler.PlatformView;
+                    var entryEditText = (AndroidX.AppCompat.Widget.AppCompatEditText)entryHandler.PlatformView;
                     // API 29 and above expose cursor and handle drawables directly; older versions
                     // need reflection on private fields.
                     if (OperatingSystem.IsAndroidVersionAtLeast(29))

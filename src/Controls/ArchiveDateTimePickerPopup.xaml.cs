@@ -154,7 +154,7 @@ public partial class ArchiveDateTimePickerPopup : ContentView
 		DateTimePicker.InitializeSelection(initialDateTime);
 		DateTimePicker.ClearArchiveDates();
 
-		var activity = Platform.CurrentActivity;
+		var activity = MainActivity.Instance;
 		if (activity != null)
 		{
 			activity.RequestedOrientation = ScreenOrientation.Portrait;
@@ -184,7 +184,7 @@ public partial class ArchiveDateTimePickerPopup : ContentView
 
 		await MainThread.InvokeOnMainThreadAsync(() =>
 		{
-			var activity = Platform.CurrentActivity;
+			var activity = MainActivity.Instance;
 			if (activity != null)
 			{
 				activity.RequestedOrientation = ScreenOrientation.Sensor;
@@ -205,7 +205,7 @@ public partial class ArchiveDateTimePickerPopup : ContentView
 			DateTimePicker.InitializeSelection(initialDateTime.Value);
 		}
 
-		var activity = Platform.CurrentActivity;
+		var activity = MainActivity.Instance;
 		if (activity != null)
 		{
 			activity.RequestedOrientation = ScreenOrientation.Portrait;

@@ -111,7 +111,7 @@ public class DatabaseMigrationService
         oldDBPath = string.Empty;
         try
         {
-            var context = Platform.CurrentActivity;
+            var context = MainActivity.Instance;
             var directory = $"/data/data/{context!.PackageName}";
             var flutterDir = Path.Combine(directory, FLUTTER_FOLDER);
             if (Directory.Exists(flutterDir))

@@ -57,7 +57,7 @@ namespace MobileClientV2.Services
         private static void ApplyAndroidAppearance(Color color)
         {
             var activity = MainActivity.Instance
-                           ?? Microsoft.Maui.ApplicationModel.Platform.CurrentActivity as MainActivity;
+                           ?? MainActivity.Instance;
             var window = activity?.Window;
             if (activity == null || window == null)
             {

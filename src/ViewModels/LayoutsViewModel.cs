@@ -414,7 +414,7 @@ namespace MobileClientV2.ViewModels
 
                     // createIfMissing is false; if no settings row exists, the outer catch logs
                     // the failure.
-                    var settings = await _configurationService.GetSettingsAsync(createIfMissing: false);
+                    var settings = await _configurationService.GetSettingsAsync(forceReload: false);
 
                     if (settings.IsSharedViewProfilesNeedToLoad)
                     {

@@ -67,8 +67,8 @@ namespace MobileClientV2.ViewModels
             // With no configured server the app starts on the server list, since there is nothing
             // to sync layouts from.
             var startupSection = servers != null && servers.Count > 0
-                ? StartupSection.Profiles
-                : StartupSection.ServerList;
+                ? StartupSection.Cameras
+                : StartupSection.Servers;
 
             StatusText = Localizer.GetString("LoadingViewModel_Finished");
 
@@ -80,7 +80,7 @@ namespace MobileClientV2.ViewModels
             var configService = IPlatformApplication.Current!
                 .Services.GetRequiredService<ConfigurationService>();
 
-            var settings = await configService.GetSettingsAsync(createIfMissing: false);
+            var settings = await configService.GetSettingsAsync(forceReload: false);
 
             // System or None is resolved to a concrete supported language and saved back, so the
             // stored setting never stays System or None after startup.

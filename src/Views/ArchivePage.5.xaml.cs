@@ -576,7 +576,7 @@ public partial class ArchivePage : ContentPage
         {
             System.Console.WriteLine("[ARCHIVE SEEK STEP] Loading started.");
 
-            Settings settings = await _configurationService.GetSettingsAsync(forceRefresh: true);
+            Settings settings = await _configurationService.GetSettingsAsync(forceReload: true);
 
             System.Console.WriteLine($"[ARCHIVE SEEK STEP] Read from DB: {settings.ArchiveSeekStepSeconds}");
 

@@ -11,6 +11,7 @@ using MobileClientV2.Platforms.Android;
 using System;
 using System.Threading;
 using Button = Android.Widget.Button;
+using Color = Android.Graphics.Color;
 using View = Android.Views.View;
 
 namespace MobileClientV2.Platforms.Android;

@@ -6,6 +6,7 @@ using Android.Views;
 using Android.Widget;
 using MobileClientV2.Interfaces;
 using View = Android.Views.View;
+using Color = Android.Graphics.Color;
 
 namespace MobileClientV2.Platforms.Android
 {

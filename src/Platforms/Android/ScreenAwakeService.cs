@@ -69,7 +69,7 @@ namespace MobileClientV2.Platforms.Android
 
             try
             {
-                var settings = await _configurationService.GetSettingsAsync(forceRefresh: false);
+                var settings = await _configurationService.GetSettingsAsync(forceReload: false);
                 // A missing settings object or a failure to load counts as disabled, so the screen
                 // is then allowed to sleep.
                 isEnabled = settings?.KeepScreenOnWhileViewing == true;
