@@ -5,6 +5,7 @@ using MobileClientV2.Interfaces;
 using MobileClientV2.ViewModels;
 using MobileClientV2.Views;
 using MobileClientV2.Graphics.Common;
+using MobileClientV2.Models.CSPE;
 using CommunityToolkit.Maui;
 
 using System.Net.Http.Headers;

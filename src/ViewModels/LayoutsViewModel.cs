@@ -406,7 +406,7 @@ namespace MobileClientV2.ViewModels
                         await _configurationService.SyncServerCamerasAsync(
                             result.Server,
                             result.Cameras,
-                            deleteMissing: true);
+                            isCompleteCameraList: true);
                     }
 
                     await _configurationService.CleanupProfileCameraLinksAsync();

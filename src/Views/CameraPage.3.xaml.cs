@@ -872,7 +872,7 @@ namespace MobileClientV2.Views
                 _server,
                 _camera.CameraID,
                 action,
-                presetNum: presetNum,
+                presetNumber: presetNum,
                 speed: speed,
                 angle: angle);
         }

@@ -4,6 +4,7 @@ using Android.Runtime;
 using MobileClientV2.Graphics.Common;
 using MobileClientV2.Interfaces;
 using MobileClientV2.Models;
+using MobileClientV2.Models.CSPE;
 using MobileClientV2.Services;
 using Microsoft.Maui.Dispatching;
 using System.Buffers;
