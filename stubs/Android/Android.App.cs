@@ -49,6 +49,12 @@ namespace Android.App
         protected virtual void OnPause() { }
         protected virtual void OnResume() { }
         public virtual void OnWindowFocusChanged(bool hasFocus) { }
+
+        // What the system calls to take the activity through its lifecycle (the device program plays the system).
+        public void PerformCreate(Android.OS.Bundle? savedInstanceState) => OnCreate(savedInstanceState);
+        public void PerformPostCreate(Android.OS.Bundle? savedInstanceState) => OnPostCreate(savedInstanceState);
+        public void PerformResume() => OnResume();
+        public void PerformPause() => OnPause();
     }
 }
 
