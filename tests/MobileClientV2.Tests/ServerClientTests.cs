@@ -21,9 +21,7 @@ public class ServerClientTests
     static ServerClientTests()
     {
         // ConfigurationService keeps its database in FileSystem.AppDataDirectory, which the device installs.
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [new TempFileSystem(folder)]);
+        var folder = TestFileSystem.UseNewFolder();
         using (var db = new SQLite.SQLiteConnection(Path.Combine(folder, "Configuration.db")))
             db.CreateTable<Settings>();
         Config = new ConfigurationService();
@@ -217,13 +215,5 @@ public class ServerClientTests
             new() { IP = "127.0.0.1", Port = _port, Protocol = "http", Username = user, Password = password };
 
         public void Dispose() => _listener.Close();
-    }
-
-    private sealed class TempFileSystem(string folder) : IFileSystem
-    {
-        public string CacheDirectory => folder;
-        public string AppDataDirectory => folder;
-        public Task<Stream> OpenAppPackageFileAsync(string filename) => throw new FileNotFoundException(filename);
-        public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(false);
     }
 }
