@@ -169,6 +169,10 @@ public sealed partial class Phone
         }
         foreach (var view in onScreen.Except(_attached))
         {
+            // Laid out 16:9 across the display's width (nothing measures views here), then its surface is created.
+            var width = (int)_essentials.MainDisplayInfo.Width;
+            if (view.Width == 0)
+                view.Layout(0, 0, width, width * 9 / 16);
             view.OnAttachedToWindow();
             _attached.Add(view);
             changed = true;
