@@ -7,12 +7,12 @@ using System.Reflection;
 using System.Xml.Linq;
 using Android.Content.PM;
 using Android.Views;
-using Window = Microsoft.Maui.Controls.Window;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Core;
 using Microsoft.Maui.Animations;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Platform;
+using Window = Microsoft.Maui.Controls.Window;
 
 namespace MobileClientV2.Device;
 
@@ -95,10 +95,10 @@ public sealed partial class Phone
     {
         if (Package != null)
             context.PackageName = Package;
-        if (IsTv)
-            context.PackageManager.SystemFeatures.Add(PackageManager.FeatureLeanback);
-        if (IsTv)
-            context.Resources.Configuration.Orientation = Android.Content.Res.Orientation.Landscape;
+        if (!IsTv)
+            return;
+        context.PackageManager.SystemFeatures.Add(PackageManager.FeatureLeanback);
+        context.Resources.Configuration.Orientation = Android.Content.Res.Orientation.Landscape;
     }
 
     private static int ParseColor(string hex)
@@ -107,19 +107,25 @@ public sealed partial class Phone
         return (int)(hex.Trim().Length <= 7 ? argb | 0xFF000000 : argb);
     }
 
-    // Runs one command line and returns the screen after it (see Help).
+    // Runs one command line (see Execute; a line that answers an open text input is that text) and returns the
+    // screen after it.
     public string Run(string line)
     {
         line = line.Trim();
+        var verb = line.Split(' ')[0].ToLowerInvariant();
         var input = Looper.Invoke(() => _dialogs.LastOrDefault(d => d.Buttons.Length == 0));
-        string? message;
+        string? message = null;
         if (input != null)
-            message = Looper.Invoke(() => Close(input, line));
-        else if (line.StartsWith("wait", StringComparison.OrdinalIgnoreCase))
+            Looper.Invoke(() => Close(input, line));
+        else if (verb == "quit")
         {
-            Thread.Sleep(int.TryParse(line[4..].Trim(), out var ms) ? ms : 1000);
-            message = null;
+            Stop();
+            return "stopped";
         }
+        else if (verb == "wait")
+            Thread.Sleep(int.TryParse(line[4..].Trim(), out var ms) ? ms : 1000);
+        else if (_paused && verb is not ("" or "screen" or "resume"))
+            message = "the app is in the background: resume first";
         else
             message = Looper.Invoke(() => Execute(line));
         Settle();
@@ -224,12 +230,9 @@ public sealed partial class Phone
             case "rotate":
                 return Rotate(arg);
             case "pause":
-                return _paused ? "already in background" : Pause();
+                return Pause();
             case "resume":
                 return _paused ? Resume(true) : "already in foreground";
-            case "quit":
-                Stop();
-                return "stopped";
             default:
                 return $"unknown command '{verb}'; commands: screen, tap, press, release, type, toggle, answer, back, menu, " +
                     "swipe, pinch, doubletap, key, rotate, pause, resume, wait, quit";

@@ -52,10 +52,11 @@ sealed class MainLooper : SynchronizationContext
             || _shortDelays > 0 || TickerRunning;
     }
 
+    // Work posted after the main thread ended is dropped, as on a closed app.
     public void Post(Action work)
     {
-        if (!_queue.IsAddingCompleted)
-            _queue.Add(work);
+        try { _queue.Add(work); }
+        catch (InvalidOperationException) { }
     }
 
     public void PostDelayed(TimeSpan delay, Action work)
@@ -76,6 +77,8 @@ sealed class MainLooper : SynchronizationContext
     {
         if (IsCurrent)
             return func();
+        if (_queue.IsAddingCompleted)
+            return default!;
         var done = new TaskCompletionSource<T>();
         Post(() =>
         {

@@ -188,6 +188,8 @@ public sealed partial class Phone
         };
         if (line != null && element is VisualElement { IsEnabled: false })
             line += " (disabled)";
+        if (line != null && element.Handler?.PlatformView is Android.Views.View { HasFocus: true })
+            line += " (focused)";
         return line;
     }
 
