@@ -1,6 +1,7 @@
 // Stands in for the Android device: the console where its user works the phone (or TV) that runs the app.
 // dotnet run --project stubs/AndroidDevice -- --data <dir> [--tv] [--package <name>]; commands from standard input,
-// one a line; the screen is printed after each; end of input quits.
+// one a line; the screen is printed after each; end of input quits. What the app writes to its console goes to the
+// device log, <dir>/logcat.txt, as on Android.
 using MobileClientV2.Device;
 
 string? data = null, package = null;
@@ -19,9 +20,12 @@ if (data == null)
     return 2;
 }
 
+var screen = Console.Out;
+Directory.CreateDirectory(data);
+Console.SetOut(TextWriter.Synchronized(new StreamWriter(Path.Combine(data, "logcat.txt"), true) { AutoFlush = true }));
 var phone = Phone.Start(data, tv, package);
-Console.WriteLine(phone.Run("screen"));
+screen.WriteLine(phone.Run("screen"));
 while (Console.ReadLine() is { } line && line.Trim() != "quit")
-    Console.WriteLine(phone.Run(line));
+    screen.WriteLine(phone.Run(line));
 phone.Stop();
 return 0;
