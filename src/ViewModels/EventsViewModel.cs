@@ -158,7 +158,7 @@ public partial class EventsViewModel : ObservableObject
             }
         }
     }
-    public string SelectedCamerasCountText => $"{Localizer.GetString("Common_SelectedCameras")}: {SelectedCameras.Count} {Localizer.GetString("Common_SimpleCountValue")}";
+    public string SelectedCamerasCountText => $"{Localizer.GetString("Common_SelectedCameras")}: {SelectedCameras.Count}";
     public ObservableCollection<Camera> SelectedCameras { get; } = new();
 
     private bool _isCameraListVisible;
@@ -203,7 +203,7 @@ public partial class EventsViewModel : ObservableObject
         set => SetProperty(ref _isEventTypesListVisible, value);
     }
 
-    public string SelectedEventTypesCountText => $"{Localizer.GetString("Common_SelectedEvents")}: {SelectedEventTypes.Count} {Localizer.GetString("Common_SimpleCountValue")}";
+    public string SelectedEventTypesCountText => $"{Localizer.GetString("Common_SelectedEvents")}: {SelectedEventTypes.Count}";
     public bool HasSelectedCameras => IsCameraSelectionEnabled && SelectedCameras.Count > 0;
     public bool HasSelectedEventTypes => IsEventTypeSelectionEnabled && SelectedEventTypes.Count > 0;
 
