@@ -140,6 +140,8 @@ public partial class ArchiveDateTimePickerPopup : ContentView
 		return true;
 	}
 
+	public bool TryClose() => TryCloseFromBackButton();
+
 	public Task<DateTime?> ShowForArchiveAsync(DateTime initialDateTime)
 	{
 		// A second call while open returns the pending task instead of reopening, so callers share

@@ -29,6 +29,7 @@ public partial class EventsPage : ContentPage
     public EventsPage(EventsViewModel viewModel)
     {
         InitializeComponent();
+        BindableLayout.SetItemTemplate(IntervalOptionsLayout, CreateQuickIntervalTemplate());
         _vm = viewModel;
         BindingContext = _vm;
 
@@ -464,6 +465,14 @@ public partial class EventsPage : ContentPage
         {
             _vm.PropertyChanged -= OnViewModelPropertyChanged;
             _vm.Events.CollectionChanged -= OnEventsCollectionChanged;
+        }
+        else
+        {
+            // The singleton page gets a new handler when shown again; -= first keeps one subscription.
+            _vm.PropertyChanged -= OnViewModelPropertyChanged;
+            _vm.PropertyChanged += OnViewModelPropertyChanged;
+            _vm.Events.CollectionChanged -= OnEventsCollectionChanged;
+            _vm.Events.CollectionChanged += OnEventsCollectionChanged;
         }
         base.OnHandlerChanging(args);
     }

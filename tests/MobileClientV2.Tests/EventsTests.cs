@@ -3,19 +3,23 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Dispatching;
 using MobileClientV2.Controls;
 using MobileClientV2.Enums;
 using MobileClientV2.Extensions;
+using MobileClientV2.Graphics.Common;
 using MobileClientV2.Models;
 using MobileClientV2.Models.CSPE;
 using MobileClientV2.Services;
 using MobileClientV2.ViewModels;
+using MobileClientV2.Views;
 
 namespace MobileClientV2.Tests;
 
 // Event search rules through EventsViewModel and the selection pages, against the VMS stand-in.
 public class EventsTests : IClassFixture<VmsStandIn>
 {
+    private readonly ConfigurationService _config;
     private readonly HttpApiService _api;
     private readonly Server _server;
     private readonly EventsViewModel _vm;
@@ -25,16 +29,17 @@ public class EventsTests : IClassFixture<VmsStandIn>
         // What the device installs: a main thread (the test's own) and the colours App.xaml brings.
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
+        DispatcherProvider.SetCurrent(new InlineDispatcher());
         Application.Current ??= new Application();
         Application.Current.Resources["PrimaryStatusBar"] = Colors.Black;
 
         TestFileSystem.UseNewFolder();
         new DatabaseMigrationService().MigrateAsync().GetAwaiter().GetResult();
-        var config = new ConfigurationService();
+        _config = new ConfigurationService();
         _server = new Server { Name = "Office", IP = "127.0.0.1", Port = vms.Port, Protocol = "http", Username = "admin", Password = "admin123" };
-        config.AddServerAsync(_server).GetAwaiter().GetResult();
-        _api = new HttpApiService(new ServerHttpClientFactory(config));
-        _vm = new EventsViewModel(new StatusBarService(), _api, new ServerMonitorService(), config);
+        _config.AddServerAsync(_server).GetAwaiter().GetResult();
+        _api = new HttpApiService(new ServerHttpClientFactory(_config));
+        _vm = new EventsViewModel(new StatusBarService(), _api, new ServerMonitorService(), _config);
     }
 
     [Fact]
@@ -153,12 +158,73 @@ public class EventsTests : IClassFixture<VmsStandIn>
         Assert.Null(await none);
     }
 
+    [Fact]
+    public async Task PageKeepsFromBeforeToPicksServerAndIntervalAndOpensFramedEvents()
+    {
+        var page = new EventsPage(_vm);
+        void Tap(string handler, object args) =>
+            typeof(EventsPage).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, [page, args]);
+        async Task PickTime(string handler, string popupName, DateTime value, Func<bool> done)
+        {
+            Tap(handler, new TappedEventArgs(null));
+            var popup = page.FindByName<ArchiveDateTimePickerPopup>(popupName);
+            var picker = popup.FindByName("DateTimePicker");
+            picker.GetType().GetProperty("SelectedDateTime")!.SetValue(picker, value);
+            popup.FindByName<Button>("OkButton").SendClicked();
+            await WaitUntil(done);
+        }
+
+        var intervals = page.FindByName<HorizontalStackLayout>("IntervalOptionsLayout").Children.Cast<Button>().ToList();
+        intervals.First(x => x.Text == Localizer.GetString("EventsViewModel_Interval1hour")).SendClicked();
+        Assert.Equal(Localizer.GetString("EventsViewModel_Interval1hour"), _vm.SelectedIntervalText);
+        var later = DateTime.Today.AddDays(1).AddHours(10);
+        await PickTime("OnDateTimeFromButtonTapped", "DateTimeFromPopup", later, () => _vm.SelectedDateTimeFrom == later);
+        Assert.Equal((later.AddMinutes(10), false), (_vm.SelectedDateTimeTo, _vm.HasSelectedInterval));
+        var earlier = later.AddDays(-2);
+        await PickTime("OnDateTimeToButtonTapped", "DateTimeToPopup", earlier, () => _vm.SelectedDateTimeTo == earlier);
+        Assert.Equal(earlier.AddMinutes(-10), _vm.SelectedDateTimeFrom);
+
+        // Back closes the open server list first; a tap on a server picks it.
+        var servers = page.FindByName<ServerSelectPopup>("ServerSelectPopup");
+        bool OpenServers() { Tap("OnServerTapped", new TappedEventArgs(null)); return servers.IsVisible; }
+        await WaitUntil(OpenServers);
+        Assert.True(page.SendBackButtonPressed());
+        Assert.False(servers.IsVisible);
+        await _config.AddServerAsync(new Server { Name = "Other", IP = "127.0.0.1", Port = 1 });
+        await WaitUntil(OpenServers);
+        servers.FindByName<CollectionView>("ServersList").SelectedItem = _vm.Servers.Single(x => x.Name == "Other");
+        await WaitUntil(() => _vm.SelectedServer?.Name == "Other");
+        Assert.False(servers.IsVisible);
+
+        // Only an event with a frame opens the details, with its detection box in percent.
+        var details = page.FindByName<EventDetailsPopup>("EventDetailsPopup");
+        Tap("OnEventFrameTapped", new TappedEventArgs(new Event { IsFrameAttached = true }));
+        Assert.False(details.IsVisible);
+        var framed = new Event { FrameSource = ImageSource.FromFile("frame.jpg"), Rect = new() { X = 10, Y = 20, Width = 50, Height = 40 } };
+        Tap("OnEventFrameTapped", new TappedEventArgs(framed));
+        Assert.True(details.IsVisible);
+        var frameView = details.GetVisualTreeDescendants().OfType<EventFrameView>().Single();
+        Assert.Same(framed.FrameSource, frameView.ImageSource);
+        var box = frameView.GetVisualTreeDescendants().OfType<Border>().Single();
+        Assert.Equal(new Rect(0.1, 0.2, 0.5, 0.4), AbsoluteLayout.GetLayoutBounds(box));
+    }
+
     private static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++)
             await Task.Delay(50);
         Assert.True(condition());
     }
+}
+
+// The test thread as the UI thread: work is run where it is asked for.
+sealed class InlineDispatcher : IDispatcherProvider, IDispatcher
+{
+    public IDispatcher GetForCurrentThread() => this;
+    public bool IsDispatchRequired => false;
+    public bool Dispatch(Action action) { action(); return true; }
+    public bool DispatchDelayed(TimeSpan delay, Action action) { Task.Delay(delay).ContinueWith(_ => action()); return true; }
+    public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
 }
 
 // The VMS stand-in (stubs/VmsServer) on a free 127.0.0.1 port while the test class runs.
