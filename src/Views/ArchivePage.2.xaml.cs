@@ -25,7 +25,7 @@ namespace MobileClientV2.Views;
 
 public partial class ArchivePage
 {
-    private void ApplyCachedArchiveSequences(DateTime centerTime, bool updateTimelineRange)
+    private void ApplyCachedArchiveSequences(DateTime centerTime, bool updateTimelineRange = false)
     {
         var sequences = GetCachedArchiveSequencesSnapshot();
         _archiveSequences = sequences;
@@ -85,7 +85,7 @@ public partial class ArchivePage
             await Task.Delay(180, token);
             
             // Load the window in the background without blocking the UI.
-            await EnsureArchiveTimelineWindowLoadedAsync(centerTime, updateTimelineRange: false);
+            await EnsureArchiveTimelineWindowLoadedAsync(centerTime, forceCenterDayRefresh: false);
             // EnsureArchiveTimelineWindowLoadedAsync does not take the token, so cancellation is
             // checked once it returns.
             token.ThrowIfCancellationRequested();
@@ -160,10 +160,10 @@ public partial class ArchivePage
                 visibleDuration);
 
             Timeline.SetSequences(GetCachedArchiveSequencesSnapshot());
-            SetArchivePlaybackTime(requestedCenter, updateText: true);
+            SetArchivePlaybackTime(requestedCenter, updateTimeline: true);
             ShowNoArchiveData();
 
-            await EnsureArchiveTimelineWindowLoadedAsync(requestedCenter, updateTimelineRange: false);
+            await EnsureArchiveTimelineWindowLoadedAsync(requestedCenter, forceCenterDayRefresh: false);
 
             // A newer date change started while the timeline window was loading, so this one stops
             // here and leaves the state to the newer request.
@@ -180,7 +180,7 @@ public partial class ArchivePage
 
             if (!_hasArchiveForSelectedDate)
             {
-                SetArchivePlaybackTime(requestedCenter, updateText: true);
+                SetArchivePlaybackTime(requestedCenter, updateTimeline: true);
                 ShowNoArchiveData();
                 return;
             }
@@ -207,7 +207,7 @@ public partial class ArchivePage
                 initialTime = GetInitialArchiveTime(targetTime, selectedDaySequences);
             }
 
-            SetArchivePlaybackTime(initialTime, updateText: true);
+            SetArchivePlaybackTime(initialTime, updateTimeline: true);
 
             await StartArchiveStreamAtTimeAsync(initialTime);
 
@@ -367,7 +367,7 @@ public partial class ArchivePage
 
             UpdateArchiveVideoSize();
 
-            SetArchivePlaybackTime(localTime, updateText: true);
+            SetArchivePlaybackTime(localTime, updateTimeline: true);
 
             if (format == "mjpeg")
                 StartArchiveMjpeg(version);

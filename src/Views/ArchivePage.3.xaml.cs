@@ -89,7 +89,7 @@ public partial class ArchivePage : ContentPage
         // Sharing interrupts the view, so the stream is restarted paused at the current position
         // when the day has recordings.
         if (_hasArchiveForSelectedDate && _archiveSequences.Count > 0)
-            await StartArchiveStreamAtTimeAsync(_archivePlaybackTime, resumePlayback: false);
+            await StartArchiveStreamAtTimeAsync(_archivePlaybackTime, preservePlaybackState: false);
     }
     private async Task PauseArchivePlaybackAsync()
     {
@@ -237,7 +237,7 @@ public partial class ArchivePage : ContentPage
 
                 await MainThread.InvokeOnMainThreadAsync(() =>
                 {
-                    ApplyCachedArchiveSequences(targetTime, updateTimeline: false);
+                    ApplyCachedArchiveSequences(targetTime, updateTimelineRange: false);
                 });
 
                 transitionPassedToJump = true;
@@ -278,7 +278,7 @@ public partial class ArchivePage : ContentPage
             StopArchiveAudio();
 
             SetArchivePlaybackTime(targetTime, true);
-            await StartArchiveStreamAtTimeAsync(targetTime, resumePlayback: true);
+            await StartArchiveStreamAtTimeAsync(targetTime, preservePlaybackState: true);
 
             if (!_pageAppeared)
                 return;
@@ -380,12 +380,12 @@ public partial class ArchivePage : ContentPage
 
                 await MainThread.InvokeOnMainThreadAsync(() =>
                 {
-                    ApplyCachedArchiveSequences(targetTime, updateTimeline: false);
+                    ApplyCachedArchiveSequences(targetTime, updateTimelineRange: false);
                     SetArchivePlaybackTime(targetTime, updateTimeline: true);
                 });
 
                 // The stream is prepared paused. The caller decides whether to resume.
-                await StartArchiveStreamAtTimeAsync(targetTime, resumePlayback: false);
+                await StartArchiveStreamAtTimeAsync(targetTime, preservePlaybackState: false);
 
                 // A newer play or pause request makes this preparation stale even if a session was
                 // created.
@@ -546,8 +546,8 @@ public partial class ArchivePage : ContentPage
             // Before playback starts, the window around the current time is refreshed.
             var currentTime = _archivePlaybackTime != default ? _archivePlaybackTime : DateTime.Now;
 
-            await EnsureArchiveTimelineWindowLoadedAsync(currentTime, forceReload: true);
-            ApplyCachedArchiveSequences(currentTime, updateTimeline: false);
+            await EnsureArchiveTimelineWindowLoadedAsync(currentTime, forceCenterDayRefresh: true);
+            ApplyCachedArchiveSequences(currentTime, updateTimelineRange: false);
         }
         catch (Exception ex)
         {
@@ -589,7 +589,7 @@ public partial class ArchivePage : ContentPage
 
             if (updateTimeline)
             {
-                Timeline.SetCurrentTimeSilently(time, useLeftPinMode: false);
+                Timeline.SetCurrentTimeSilently(time, ensureVisible: false);
             }
         });
 
@@ -615,7 +615,7 @@ public partial class ArchivePage : ContentPage
     {
         try
         {
-            await EnsureArchiveTimelineWindowLoadedAsync(archiveTime, forceReload: false);
+            await EnsureArchiveTimelineWindowLoadedAsync(archiveTime, forceCenterDayRefresh: false);
 
             if (!_pageAppeared)
                 return;
@@ -627,7 +627,7 @@ public partial class ArchivePage : ContentPage
                 if (!_pageAppeared)
                     return;
 
-                ApplyCachedArchiveSequences(archiveTime, updateTimeline: false);
+                ApplyCachedArchiveSequences(archiveTime, updateTimelineRange: false);
             });
         }
         catch (Exception ex)
@@ -810,7 +810,7 @@ public partial class ArchivePage : ContentPage
 
             SetArchivePlaybackTime(newTime, updateTimeline: true);
 
-            await StartArchiveStreamAtTimeAsync(newTime, resumePlayback: resumePlayback);
+            await StartArchiveStreamAtTimeAsync(newTime, preservePlaybackState: resumePlayback);
 
             if (requestVersion != Interlocked.Read(ref _archiveSeekRequestVersion))
                 return;

@@ -8,11 +8,9 @@ using CommunityToolkit.Mvvm.Input;
 using MobileClientV2.Interfaces;
 using MobileClientV2.Services;
 
-#if ANDROID
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-#endif
 
 
 namespace MobileClientV2.Views;
@@ -439,7 +437,7 @@ public partial class ArchivePage : ContentPage
         {
             SetArchivePlaybackTime(
                 time,
-                snapToSequence: false);
+                updateTimeline: true);
 
             await PauseArchivePlaybackAsync();
 
@@ -455,7 +453,7 @@ public partial class ArchivePage : ContentPage
             // Load timeline window around target.
             await EnsureArchiveTimelineWindowLoadedAsync(
                 time,
-                forceReload: false);
+                forceCenterDayRefresh: false);
 
             if (seekVersion
                 != Interlocked.Read(
@@ -468,7 +466,7 @@ public partial class ArchivePage : ContentPage
 
             ApplyCachedArchiveSequences(
                 time,
-                updateDate: false);
+                updateTimelineRange: false);
 
             // Snap to the recording segment closest to
             // the target.
@@ -479,7 +477,7 @@ public partial class ArchivePage : ContentPage
             {
                 SetArchivePlaybackTime(
                     time,
-                    snapToSequence: true);
+                    updateTimeline: true);
 
                 ShowNoArchiveData();
 
@@ -503,7 +501,7 @@ public partial class ArchivePage : ContentPage
 
             SetArchivePlaybackTime(
                 snappedTime,
-                snapToSequence: true);
+                updateTimeline: true);
 
             if (seekVersion
                 != Interlocked.Read(
@@ -516,7 +514,7 @@ public partial class ArchivePage : ContentPage
 
             await StartArchiveStreamAtTimeAsync(
                 snappedTime,
-                showLoading: false);
+                preservePlaybackState: false);
 
             if (seekVersion
                 != Interlocked.Read(

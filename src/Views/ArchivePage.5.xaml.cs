@@ -76,7 +76,7 @@ public partial class ArchivePage : ContentPage
                     _archiveOverlayMenuService?.Hide();
                     // The renderer is kept so the stream can restart at the same time once the
                     // menu closes.
-                    StopArchiveStream(stopPlayback: true, releaseRenderer: false);
+                    StopArchiveStream(clearFrame: false);
                     ArchiveCameraView.IsVisible = false;
                     ArchiveCameraView.InputTransparent = true;
                 }
@@ -103,7 +103,7 @@ public partial class ArchivePage : ContentPage
                     {
                         // Restarts paused at the saved position. Playback resumes only if it was
                         // running before the menu opened.
-                        await StartArchiveStreamAtTimeAsync(_archivePlaybackTime, autoPlay: false);
+                        await StartArchiveStreamAtTimeAsync(_archivePlaybackTime, preservePlaybackState: false);
 
                         if (_wasPlayingBeforeFlyout)
                             await PlayArchivePlaybackAsync();

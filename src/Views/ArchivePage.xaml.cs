@@ -137,7 +137,7 @@ public partial class ArchivePage : ContentPage
                 ArchiveCameraView.IsVisible = false;
                 ArchiveCameraView.InputTransparent = true;
 
-                StopArchiveStream(resetTransform: true, showNoData: false);
+                StopArchiveStream(clearFrame: false);
                 await RecreateArchiveCameraViewAsync();
 
                 ResetArchiveVideoZoom();
@@ -330,7 +330,7 @@ public partial class ArchivePage : ContentPage
         var hadArchive = _hasArchiveForSelectedDate && _archiveSequences.Count > 0;
         var wasPlaying = _isPlaying;
 
-        StopArchiveStream(resetTransform: false, showNoData: false);
+        StopArchiveStream(clearFrame: false);
         ArchiveCameraView.IsVisible = false;
 
         try

@@ -185,6 +185,8 @@ namespace Android.Graphics
         public void DrawRect(RectF rect, Paint paint) => DrawCalls++;
         public void DrawRoundRect(RectF rect, float rx, float ry, Paint paint) => DrawCalls++;
         public void DrawText(string text, float x, float y, Paint paint) => DrawCalls++;
+        public void Translate(float dx, float dy) { }
+        public void Scale(float sx, float sy) { }
 
         public void DrawBitmap(Bitmap bitmap, float left, float top, Paint? paint)
         {

@@ -407,6 +407,8 @@ namespace Android.Views
     {
         Surface? Surface { get; }
         void AddCallback(ISurfaceHolderCallback callback);
+        void RemoveCallback(ISurfaceHolderCallback callback);
+        void SetFixedSize(int width, int height);
         Canvas? LockCanvas();
         void UnlockCanvasAndPost(Canvas canvas);
     }
@@ -448,6 +450,11 @@ namespace Android.Views
                 if (Surface != null)
                     callback.SurfaceCreated(this);
             }
+
+            public void RemoveCallback(ISurfaceHolderCallback callback) => _callbacks.Remove(callback);
+
+            // The buffer size a producer renders at; the view scales it (nothing is rendered here).
+            public void SetFixedSize(int width, int height) { }
 
             public void Create()
             {
