@@ -155,6 +155,11 @@ namespace Android.Graphics
         }
     }
 
+    // Only passed as null (the whole bitmap) here.
+    public sealed class Rect : Java.Lang.Object
+    {
+    }
+
     public sealed class RectF : Java.Lang.Object
     {
         public float Left, Top, Right, Bottom;
@@ -185,10 +190,15 @@ namespace Android.Graphics
         public void DrawRect(RectF rect, Paint paint) => DrawCalls++;
         public void DrawRoundRect(RectF rect, float rx, float ry, Paint paint) => DrawCalls++;
         public void DrawText(string text, float x, float y, Paint paint) => DrawCalls++;
-        public void Translate(float dx, float dy) { }
-        public void Scale(float sx, float sy) { }
 
         public void DrawBitmap(Bitmap bitmap, float left, float top, Paint? paint)
+        {
+            DrawCalls++;
+            _lastBitmap = bitmap;
+        }
+
+        // Draws the bitmap (src null: all of it) scaled into dst.
+        public void DrawBitmap(Bitmap bitmap, Rect? src, RectF dst, Paint? paint)
         {
             DrawCalls++;
             _lastBitmap = bitmap;

@@ -408,9 +408,9 @@ namespace Android.Views
         Surface? Surface { get; }
         void AddCallback(ISurfaceHolderCallback callback);
         void RemoveCallback(ISurfaceHolderCallback callback);
-        void SetFixedSize(int width, int height);
         Canvas? LockCanvas();
         void UnlockCanvasAndPost(Canvas canvas);
+        void SetFixedSize(int width, int height);
     }
 
     public interface ISurfaceHolderCallback
@@ -453,9 +453,6 @@ namespace Android.Views
 
             public void RemoveCallback(ISurfaceHolderCallback callback) => _callbacks.Remove(callback);
 
-            // The buffer size a producer renders at; the view scales it (nothing is rendered here).
-            public void SetFixedSize(int width, int height) { }
-
             public void Create()
             {
                 if (Surface != null)
@@ -481,6 +478,9 @@ namespace Android.Views
             public Canvas? LockCanvas() => Surface is { IsValid: true } surface ? new Canvas(surface) : null;
 
             public void UnlockCanvasAndPost(Canvas canvas) => canvas.Post();
+
+            // The buffer size a producer renders at; the view scales it to its own size.
+            public void SetFixedSize(int width, int height) { }
         }
     }
 

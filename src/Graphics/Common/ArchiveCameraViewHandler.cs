@@ -1,6 +1,7 @@
 using Android.Graphics;
 using Android.Views;
 using Microsoft.Maui.Handlers;
+using RectF = Android.Graphics.RectF;
 
 namespace MobileClientV2.Graphics.Common;
 
@@ -82,13 +83,11 @@ public class ArchiveCameraViewHandler : ViewHandler<ArchiveCameraView, SurfaceVi
         if (_lastFrame is { Width: > 0, Height: > 0 } frame)
         {
             float width = PlatformView.Width, height = PlatformView.Height;
-            var scale = width <= 0 || height <= 0 ? 1f
-                : _view?.FillMode == true ? Math.Max(width / frame.Width, height / frame.Height)
+            var scale = _view?.FillMode == true
+                ? Math.Max(width / frame.Width, height / frame.Height)
                 : Math.Min(width / frame.Width, height / frame.Height);
-            if (width > 0 && height > 0)
-                canvas.Translate((width - frame.Width * scale) / 2, (height - frame.Height * scale) / 2);
-            canvas.Scale(scale, scale);
-            canvas.DrawBitmap(frame, 0, 0, null);
+            float left = (width - frame.Width * scale) / 2, top = (height - frame.Height * scale) / 2;
+            canvas.DrawBitmap(frame, null, new RectF(left, top, width - left, height - top), null);
         }
         holder.UnlockCanvasAndPost(canvas);
     }
