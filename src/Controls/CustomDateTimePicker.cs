@@ -12,7 +12,7 @@ namespace MobileClientV2.Controls
         private readonly Label[] _weekDayLabels = new Label[7];
         private readonly Button[] _dayButtons = new Button[42];
         private readonly Label _timeLabel = new() { VerticalTextAlignment = TextAlignment.Center };
-        private readonly Entry _timeEntry = new() { Placeholder = "00:00:00", Keyboard = Keyboard.Numeric };
+        private readonly Entry _timeEntry = new() { Placeholder = "00:00:00" };
         private readonly HashSet<DateTime> _archiveDates = [];
         private DateTime _selectedDate = DateTime.Today;
         private TimeSpan _selectedTime;
