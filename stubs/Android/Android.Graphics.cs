@@ -155,6 +155,11 @@ namespace Android.Graphics
         }
     }
 
+    // Only passed as null (the whole bitmap) here.
+    public sealed class Rect : Java.Lang.Object
+    {
+    }
+
     public sealed class RectF : Java.Lang.Object
     {
         public float Left, Top, Right, Bottom;
@@ -187,6 +192,13 @@ namespace Android.Graphics
         public void DrawText(string text, float x, float y, Paint paint) => DrawCalls++;
 
         public void DrawBitmap(Bitmap bitmap, float left, float top, Paint? paint)
+        {
+            DrawCalls++;
+            _lastBitmap = bitmap;
+        }
+
+        // Draws the bitmap (src null: all of it) scaled into dst.
+        public void DrawBitmap(Bitmap bitmap, Rect? src, RectF dst, Paint? paint)
         {
             DrawCalls++;
             _lastBitmap = bitmap;

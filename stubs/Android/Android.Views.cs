@@ -407,8 +407,10 @@ namespace Android.Views
     {
         Surface? Surface { get; }
         void AddCallback(ISurfaceHolderCallback callback);
+        void RemoveCallback(ISurfaceHolderCallback callback);
         Canvas? LockCanvas();
         void UnlockCanvasAndPost(Canvas canvas);
+        void SetFixedSize(int width, int height);
     }
 
     public interface ISurfaceHolderCallback
@@ -449,6 +451,8 @@ namespace Android.Views
                     callback.SurfaceCreated(this);
             }
 
+            public void RemoveCallback(ISurfaceHolderCallback callback) => _callbacks.Remove(callback);
+
             public void Create()
             {
                 if (Surface != null)
@@ -474,6 +478,9 @@ namespace Android.Views
             public Canvas? LockCanvas() => Surface is { IsValid: true } surface ? new Canvas(surface) : null;
 
             public void UnlockCanvasAndPost(Canvas canvas) => canvas.Post();
+
+            // The buffer size a producer renders at; the view scales it to its own size.
+            public void SetFixedSize(int width, int height) { }
         }
     }
 
