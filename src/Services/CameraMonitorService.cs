@@ -26,6 +26,9 @@ namespace MobileClientV2.Services
 
         private readonly Dictionary<Camera, CancellationTokenSource> _activeMjpegStreams = new();
 
+        // Servers reported offline; their streams are not re-opened until the next start.
+        private readonly HashSet<int> _stoppedServerIds = new();
+
         private readonly TimeSpan _intervalBetweenCameras = TimeSpan.FromMilliseconds(50);
         private readonly TimeSpan _intervalAfterCycle = TimeSpan.FromMilliseconds(5000);
         private readonly TimeSpan _intervalIfNoCameras = TimeSpan.FromMilliseconds(500);
@@ -165,6 +168,7 @@ namespace MobileClientV2.Services
             lock (_lock)
             {
                 lowLatency = _isMultiViewLowLatencyEnabled;
+                _stoppedServerIds.Clear();
             }
 
             Console.WriteLine(
@@ -237,6 +241,7 @@ namespace MobileClientV2.Services
         {
             lock (_lock)
             {
+                _stoppedServerIds.Add(serverId);
                 var relatedCams = _cameras
                     .Where(x => x.ServerID == serverId)
                     .ToList();
@@ -442,7 +447,7 @@ namespace MobileClientV2.Services
                         // one stream.
                         lock (_lock)
                         {
-                            if (_activeMjpegStreams.ContainsKey(cam))
+                            if (_activeMjpegStreams.ContainsKey(cam) || _stoppedServerIds.Contains(cam.ServerID))
                             {
                                 continue;
                             }

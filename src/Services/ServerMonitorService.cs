@@ -109,6 +109,8 @@ namespace MobileClientV2.Services
         /// </summary>
         public event Action<Server, bool>? ServerAvailabilityChanged;
 
+        public bool IsStarted => _isStarted;
+
         /// <summary>
         /// Получает владельца коллекции серверов.
         /// </summary>

@@ -823,6 +823,8 @@ public partial class CamerasViewModel : ObservableObject
 		// Subscriptions to a service event and to the static culture event keep this instance
 		// referenced for as long as those publishers live.
 		_monitorService.ServerAvailabilityChanged += OnServerAvailabilityChanged;
+		// A profile added, edited or deleted elsewhere reaches the lists and grid on the next load.
+		_configService.ProfilesChanged += (_, _) => _isLoaded = _areSourceOptionsLoaded = _areSharedSourceOptionsLoaded = false;
 		
 		Localizer.CultureChanged += OnCultureChanged;
 		NotifyNextSourceChanged();
@@ -1328,6 +1330,8 @@ public partial class CamerasViewModel : ObservableObject
 		_cameraMonitorService.SetServers(_servers);
 		_cameraMonitorService.SetCameras(AllCameras);
 		_cameraMonitorService.StartMonitoring(settings.IsPreviewMode);
+		// SetCameras empties the visible set, so the page reports it again.
+		VisibleCamerasRefreshRequested?.Invoke();
 	}
 
 	/// <summary>
@@ -1345,7 +1349,7 @@ public partial class CamerasViewModel : ObservableObject
 	{
 		_cameraMonitorService.SetVisibleCameras(
 			visibleCameras,
-			syncWithCurrentView: true);
+			multiModeState: true);
 	}
 
 	public async Task ReconnectCameraStreamsAsync()
@@ -1363,6 +1367,7 @@ public partial class CamerasViewModel : ObservableObject
 		_cameraMonitorService.MarkReconnecting(AllCameras);
 
 		_cameraMonitorService.StartMonitoring(settings.IsPreviewMode);
+		VisibleCamerasRefreshRequested?.Invoke();
 	}
 
 	/// <summary>
@@ -1485,6 +1490,13 @@ public partial class CamerasViewModel : ObservableObject
 	{
 		var configuredServers = await _configService.GetServersAsync();
 
+		// Only the Servers page started the availability monitor, whose events this screen uses.
+		if (!_monitorService.IsStarted && configuredServers.Count > 0)
+		{
+			_monitorService.SetServers(new ObservableCollection<Server>(configuredServers));
+			_ = _monitorService.InitializeAsync();
+		}
+
 		switch (_source.Type)
 		{
 			case CamerasSourceType.AllCameras:
@@ -1496,6 +1508,8 @@ public partial class CamerasViewModel : ObservableObject
 				foreach (var server in configuredServers)
 				{
 					var serverCameras = await _apiService.GetCamerasAsync(server);
+					// The stored cameras are what profiles are made from.
+					await _configService.SyncServerCamerasAsync(server, serverCameras, true);
 
 					foreach (var camera in serverCameras)
 					{
