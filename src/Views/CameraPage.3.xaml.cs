@@ -901,7 +901,7 @@ namespace MobileClientV2.Views
             if (IsAdvancedPTZ)
             {
                 await SendPtzAsync(
-                    PtzAction.MOVE,
+                    PtzAction.StartMove,
                     speed: 3,
                     angle: GetPtzAngle(simpleAction));
             }

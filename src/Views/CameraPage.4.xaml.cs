@@ -22,7 +22,7 @@ public partial class CameraPage : ContentPage
         // release. Basic PTZ sends a single zoom command and needs no stop.
         if (IsAdvancedPTZ)
         {
-            await SendPtzAsync(Enums.PtzAction.ZoomInMore, pressOrStep: 2);
+            await SendPtzAsync(Enums.PtzAction.StartZoomIn, speed: 2);
         }
         else
         {
@@ -34,7 +34,7 @@ public partial class CameraPage : ContentPage
     {
         if (IsAdvancedPTZ)
         {
-            await SendPtzAsync(Enums.PtzAction.ZoomOutMore, pressOrStep: 2);
+            await SendPtzAsync(Enums.PtzAction.StartZoomOut, speed: 2);
         }
         else
         {
@@ -170,7 +170,7 @@ public partial class CameraPage : ContentPage
             // cannot resume a paused stream.
             _startAfterSurfaceReady = false;
             StopAudio();
-            StopStream(fastStop: true);
+            StopStream(clearFrame: false);
             PlayPauseButton.Text = "\uf04b";
             return;
         }
@@ -309,7 +309,7 @@ public partial class CameraPage : ContentPage
         _overlayMenuService?.Hide();
         _streamInfoOverlayService?.Hide();
 
-        StopStream(fastStop: true);
+        StopStream(clearFrame: false);
         // The surface is released together with the stream. Restore waits for a fresh one.
         _currentSurface = null;
 
@@ -545,38 +545,22 @@ public partial class CameraPage : ContentPage
                     var surfaceView = nativeView as Android.Views.SurfaceView;
 
                     // The overlay is anchored to the surface's parent, or to the surface itself.
-                    // If the surface has no size yet, it goes on with a null anchor only when
-                    // BottomToggleButton has been laid out.
+                    // If the surface has no size yet, it goes on with a null anchor.
                     if (surfaceView != null && surfaceView.Width > 0 && surfaceView.Height > 0)
                     {
                         anchorView = surfaceView.Parent as Android.Views.View ?? surfaceView;
                     }
-                    else if (BottomToggleButton.ActualWidth <= 0 || BottomToggleButton.ActualHeight <= 0)
-                    {
-                        _streamInfoOverlayService?.Hide();
-                        return;
-                    }
-
-                    // Profile 1 picks Stream2 and any other profile picks Stream1. A null Stream2
-                    // falls back to Stream1.
-                    var currentStream = ((_currentStreamProfile == 1) ? _camera?.Stream2 : _camera?.Stream1) ?? _camera?.Stream1;
 
                     var info = new CameraStreamInfo
                     {
-                        Link = GetSafeStreamLink(currentStream),
+                        Link = GetSafeStreamLink(_camera),
                         Resolution = _videoWidth > 0 && _videoHeight > 0
                             ? $"{_videoWidth}x{_videoHeight}"
-                            : currentStream?.Resolution ?? "N/A",
+                            : "N/A",
                         Fps = (_isPlaying && !string.Equals(frameStatus, "Stopped", StringComparison.OrdinalIgnoreCase))
                             ? _currentFps.ToString()
                             : "--",
-                        Codec = (_decoder as FrameDecoderFFmpeg)?.VideoCodecName
-                            ?? (currentStream?.UsesSrt == true ? "HEVC" : "AVC"),
-                        Profile = currentStream?.UsesSrt == true ? "SRT" : _currentStreamProtocol,
-                        Band = (_decoder as FrameDecoderFFmpeg)?.SessionBand
-                            ?? _webRtcSessionBand
-                            ?? "N/A",
-                        Bitrate = 0,
+                        Codec = _decoder?.Format.ToUpperInvariant(),
 
                         StatusMessage = frameStatus,
                         StatusColorHex = frameColor
@@ -607,6 +591,21 @@ public partial class CameraPage : ContentPage
             _streamInfoOverlayService?.Hide();
         });
     }
+
+    /// <summary>
+    /// The camera's live link; the login goes in a header, never into the link.
+    /// </summary>
+    private string GetSafeStreamLink(Camera camera) =>
+        new UriBuilder(string.IsNullOrWhiteSpace(_server.Protocol) ? "http" : _server.Protocol, _server.IP, _server.Port,
+            $"api/v1/cameras/{camera.CameraID}/live").Uri.ToString();
+
+    /// <summary>
+    /// The app's colour resource as #AARRGGBB; white when it is missing.
+    /// </summary>
+    private static string GetMauiOverlayColorHex(string key) =>
+        Application.Current?.Resources.TryGetValue(key, out var value) == true && value is Microsoft.Maui.Graphics.Color color
+            ? color.ToArgbHex(true)
+            : "#FFFFFFFF";
 
     private void UpdateStreamInfoOverlayPosition()
     {

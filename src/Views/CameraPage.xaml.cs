@@ -113,6 +113,8 @@ public partial class CameraPage : ContentPage
     private const int StreamInfoUpdateMs = 2000;
     private DateTime _lastFpsUpdate = DateTime.MinValue;
     private int _currentFps;
+    private int _videoWidth;
+    private int _videoHeight;
     private bool _videoWasPinching;
     private CancellationTokenSource? _orientationCts;
     private int _portraitRestoreVersion;
@@ -467,7 +469,7 @@ public partial class CameraPage : ContentPage
         });
 
         // The last frame stays on screen, so returning to the page does not show a blank view.
-        StopStream(preserveLastFrame: true);
+        StopStream(clearFrame: false);
     }
 
     protected override bool OnBackButtonPressed()
@@ -501,7 +503,7 @@ public partial class CameraPage : ContentPage
                 StopAudio();
 
                 if (_isPlaying)
-                    StopStream(preserveLastFrame: true);
+                    StopStream(clearFrame: false);
             }
             catch (OperationCanceledException)
             {
@@ -570,7 +572,7 @@ public partial class CameraPage : ContentPage
                     _pausedByFlyout = true;
                     _startAfterSurfaceReady = false;
 
-                    StopStream(preserveLastFrame: true);
+                    StopStream(clearFrame: false);
                     CameraView.IsVisible = false;
                 }
 
@@ -693,7 +695,7 @@ public partial class CameraPage : ContentPage
     }
 
     _isStarting = true;
-    StopStream(preserveLastFrame: false);
+    StopStream(clearFrame: true);
 
     // Each start takes a new version. If another start or stop bumps it while the request is
     // awaited, this result is stale and its stream is dropped.
@@ -727,6 +729,7 @@ public partial class CameraPage : ContentPage
         StartStreamInfoUpdater();
 
         _decoder = new FrameDecoder(stream, format);
+        _decoder.VideoSizeChanged += (width, height) => (_videoWidth, _videoHeight) = (width, height);
 
         _camera.ErrorMessage = null;
 

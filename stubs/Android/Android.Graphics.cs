@@ -19,6 +19,9 @@ namespace Android.Graphics
 
         public static Color Argb(int alpha, int red, int green, int blue) => new Color((byte)red, (byte)green, (byte)blue, (byte)alpha);
         public static Color Rgb(int red, int green, int blue) => Argb(255, red, green, blue);
+        // #RRGGBB or #AARRGGBB
+        public static Color ParseColor(string colorString) =>
+            new Color(unchecked((int)(Convert.ToUInt32(colorString.TrimStart('#'), 16) | (colorString.Length == 7 ? 0xFF000000 : 0))));
         public static implicit operator int(Color color) => color._argb;
         public override string ToString() => $"#{(uint)_argb:X8}";
     }
@@ -155,6 +158,11 @@ namespace Android.Graphics
         }
     }
 
+    // Only passed as null (the whole bitmap) here.
+    public sealed class Rect : Java.Lang.Object
+    {
+    }
+
     public sealed class RectF : Java.Lang.Object
     {
         public float Left, Top, Right, Bottom;
@@ -187,6 +195,13 @@ namespace Android.Graphics
         public void DrawText(string text, float x, float y, Paint paint) => DrawCalls++;
 
         public void DrawBitmap(Bitmap bitmap, float left, float top, Paint? paint)
+        {
+            DrawCalls++;
+            _lastBitmap = bitmap;
+        }
+
+        // Draws the bitmap (src null: all of it) scaled into dst.
+        public void DrawBitmap(Bitmap bitmap, Rect? src, RectF dst, Paint? paint)
         {
             DrawCalls++;
             _lastBitmap = bitmap;

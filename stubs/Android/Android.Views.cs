@@ -407,6 +407,7 @@ namespace Android.Views
     {
         Surface? Surface { get; }
         void AddCallback(ISurfaceHolderCallback callback);
+        void RemoveCallback(ISurfaceHolderCallback callback);
         Canvas? LockCanvas();
         void UnlockCanvasAndPost(Canvas canvas);
     }
@@ -448,6 +449,8 @@ namespace Android.Views
                 if (Surface != null)
                     callback.SurfaceCreated(this);
             }
+
+            public void RemoveCallback(ISurfaceHolderCallback callback) => _callbacks.Remove(callback);
 
             public void Create()
             {

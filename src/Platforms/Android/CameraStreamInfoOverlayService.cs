@@ -5,6 +5,7 @@ using Android.Graphics.Drawables;
 using Android.Views;
 using Android.Widget;
 using MobileClientV2.Interfaces;
+using MobileClientV2.Models;
 using View = Android.Views.View;
 using Color = Android.Graphics.Color;
 
@@ -116,6 +117,16 @@ namespace MobileClientV2.Platforms.Android
 
                 Reposition();
             });
+        }
+
+        public void Show(View? anchorView, CameraStreamInfo info)
+        {
+            Show();
+            Update(info.ToString(), false);
+            MainActivity.Instance?.RunOnUiThread(() => _textView?.SetTextColor(Color.ParseColor(info.StatusColorHex)));
+
+            if (anchorView != null)
+                UpdatePosition(anchorView);
         }
 
         public void Update(string text, bool warning)
