@@ -83,6 +83,70 @@ public class LiveTests
         Assert.Equal(["320x240", "160x120"], sizes);
     }
 
+    [Fact]
+    public async Task PtzButtonsSendBasicOrAdvancedCommandsAndStopOnRelease()
+    {
+        using var server = new PtzRecorder();
+        var page = NewCameraPage(server.Server);
+        void Call(string handler) => typeof(CameraPage).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(page, [null, EventArgs.Empty]);
+        var advanced = (Switch)page.FindByName("AdvancedPTZSwitch");
+        var preset = (Label)page.FindByName("PresetLabel");
+
+        Call("OnPTZLeftUpPressed");
+        await server.WaitFor(1);
+        Call("OnPTZMoveReleased");
+        Call("OnPTZZoomInPressed");
+        await server.WaitFor(2);
+        Call("OnPTZZoomReleased");
+        advanced.IsToggled = true;
+        Call("OnPTZLeftUpPressed");
+        await server.WaitFor(3);
+        Call("OnPTZMoveReleased");
+        await server.WaitFor(4);
+        Call("OnPTZZoomOutPressed");
+        await server.WaitFor(5);
+        Call("OnPTZZoomReleased");
+        await server.WaitFor(6);
+
+        Call("OnPresetDownClicked");
+        Assert.Equal("1", preset.Text);
+        for (int i = 0; i < 300; i++)
+            Call("OnPresetUpClicked");
+        Assert.Equal("255", preset.Text);
+        Call("OnPTZPresetSetClicked");
+        await server.WaitFor(7);
+
+        // Basic: the direction or zoom step, nothing on release. Advanced: StartMove at speed 3 and the angle
+        // counter-clockwise from right, continuous zoom at speed 2, each stopped on release.
+        Assert.Equal(new[]
+        {
+            "LeftUp   ", "ZoomIn   ", "StartMove  3 135", "StopMove   ", "StartZoomOut  2 ", "StopZoom   ", "SetPreset 255  ",
+        }, server.Commands);
+    }
+
+    private static CameraPage NewCameraPage(Server server)
+    {
+        var folder = TestFileSystem.UseNewFolder();
+        using (var db = new SQLite.SQLiteConnection(Path.Combine(folder, "Configuration.db")))
+            db.CreateTable<Settings>();
+        var config = new ConfigurationService();
+        var services = new ServiceCollection().AddSingleton(config)
+            .AddSingleton<IScreenAwakeService>(new ScreenAwakeService(config)).BuildServiceProvider();
+        var handler = new AppHandler();
+        handler.SetMauiContext(new MauiContext(services));
+        new Application().Handler = handler;
+
+        var factory = new ServerHttpClientFactory(config);
+        return new CameraPage(server, new Camera { CameraID = Guid.NewGuid(), Name = "Gate", IsPtzMoveEnabled = true },
+            new HttpApiService(factory), factory);
+    }
+
+    private sealed class AppHandler() : ElementHandler<IApplication, object>(ElementMapper)
+    {
+        protected override object CreatePlatformElement() => new();
+    }
+
     // Gives the bytes one chunk a read at most, 50 ms apart: MJPEG is decoded at 25 frames a second at most.
     private sealed class ChunkStream(byte[][] chunks) : Stream
     {
