@@ -19,6 +19,9 @@ namespace Android.Graphics
 
         public static Color Argb(int alpha, int red, int green, int blue) => new Color((byte)red, (byte)green, (byte)blue, (byte)alpha);
         public static Color Rgb(int red, int green, int blue) => Argb(255, red, green, blue);
+        // #RRGGBB or #AARRGGBB
+        public static Color ParseColor(string colorString) =>
+            new Color(unchecked((int)(Convert.ToUInt32(colorString.TrimStart('#'), 16) | (colorString.Length == 7 ? 0xFF000000 : 0))));
         public static implicit operator int(Color color) => color._argb;
         public override string ToString() => $"#{(uint)_argb:X8}";
     }
