@@ -105,17 +105,17 @@ public static class MauiProgram
         {
             // Only TV devices need this; phones keep the default touch focus behaviour.
             if (!AndroidTvDevice.IsTelevision) return;
-            handler.PlatformView.Focusable = true;
+            ((Android.Views.View)handler.PlatformView).Focusable = true;
             // Without focus in touch mode, a D-pad remote could not move to or activate buttons.
-            handler.PlatformView.FocusableInTouchMode = true;
+            ((Android.Views.View)handler.PlatformView).FocusableInTouchMode = true;
         });
 
         // ImageButton has its own handler and mapper, so the button mapping does not cover it.
         Microsoft.Maui.Handlers.ImageButtonHandler.Mapper.AppendToMapping("AndroidTvFocus", (handler, view) =>
         {
             if (!AndroidTvDevice.IsTelevision) return;
-            handler.PlatformView.Focusable = true;
-            handler.PlatformView.FocusableInTouchMode = true;
+            ((Android.Views.View)handler.PlatformView).Focusable = true;
+            ((Android.Views.View)handler.PlatformView).FocusableInTouchMode = true;
         });
     }
 }
