@@ -53,7 +53,7 @@ namespace MobileClientV2.Services
             // Copy to the app data folder under a predictable name
             var targetPath = Path.Combine(FileSystem.Current.AppDataDirectory, "client_certificate.pfx");
 
-            await using var source = await result.OpenReadAsync();
+            await using var source = File.OpenRead(result.FullPath);
             // File.Create truncates any existing file at this fixed name, so each import replaces
             // the previous certificate. Validation runs first, so a rejected pick leaves the
             // stored one intact.

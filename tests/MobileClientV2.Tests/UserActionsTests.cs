@@ -25,6 +25,9 @@ public class UserActionsTests(RunningVms vms)
         var vm = new UserActionsViewModel(new StatusBarService(), config, api, new ServerMonitorService());
         var page = new UserActionsPage(vm);
         await TestApp.Until(() => !vm.IsLoading);
+        // The page's refresh: a load of its own after the one the view model started.
+        vm.LoadUserActionsCommand.Execute(null);
+        await TestApp.Until(() => !vm.IsLoading);
 
         Assert.Same(vm, page.BindingContext);
         Assert.Equal(["open-gate", "yard-lights"], vm.UserActions.Select(action => action.Id));
