@@ -79,7 +79,18 @@ namespace Android.Views
         public IViewParent? Parent { get; internal set; }
         public SystemUiFlags SystemUiVisibility { get; set; }
         public WindowInsets? RootWindowInsets => new WindowInsets();
-        public bool HasFocus => FocusedView == this;
+        public bool IsFocused => FocusedView == this;
+        // This view or one inside it has the focus.
+        public bool HasFocus
+        {
+            get
+            {
+                for (var view = FocusedView; view != null; view = view.Parent as View)
+                    if (view == this)
+                        return true;
+                return false;
+            }
+        }
         public View RootView => Parent is View parent ? parent.RootView : this;
 
         public event EventHandler<KeyEventArgs>? KeyPress;
@@ -100,17 +111,23 @@ namespace Android.Views
             return true;
         }
 
-        // Hands a key to this view's key listener, then to its parents, as the window's dispatch does.
+        public void ClearFocus()
+        {
+            if (FocusedView != this)
+                return;
+            FocusedView = null;
+            FocusChange?.Invoke(this, new FocusChangeEventArgs(false));
+        }
+
+        // Hands a key to this view's key listener (an enabled view's). The window's dispatch goes down the focus
+        // chain to the focused view, so a parent's listener hears only keys sent while it has the focus itself.
         public virtual bool DispatchKeyEvent(KeyEvent e)
         {
-            if (KeyPress != null)
-            {
-                var args = new KeyEventArgs(true, e.KeyCode, e);
-                KeyPress(this, args);
-                if (args.Handled)
-                    return true;
-            }
-            return Parent is View parent && parent.DispatchKeyEvent(e);
+            if (KeyPress == null || !Enabled)
+                return false;
+            var args = new KeyEventArgs(true, e.KeyCode, e);
+            KeyPress(this, args);
+            return args.Handled;
         }
 
         public void SetOnClickListener(IOnClickListener? listener)

@@ -81,6 +81,8 @@ public sealed partial class Phone
         Window = (Window)_application.Application.CreateWindow(new ActivationState(_windowContext));
         Window.Handler = new PlatformHandler<IWindow>(_activity, _windowContext);
         Window.DescendantAdded += (_, e) => AttachPage(e.Element);
+        if (IsTv)
+            StartTv();
         AttachPage(Window.Page!);
         _activity.PerformPostCreate(null);
         ((IWindow)Window).Created();
@@ -157,7 +159,8 @@ public sealed partial class Phone
             changed = true;
         }
         var onScreen = new HashSet<SurfaceView>();
-        foreach (var element in VisibleElements())
+        var visible = VisibleElements().ToList();
+        foreach (var element in visible)
         {
             if (element.Handler == null && _windowContext.Handlers.GetHandlerType(element.GetType())?.Assembly == AppAssembly)
             {
@@ -183,7 +186,7 @@ public sealed partial class Phone
             _attached.Add(view);
             changed = true;
         }
-        return changed;
+        return (IsTv && DropFocusOffScreen(visible)) | changed;
     }
 
     private void AttachPage(Element element)
@@ -318,11 +321,14 @@ public sealed partial class Phone
         return null;
     }
 
-    // A remote or keyboard key: down then up to the focused native view, which passes it to its parents.
+    // A remote or keyboard key: down then up to the focused native view; Back that no view takes goes to the activity.
     private string? Key(string arg)
     {
         if (!Enum.TryParse<Keycode>(arg, true, out var code))
             return $"unknown key '{arg}'; keys: {string.Join(", ", Enum.GetNames<Keycode>())}";
+        // An open dialog's or focusable popup's window has the keys: Back closes it.
+        if (_dialogs.Count > 0 || Android.Widget.PopupWindow.Showing.Any(p => p.Focusable))
+            return code == Keycode.Back ? Back() : null;
         var handled = false;
         foreach (var action in new[] { KeyEventActions.Down, KeyEventActions.Up })
             handled |= Android.Views.View.FocusedView?.DispatchKeyEvent(new KeyEvent(action, code)) == true;

@@ -118,10 +118,14 @@ public sealed partial class Phone
         {
             var page = CurrentPage;
             var mark = Window.Navigation.ModalStack.Count > 0 ? "modal " : page?.Navigation.NavigationStack.Count > 1 ? "< " : Window.Page is Shell ? "= " : "";
+            if (_toolbarButton?.IsFocused == true && mark is "< " or "= ")
+                mark += "(focused) ";
             if (OpenFlyout != null)
                 screen.AppendLine("flyout:");
             var pageShown = false;
-            var items = _items.SelectMany(l => l.Value.Select((r, i) => (r.View, i + 1))).ToDictionary(r => r.View, r => r.Item2);
+            // A selected item is highlighted.
+            var items = _items.SelectMany(l => l.Value.Select((r, i) => (r.View, $"{i + 1}" + (l.Key is SelectableItemsView s &&
+                (Equals(s.SelectedItem, r.Item) || s.SelectedItems.Contains(r.Item)) ? " (selected)" : "")))).ToDictionary(r => r.View, r => r.Item2);
             for (var i = 0; i < elements.Count; i++)
             {
                 if (elements[i] == page)
@@ -135,11 +139,16 @@ public sealed partial class Phone
                     while (end < elements.Count && IsInside(elements[end], elements[i]))
                         end++;
                     var texts = elements.Skip(i).Take(end - i).Select(e => Describe(e, true)).OfType<string>();
-                    screen.AppendLine($"    item {number}: {string.Join(" ", texts)}");
+                    var focused = Describe(elements[i], true) == null && Focused(elements[i]) ? " (focused)" : "";
+                    screen.AppendLine($"    item {number}{focused}: {string.Join(" ", texts)}");
                     i = end - 1;
                 }
                 else if (Describe(elements[i], false) is { } line)
                     screen.AppendLine((pageShown || OpenFlyout == null ? "  " : "    ") + line);
+                // A focused element shown by no line of its own (a card, a page's focus root): its name or what it holds.
+                else if (Focused(elements[i]))
+                    screen.AppendLine((pageShown || OpenFlyout == null ? "  " : "    ") + "(focused) " + (_names.GetValueOrDefault(elements[i]) ??
+                        string.Join(" ", elements.Skip(i + 1).TakeWhile(e => IsInside(e, elements[i])).Select(e => Describe(e, true)).OfType<string>())));
             }
         }
         foreach (var popup in PopupWindow.Showing)
@@ -188,10 +197,12 @@ public sealed partial class Phone
         };
         if (line != null && element is VisualElement { IsEnabled: false })
             line += " (disabled)";
-        if (line != null && element.Handler?.PlatformView is Android.Views.View { HasFocus: true })
+        if (line != null && Focused(element))
             line += " (focused)";
         return line;
     }
+
+    private static bool Focused(Element element) => element.Handler?.PlatformView is Android.Views.View { IsFocused: true };
 
     private static string Text(Label label) => label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? "";
 
