@@ -168,10 +168,18 @@ public class HttpApiService
         if (cameraIds.Count > 0)
             path += "&cameras=" + string.Join(",", cameraIds);
 
-        using var response = await _clientFactory.SendAsync(server, HttpMethod.Get, path, token: cancellationToken);
-        response.EnsureSuccessStatusCode();
-
-        var xml = XDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
+        XDocument xml;
+        try
+        {
+            using var response = await _clientFactory.SendAsync(server, HttpMethod.Get, path, token: cancellationToken);
+            response.EnsureSuccessStatusCode();
+            xml = XDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
+        }
+        catch (HttpRequestException)
+        {
+            // The caller catches cancellation only: an unreachable or refusing server finds no events.
+            return new List<Event>();
+        }
         return xml.Root!.Elements("Event").Select(element =>
         {
             var type = CameraEventTypeExtension.FromEventType((string?)element.Attribute("type") ?? string.Empty);

@@ -21,6 +21,7 @@ public sealed partial class Phone
     private readonly List<string> _notes = new();
     private readonly List<Dialog> _dialogs = new();
     private readonly HashSet<SurfaceView> _attached = new();
+    private readonly Dictionary<ItemsView, double> _scrollOffsets = new();
     private readonly Essentials _essentials;
     private readonly MainDispatcher _dispatcher;
     internal static readonly Assembly AppAssembly = typeof(MobileClientV2.Services.DatabaseMigrationService).Assembly;
@@ -225,6 +226,8 @@ public sealed partial class Phone
                 return Menu(arg);
             case "swipe" or "pinch" or "doubletap":
                 return Touch(verb, arg);
+            case "scroll":
+                return Scroll(arg);
             case "key":
                 return Key(arg);
             case "rotate":
@@ -235,7 +238,7 @@ public sealed partial class Phone
                 return _paused ? Resume(true) : "already in foreground";
             default:
                 return $"unknown command '{verb}'; commands: screen, tap, press, release, type, toggle, answer, back, menu, " +
-                    "swipe, pinch, doubletap, key, rotate, pause, resume, wait, quit";
+                    "swipe, pinch, doubletap, scroll, key, rotate, pause, resume, wait, quit";
         }
     }
 
@@ -316,6 +319,38 @@ public sealed partial class Phone
             view.DragInteraction(At(step / 5f));
         view.EndInteraction(At(1), true);
         return null;
+    }
+
+    // A finger moves a list to its top or its end (scroll <name> top|end).
+    private string? Scroll(string arg)
+    {
+        var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length != 2 || parts[1] is not ("top" or "end"))
+            return "usage: scroll <name> top|end";
+        if (Find(parts[0], e => e is ItemsView) is not ItemsView list)
+            return NotFound(parts[0]);
+        ScrollList(list, parts[1] == "top" ? 0 : int.MaxValue);
+        return null;
+    }
+
+    // The list view's scroll listener, for a list of rows 100 high with 8 on screen: when the list moved, the first
+    // and last rows seen, offset and delta, and near the end that few items remain. The app's ScrollTo moves it too.
+    private void ScrollList(ItemsView list, int first)
+    {
+        var count = list.ItemsSource?.Cast<object>().Count() ?? 0;
+        first = Math.Max(0, Math.Min(first, count - 8));
+        var last = Math.Min(count, first + 8) - 1;
+        var delta = first * 100.0 - _scrollOffsets.GetValueOrDefault(list);
+        _scrollOffsets[list] = first * 100.0;
+        if (delta == 0)
+            return;
+        list.SendScrolled(new ItemsViewScrolledEventArgs
+        {
+            FirstVisibleItemIndex = first, CenterItemIndex = (first + last) / 2, LastVisibleItemIndex = last,
+            VerticalOffset = first * 100.0, VerticalDelta = delta
+        });
+        if (list.RemainingItemsThreshold >= 0 && count - 1 - last <= list.RemainingItemsThreshold)
+            list.SendRemainingItemsThresholdReached();
     }
 
     // A remote or keyboard key: down then up to the focused native view, which passes it to its parents.

@@ -46,7 +46,9 @@ public sealed partial class Phone
         if (element is VisualElement { IsVisible: false })
             yield break;
         yield return element;
-        var children = element is ItemsView list ? Realize(list) : ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>();
+        // A border's stroke shape is no child on screen (a style's shape is shared by every border using it).
+        var children = element is ItemsView list ? Realize(list) : ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()
+            .Where(c => c != (element as Border)?.StrokeShape);
         foreach (var child in children.ToList())
             foreach (var descendant in Walk(child))
                 yield return descendant;
@@ -65,7 +67,9 @@ public sealed partial class Phone
             }
             else
                 entries.Add((item, list.ItemTemplate));
-        var old = _items.GetValueOrDefault(list) ?? new();
+        if (!_items.TryGetValue(list, out var old))
+            list.ScrollToRequested += (_, e) => ScrollList(list, e.Index);
+        old ??= new();
         var realized = new List<(object Item, Element View)>();
         for (var i = 0; i < entries.Count; i++)
         {
@@ -121,7 +125,9 @@ public sealed partial class Phone
             if (OpenFlyout != null)
                 screen.AppendLine("flyout:");
             var pageShown = false;
-            var items = _items.SelectMany(l => l.Value.Select((r, i) => (r.View, i + 1))).ToDictionary(r => r.View, r => r.Item2);
+            // A selected item is highlighted.
+            var items = _items.SelectMany(l => l.Value.Select((r, i) => (r.View, $"{i + 1}" + (l.Key is SelectableItemsView s &&
+                (Equals(s.SelectedItem, r.Item) || s.SelectedItems.Contains(r.Item)) ? " (selected)" : "")))).ToDictionary(r => r.View, r => r.Item2);
             for (var i = 0; i < elements.Count; i++)
             {
                 if (elements[i] == page)
@@ -182,6 +188,7 @@ public sealed partial class Phone
             Picker picker => $"picker{name} {Quote(picker.SelectedItem?.ToString() ?? "")}",
             ActivityIndicator { IsRunning: true } => "busy",
             GraphicsView => $"graphics{name}",
+            Image { Source: not null } => $"image{name}",
             _ when element.Handler?.PlatformView is SurfaceView view => $"video{name} " + (view.Holder.Surface is { } s
                 ? $"frames {s.FramesRendered} {s.FrameWidth}x{s.FrameHeight}" : "(no surface)"),
             _ => null
@@ -228,6 +235,7 @@ public sealed partial class Phone
             Label l => Text(l),
             Button b => b.Text,
             InputView i => i.Text,
+            Image { Source: not null } => "image",
             _ => null
         };
         var matches = elements.Where(e => _names.GetValueOrDefault(e) == what).Concat(

@@ -155,13 +155,14 @@ api.MapPost("/useractions/{id}/execute", (HttpContext ctx, string id) =>
     return Results.Json(new { success = true });
 });
 
+// Newest first: the app lists events in the order they come.
 api.MapGet("/events", (string? from, string? to, string? cameras) =>
 {
     var f = Vms.ParseTime(from) ?? DateTime.MinValue;
     var t = Vms.ParseTime(to) ?? DateTime.MaxValue;
     var ids = cameras?.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => Guid.TryParse(s, out var g) ? g : Guid.Empty).ToList();
     var xml = new XElement("Events", Vms.Data.Cameras.Where(c => ids == null || ids.Contains(c.CameraID))
-        .SelectMany(c => Vms.EventsIn(c, f, t)).OrderBy(e => e.Time).Select(e => new XElement("Event",
+        .SelectMany(c => Vms.EventsIn(c, f, t)).OrderByDescending(e => e.Time).Select(e => new XElement("Event",
             new XAttribute("id", e.Id), new XAttribute("type", e.Type), new XAttribute("typeDescription", e.Title),
             new XAttribute("level", e.Level), new XAttribute("time", Vms.Iso(e.Time)), new XAttribute("cameraId", e.Cam.CameraID),
             new XAttribute("cameraName", e.Cam.Name), new XAttribute("frameAttached", e.Frame ? "true" : "false"),
