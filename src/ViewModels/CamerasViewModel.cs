@@ -823,8 +823,9 @@ public partial class CamerasViewModel : ObservableObject
 		// Subscriptions to a service event and to the static culture event keep this instance
 		// referenced for as long as those publishers live.
 		_monitorService.ServerAvailabilityChanged += OnServerAvailabilityChanged;
-		// A profile added, edited or deleted elsewhere reaches the lists and grid on the next load.
-		_configService.ProfilesChanged += (_, _) => _isLoaded = _areSourceOptionsLoaded = _areSharedSourceOptionsLoaded = false;
+		// A profile added, edited or deleted elsewhere reaches the lists and grid on the next load;
+		// one added from this grid is selected by AddProfileAsync itself.
+		_configService.ProfilesChanged += (_, _) => { if (!_isSourceEditorOpen) _isLoaded = _areSourceOptionsLoaded = _areSharedSourceOptionsLoaded = false; };
 		
 		Localizer.CultureChanged += OnCultureChanged;
 		NotifyNextSourceChanged();
@@ -1503,13 +1504,14 @@ public partial class CamerasViewModel : ObservableObject
 			{
 				var allCameras = new List<Camera>();
 
-				// Servers are queried one after another, so one failing server fails the whole
-				// "all cameras" load.
+				// Servers are queried one after another; one that cannot be reached shows the
+				// cameras stored for it.
 				foreach (var server in configuredServers)
 				{
-					var serverCameras = await _apiService.GetCamerasAsync(server);
+					var (loaded, serverCameras) = await _apiService.TryGetCamerasAsync(server);
 					// The stored cameras are what profiles are made from.
-					await _configService.SyncServerCamerasAsync(server, serverCameras, true);
+					if (loaded) await _configService.SyncServerCamerasAsync(server, serverCameras, true);
+					else serverCameras = (await _configService.GetCamerasAsync()).Where(camera => camera.ServerID == server.ID).ToList();
 
 					foreach (var camera in serverCameras)
 					{

@@ -68,7 +68,8 @@ public partial class CamerasPage : ContentPage
         MainActivity.AppResumed += OnAppResumed;
 
         // The first pass loads the source; after the player it only restarts the previews. A
-        // server that cannot be reached fails the load, which leaves the grid empty.
+        // single server or shared profile that cannot be reached fails the load, which leaves the
+        // grid empty.
         try
         {
             await _viewModel.LoadCamerasCommand.ExecuteAsync(null);
