@@ -97,7 +97,8 @@ public sealed partial class Phone
         foreach (var owner in elements.Where(e => e.GetType().Assembly == AppAssembly))
         {
             if (!NameFields.TryGetValue(owner.GetType(), out var fields))
-                NameFields[owner.GetType()] = fields = owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                // The fields of the app's base classes too (a page deriving from another page).
+                NameFields[owner.GetType()] = fields = Bases(owner.GetType()).SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     .Where(f => typeof(Element).IsAssignableFrom(f.FieldType) && f.GetCustomAttribute<System.Runtime.CompilerServices.CompilerGeneratedAttribute>() == null)
                     .ToArray();
             foreach (var field in fields)
@@ -105,6 +106,12 @@ public sealed partial class Phone
                     names.TryAdd(named, field.Name);
         }
         return names;
+    }
+
+    private static IEnumerable<Type> Bases(Type type)
+    {
+        for (var t = type; t != null && t.Assembly == AppAssembly; t = t.BaseType)
+            yield return t;
     }
 
     private string Render(string? message)
