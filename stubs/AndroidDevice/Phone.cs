@@ -27,7 +27,8 @@ public sealed partial class Phone
     private MauiApplication _application = null!;
     private Android.App.Activity _activity = null!;
     private IMauiContext _windowContext = null!;
-    private bool _paused;
+    private AndroidX.DrawerLayout.Widget.DrawerLayout _drawer = null!;
+    private bool _paused, _heldPortrait;
 
     private Phone(string dataDir, bool tv, string? package)
     {
@@ -77,11 +78,14 @@ public sealed partial class Phone
         _activity = (Android.App.Activity)Activator.CreateInstance(AppClass<Android.App.ActivityAttribute>(a => a.MainLauncher))!;
         SetUpContext(_activity);
         _activity.PerformCreate(null);
+        _heldPortrait = !IsTv;
+        _activity.OrientationRequested += () => Looper.Post(Orient);
         _windowContext = new MauiContext(new PlatformServices(services.CreateScope().ServiceProvider, this));
         Window = (Window)_application.Application.CreateWindow(new ActivationState(_windowContext));
         Window.Handler = new PlatformHandler<IWindow>(_activity, _windowContext);
         Window.DescendantAdded += (_, e) => AttachPage(e.Element);
         AttachPage(Window.Page!);
+        _activity.Window.DecorView.AddView(_drawer = new AndroidX.DrawerLayout.Widget.DrawerLayout(_activity));
         _activity.PerformPostCreate(null);
         ((IWindow)Window).Created();
         Resume(false);
@@ -156,6 +160,12 @@ public sealed partial class Phone
             content.GetOrCreateContent();
             changed = true;
         }
+        // The window lays its current page out over the whole screen.
+        if (CurrentPage is { } page && page.Bounds != ScreenBounds)
+        {
+            page.Layout(ScreenBounds);
+            changed = true;
+        }
         var onScreen = new HashSet<SurfaceView>();
         foreach (var element in VisibleElements())
         {
@@ -190,6 +200,9 @@ public sealed partial class Phone
     {
         if (element is Page { Handler: null } page)
             page.Handler = new PageHandler(_windowContext, _activity);
+        // The shell's flyout is a drawer in the activity's window: it slides open and shut with FlyoutIsPresented.
+        if (element is Shell shell)
+            shell.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Shell.FlyoutIsPresented)) _drawer.Slide(_drawer, shell.FlyoutIsPresented ? 1 : 0); };
     }
 
     private string? Execute(string line)
@@ -218,7 +231,7 @@ public sealed partial class Phone
                     default: return NotFound(arg);
                 }
             case "answer":
-                return _dialogs.LastOrDefault() is { } dialog && dialog.Buttons.Contains(arg) ? Close(dialog, arg) : NotFound(arg);
+                return _dialogs.LastOrDefault() is { } dialog && dialog.Buttons.FirstOrDefault(b => b.Trim() == arg) is { } pick ? Close(dialog, pick) : NotFound(arg);
             case "back":
                 return Back();
             case "menu":
@@ -297,6 +310,9 @@ public sealed partial class Phone
             return NotFound(parts.FirstOrDefault() ?? "");
         if (numbers.Any(float.IsNaN) || numbers.Length != (verb == "doubletap" ? 2 : verb == "pinch" ? 3 : 4))
             return $"usage: {verb} <name> " + (verb == "doubletap" ? "x y" : verb == "pinch" ? "x y scale" : "x1 y1 x2 y2");
+        // Nothing measures views here: one not laid out yet spans the screen's width at its requested height (else 16:9).
+        if (view is VisualElement { Width: <= 0 } touched)
+            touched.Layout(new Rect(0, 0, ScreenBounds.Width, touched.HeightRequest > 0 ? touched.HeightRequest : ScreenBounds.Width * 9 / 16));
         if (verb == "doubletap")
         {
             var p = new PointF(numbers[0], numbers[1]);
@@ -329,19 +345,38 @@ public sealed partial class Phone
         return !handled && code == Keycode.Back ? Back() : null;
     }
 
+    // The user turns the device: the sensor reports its angle, and the screen follows unless the activity asked
+    // for a fixed orientation.
     private string? Rotate(string arg)
     {
         if (arg is not ("landscape" or "portrait"))
             return "usage: rotate landscape|portrait";
-        var orientation = arg == "landscape" ? Android.Content.Res.Orientation.Landscape : Android.Content.Res.Orientation.Portrait;
-        _application.Resources.Configuration.Orientation = orientation;
-        _activity.Resources.Configuration.Orientation = orientation;
-        _essentials.SetDisplay(arg == "portrait");
-        var display = _essentials.MainDisplayInfo;
-        ((IWindow)Window).FrameChanged(new Rect(0, 0, display.Width / display.Density, display.Height / display.Density));
-        OrientationEventListener.Report(arg == "landscape" ? 270 : 0);
+        _heldPortrait = arg == "portrait";
+        Orient();
+        OrientationEventListener.Report(_heldPortrait ? 0 : 270);
         return null;
     }
+
+    // The screen's orientation (a TV's never turns): the one the activity asks for, else the way the device is held.
+    private void Orient()
+    {
+        var portrait = _activity.RequestedOrientation switch
+        {
+            ScreenOrientation.Landscape or ScreenOrientation.SensorLandscape => false,
+            ScreenOrientation.Portrait or ScreenOrientation.SensorPortrait => true,
+            _ => _heldPortrait
+        };
+        if (IsTv || portrait == (_essentials.MainDisplayInfo.Orientation == Microsoft.Maui.Devices.DisplayOrientation.Portrait))
+            return;
+        var orientation = portrait ? Android.Content.Res.Orientation.Portrait : Android.Content.Res.Orientation.Landscape;
+        _application.Resources.Configuration.Orientation = orientation;
+        _activity.Resources.Configuration.Orientation = orientation;
+        _essentials.SetDisplay(portrait);
+        ((IWindow)Window).FrameChanged(ScreenBounds);
+        AttachCustomViews();
+    }
+
+    private Rect ScreenBounds => new(0, 0, _essentials.MainDisplayInfo.Width / _essentials.MainDisplayInfo.Density, _essentials.MainDisplayInfo.Height / _essentials.MainDisplayInfo.Density);
 
     // The user leaves the app (home): the activity pauses and stops, the window deactivates and stops (App.OnSleep),
     // and surfaces are destroyed.

@@ -250,7 +250,7 @@ public sealed partial class Phone
     private string? Tap(string what)
     {
         foreach (var popup in PopupWindow.Showing.Reverse())
-            foreach (var view in NativeViews(popup.ContentView).OfType<TextView>().Where(t => t.Text == what))
+            foreach (var view in NativeViews(popup.ContentView).OfType<TextView>().Where(t => Show(t.Text ?? "") == what))
                 for (Android.Views.View? v = view; v != null; v = v.Parent as Android.Views.View)
                     if (v.PerformClick())
                         return null;
