@@ -27,8 +27,8 @@ public sealed partial class Phone
     private MauiApplication _application = null!;
     private Android.App.Activity _activity = null!;
     private IMauiContext _windowContext = null!;
-    private AndroidX.DrawerLayout.Widget.DrawerLayout _drawer = null!;
     private bool _paused, _heldPortrait;
+    private AndroidX.DrawerLayout.Widget.DrawerLayout? _drawer;
 
     private Phone(string dataDir, bool tv, string? package)
     {
@@ -84,12 +84,27 @@ public sealed partial class Phone
         Window = (Window)_application.Application.CreateWindow(new ActivationState(_windowContext));
         Window.Handler = new PlatformHandler<IWindow>(_activity, _windowContext);
         Window.DescendantAdded += (_, e) => AttachPage(e.Element);
+        Window.PropertyChanged += (_, e) => AttachDrawer(e.PropertyName);
         AttachPage(Window.Page!);
-        _activity.Window.DecorView.AddView(_drawer = new AndroidX.DrawerLayout.Widget.DrawerLayout(_activity));
         _activity.PerformPostCreate(null);
         ((IWindow)Window).Created();
         Resume(false);
         return true;
+    }
+
+    // A shell's flyout is a drawer layout in the activity's view tree, which slides open and closed with it.
+    private void AttachDrawer(string? property)
+    {
+        if (property != nameof(Window.Page) || Window.Page is not Shell shell || _drawer != null)
+            return;
+        _drawer = new AndroidX.DrawerLayout.Widget.DrawerLayout(_activity);
+        _activity.Window.DecorView.AddView(_drawer);
+        shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Shell.FlyoutIsPresented))
+                foreach (var offset in shell.FlyoutIsPresented ? new[] { 0.5f, 1f } : [0f])
+                    _drawer.Slide(_drawer, offset);
+        };
     }
 
     private static Type AppClass<T>(Func<T, bool> which) where T : Attribute =>
@@ -200,9 +215,9 @@ public sealed partial class Phone
     {
         if (element is Page { Handler: null } page)
             page.Handler = new PageHandler(_windowContext, _activity);
-        // The shell's flyout is a drawer in the activity's window: it slides open and shut with FlyoutIsPresented.
-        if (element is Shell shell)
-            shell.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Shell.FlyoutIsPresented)) _drawer.Slide(_drawer, shell.FlyoutIsPresented ? 1 : 0); };
+        // The app's own views get their handler as they join the window, shown or not, as the renderer gives them.
+        else if (element.Handler == null && _windowContext.Handlers.GetHandlerType(element.GetType())?.Assembly == AppAssembly)
+            element.ToHandler(_windowContext);
     }
 
     private string? Execute(string line)
