@@ -144,6 +144,12 @@ namespace MobileClientV2.Services
             // another thread during this call.
             foreach (var server in servers)
             {
+                // A server already probed shows its published status, not the stored one.
+                if (_serverStates.TryGetValue(GetServerKey(server), out var state))
+                    lock (state.SyncRoot)
+                        if (state.IsInitialized)
+                            server.IsAvailable = state.PublishedAvailability;
+
                 Log("INFO",
                     $"Сервер: {GetServerDescription(server)}; " +
                     $"текущий IsAvailable={server.IsAvailable}");
