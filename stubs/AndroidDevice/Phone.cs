@@ -46,12 +46,16 @@ public sealed partial class Phone
     public Window Window { get; private set; } = null!;
     public Application App => (Application)_application.Application;
 
-    // Starts the app on a phone (or TV) whose app data lives under dataDir; returns when its first screen settled.
+    // Starts the app on a phone (or TV) whose app data lives under dataDir; returns when its first screen settled:
+    // the page it launched with (a splash while it loads) replaced, or after 30 s.
     public static Phone Start(string dataDir, bool tv = false, string? package = null)
     {
         var phone = new Phone(dataDir, tv, package);
         phone.Looper.Invoke(phone.Launch);
-        phone.Settle();
+        var launched = phone.Looper.Invoke(() => phone.Window.Page);
+        var started = Environment.TickCount64;
+        do phone.Settle();
+        while (phone.Looper.Invoke(() => phone.Window.Page) == launched && Environment.TickCount64 - started < 30000);
         return phone;
     }
 

@@ -18,6 +18,7 @@ public sealed partial class Phone
     private static readonly Dictionary<Type, FieldInfo[]> NameFields = new();
     private readonly Dictionary<ItemsView, List<(object Item, Element View)>> _items = new();
     private Dictionary<Element, string> _names = new();
+    private bool _screenKeptOn;
 
     // The page the user sees: the top modal page, else the shell's (or navigation page's) current page.
     public Page? CurrentPage => Window.Navigation.ModalStack.LastOrDefault() ?? Window.Page switch
@@ -148,6 +149,9 @@ public sealed partial class Phone
         foreach (var dialog in _dialogs)
             screen.AppendLine((dialog.Buttons.Length == 0 ? "input " : "dialog ") + Quote(dialog.Title ?? "") +
                 (dialog.Message is { } text ? " " + Quote(text) : "") + string.Concat(dialog.Buttons.Select(b => $" [{Show(b)}]")));
+        // The screen kept on by the app (its window's KeepScreenOn flag) shows when that changes.
+        if (_activity.Window.Flags.HasFlag(WindowManagerFlags.KeepScreenOn) != _screenKeptOn)
+            Note((_screenKeptOn = !_screenKeptOn) ? "screen: kept on" : "screen: may sleep");
         lock (_notes)
         {
             foreach (var note in _notes)

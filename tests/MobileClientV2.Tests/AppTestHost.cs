@@ -24,9 +24,16 @@ public class VmsCollection : ICollectionFixture<RunningVms>
 public sealed class RunningVms : IDisposable
 {
     private readonly Process _process;
+    private readonly string _scheme;
 
-    public RunningVms()
+    public RunningVms() : this("http")
     {
+    }
+
+    // scheme "https" serves TLS; more are the stand-in's further options (e.g. --require-client-cert).
+    internal RunningVms(string scheme, params string[] more)
+    {
+        _scheme = scheme;
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs", "VmsServer")))
             root = Path.GetDirectoryName(root)!;
@@ -51,7 +58,7 @@ public sealed class RunningVms : IDisposable
         _process = new Process
         {
             StartInfo = new ProcessStartInfo("dotnet", ["run", "--project", Path.Combine(root, "stubs", "VmsServer"), "--",
-                "--urls", $"http://127.0.0.1:{Port}", "--data", data, "--log", ActionLog])
+                "--urls", $"{scheme}://127.0.0.1:{Port}", "--data", data, "--log", ActionLog, .. more])
             { RedirectStandardOutput = true }
         };
         _process.OutputDataReceived += (_, e) =>
@@ -77,7 +84,7 @@ public sealed class RunningVms : IDisposable
 
     public Server Server(string name) => new()
     {
-        Name = name, IP = "127.0.0.1", Port = Port, Protocol = "http", Username = "admin", Password = "admin123", IsAvailable = true
+        Name = name, IP = "127.0.0.1", Port = Port, Protocol = _scheme, Username = "admin", Password = "admin123", IsAvailable = true
     };
 
     public void Dispose() => _process.Kill(entireProcessTree: true);

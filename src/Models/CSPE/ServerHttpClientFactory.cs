@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
@@ -52,8 +53,17 @@ public class ServerHttpClientFactory
             if (settings.IsMtlsEnabled)
             {
                 handler.ClientCertificateOptions = ClientCertificateOption.Manual;
-                handler.ClientCertificates.Add(X509CertificateLoader.LoadPkcs12FromFile(
-                    settings.MtlsCertificatePath, settings.MtlsCertificatePassword));
+                try
+                {
+                    handler.ClientCertificates.Add(X509CertificateLoader.LoadPkcs12FromFile(
+                        settings.MtlsCertificatePath, settings.MtlsCertificatePassword));
+                }
+                catch (Exception e) when (e is CryptographicException or IOException or ArgumentException)
+                {
+                    // A certificate that cannot be read (wrong password, none picked) fails the
+                    // request as a refused connection does.
+                    throw new HttpRequestException(e.Message, e);
+                }
             }
 
             var client = new HttpClient(handler)
