@@ -18,7 +18,7 @@ namespace MobileClientV2.Device;
 // The main thread: runs posted work one item at a time, as Android's main looper does.
 sealed class MainLooper : SynchronizationContext
 {
-    private readonly BlockingCollection<Action> _queue = new();
+    private readonly BlockingCollection<(Action Work, bool Counts)> _queue = new();
     private readonly Thread _thread;
     private long _lastWork = Environment.TickCount64;
     private int _running, _operations, _shortDelays;
@@ -28,12 +28,13 @@ sealed class MainLooper : SynchronizationContext
         _thread = new Thread(() =>
         {
             SetSynchronizationContext(this);
-            foreach (var work in _queue.GetConsumingEnumerable())
+            foreach (var (work, counts) in _queue.GetConsumingEnumerable())
             {
                 _running = 1;
                 try { work(); }
                 catch (Exception e) { crashed(e); }
-                _lastWork = Environment.TickCount64;
+                if (counts)
+                    _lastWork = Environment.TickCount64;
                 _running = 0;
             }
         }) { IsBackground = true, Name = "main" };
@@ -53,9 +54,15 @@ sealed class MainLooper : SynchronizationContext
     }
 
     // Work posted after the main thread ended is dropped, as on a closed app.
-    public void Post(Action work)
+    public void Post(Action work) => Post(work, true);
+
+    // Work the app's own background loops hand over (frames, bindings of what they change) is not what an input
+    // set off: it keeps the app busy while queued or running, but starts no quiet time.
+    public void Dispatch(Action work) => Post(work, IsCurrent);
+
+    private void Post(Action work, bool counts)
     {
-        try { _queue.Add(work); }
+        try { _queue.Add((work, counts)); }
         catch (InvalidOperationException) { }
     }
 
@@ -108,7 +115,7 @@ sealed class MainDispatcher : IDispatcher, IDispatcherProvider
     public MainDispatcher(MainLooper looper) => _looper = looper;
 
     public bool IsDispatchRequired => !_looper.IsCurrent;
-    public bool Dispatch(Action action) { _looper.Post(action); return true; }
+    public bool Dispatch(Action action) { _looper.Dispatch(action); return true; }
     public bool DispatchDelayed(TimeSpan delay, Action action) { _looper.PostDelayed(delay, action); return true; }
     public IDispatcherTimer CreateTimer() => new MainTimer(_looper);
     // Only the main thread has a looper, as on Android.
@@ -258,7 +265,7 @@ sealed class Essentials : IFileSystem, IDeviceInfo, IDeviceDisplay, IShare, ILau
     // Makes these the Essentials' current implementations (their setters are internal).
     public void Install()
     {
-        Set(typeof(MainThread), "SetCustomImplementation", new Func<bool>(() => _phone.Looper.IsCurrent), new Action<Action>(_phone.Looper.Post));
+        Set(typeof(MainThread), "SetCustomImplementation", new Func<bool>(() => _phone.Looper.IsCurrent), new Action<Action>(_phone.Looper.Dispatch));
         Set(typeof(FileSystem), "SetCurrent", this);
         Set(typeof(DeviceInfo), "SetCurrent", this);
         Set(typeof(DeviceDisplay), "SetCurrent", this);

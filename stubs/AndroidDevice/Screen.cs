@@ -85,6 +85,9 @@ public sealed partial class Phone
         foreach (var (_, view) in old.Where(o => !realized.Contains(o)))
             list.RemoveLogicalChild(view);
         _items[list] = realized;
+        // The empty view becomes the list's child, as the platform's adapter makes it, and so takes its binding context.
+        if (realized.Count == 0 && list.EmptyView is Element { Parent: null } emptyView)
+            list.AddLogicalChild(emptyView);
         if (realized.Count == 0)
             return list.EmptyView switch { Element empty => [empty], string text => [new Label { Text = text }], _ => [] };
         return realized.Select(r => r.View);
