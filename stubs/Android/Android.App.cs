@@ -40,7 +40,16 @@ namespace Android.App
         private Window? _window;
 
         public Window Window => _window ??= new Window(this);
-        public ScreenOrientation RequestedOrientation { get; set; } = ScreenOrientation.Unspecified;
+        private ScreenOrientation _requestedOrientation = ScreenOrientation.Unspecified;
+
+        // The system turns the screen to the orientation asked for (the device program plays the system).
+        public ScreenOrientation RequestedOrientation
+        {
+            get => _requestedOrientation;
+            set { _requestedOrientation = value; OrientationRequested?.Invoke(); }
+        }
+
+        public event Action? OrientationRequested;
 
         public void RunOnUiThread(Action action) => MainThread.BeginInvokeOnMainThread(action);
 

@@ -492,14 +492,26 @@ namespace Android.Views
         protected OrientationEventListener(Context context) { }
 
         public abstract void OnOrientationChanged(int orientation);
+        private static int _current;
         public bool CanDetectOrientation() => true;
-        public void Enable() { lock (Enabled) if (!Enabled.Contains(this)) Enabled.Add(this); }
         public void Disable() { lock (Enabled) Enabled.Remove(this); }
+
+        // Once enabled, the listener hears the sensor's reading of the way the device is held (off the UI thread).
+        public void Enable()
+        {
+            lock (Enabled)
+                if (!Enabled.Contains(this))
+                {
+                    Enabled.Add(this);
+                    ThreadPool.QueueUserWorkItem(_ => OnOrientationChanged(_current));
+                }
+        }
 
         // The device's sensor: tells every enabled listener the new angle in degrees.
         public static void Report(int orientation)
         {
             OrientationEventListener[] listeners;
+            _current = orientation;
             lock (Enabled) listeners = Enabled.ToArray();
             foreach (var listener in listeners)
                 listener.OnOrientationChanged(orientation);

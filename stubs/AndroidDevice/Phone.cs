@@ -27,7 +27,8 @@ public sealed partial class Phone
     private MauiApplication _application = null!;
     private Android.App.Activity _activity = null!;
     private IMauiContext _windowContext = null!;
-    private bool _paused;
+    private bool _paused, _heldPortrait;
+    private AndroidX.DrawerLayout.Widget.DrawerLayout? _drawer;
 
     private Phone(string dataDir, bool tv, string? package)
     {
@@ -77,15 +78,33 @@ public sealed partial class Phone
         _activity = (Android.App.Activity)Activator.CreateInstance(AppClass<Android.App.ActivityAttribute>(a => a.MainLauncher))!;
         SetUpContext(_activity);
         _activity.PerformCreate(null);
+        _heldPortrait = !IsTv;
+        _activity.OrientationRequested += () => Looper.Post(Orient);
         _windowContext = new MauiContext(new PlatformServices(services.CreateScope().ServiceProvider, this));
         Window = (Window)_application.Application.CreateWindow(new ActivationState(_windowContext));
         Window.Handler = new PlatformHandler<IWindow>(_activity, _windowContext);
         Window.DescendantAdded += (_, e) => AttachPage(e.Element);
+        Window.PropertyChanged += (_, e) => AttachDrawer(e.PropertyName);
         AttachPage(Window.Page!);
         _activity.PerformPostCreate(null);
         ((IWindow)Window).Created();
         Resume(false);
         return true;
+    }
+
+    // A shell's flyout is a drawer layout in the activity's view tree, which slides open and closed with it.
+    private void AttachDrawer(string? property)
+    {
+        if (property != nameof(Window.Page) || Window.Page is not Shell shell || _drawer != null)
+            return;
+        _drawer = new AndroidX.DrawerLayout.Widget.DrawerLayout(_activity);
+        _activity.Window.DecorView.AddView(_drawer);
+        shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Shell.FlyoutIsPresented))
+                foreach (var offset in shell.FlyoutIsPresented ? new[] { 0.5f, 1f } : [0f])
+                    _drawer.Slide(_drawer, offset);
+        };
     }
 
     private static Type AppClass<T>(Func<T, bool> which) where T : Attribute =>
@@ -156,6 +175,12 @@ public sealed partial class Phone
             content.GetOrCreateContent();
             changed = true;
         }
+        // The window lays its current page out over the whole screen.
+        if (CurrentPage is { } page && page.Bounds != ScreenBounds)
+        {
+            page.Layout(ScreenBounds);
+            changed = true;
+        }
         var onScreen = new HashSet<SurfaceView>();
         foreach (var element in VisibleElements())
         {
@@ -165,7 +190,10 @@ public sealed partial class Phone
                 changed = true;
             }
             if (element.Handler?.PlatformView is SurfaceView view && !_paused)
+            {
                 onScreen.Add(view);
+                changed |= LayOut((VisualElement)element);
+            }
         }
         foreach (var view in _attached.Except(onScreen).ToList())
         {
@@ -183,6 +211,25 @@ public sealed partial class Phone
             _attached.Add(view);
             changed = true;
         }
+        return changed;
+    }
+
+    // A custom view and its holders up to the nearest one the app gave a size (else 16:9 across the display) are
+    // laid out filling that size (nothing else measures views here).
+    private bool LayOut(VisualElement view)
+    {
+        var chain = new List<VisualElement>();
+        for (var v = view; v is not (null or Page); v = v.Parent as VisualElement)
+        {
+            chain.Add(v);
+            if (v.WidthRequest >= 0 && v.HeightRequest >= 0)
+                break;
+        }
+        var width = ScreenBounds.Width;
+        var size = chain[^1] is { WidthRequest: >= 0, HeightRequest: >= 0 } top ? new Size(top.WidthRequest, top.HeightRequest) : new Size(width, width * 9 / 16);
+        var changed = chain.Any(v => v.Bounds.Size != size);
+        foreach (var v in chain)
+            v.Layout(new Rect(Point.Zero, size));
         return changed;
     }
 
@@ -218,7 +265,7 @@ public sealed partial class Phone
                     default: return NotFound(arg);
                 }
             case "answer":
-                return _dialogs.LastOrDefault() is { } dialog && dialog.Buttons.Contains(arg) ? Close(dialog, arg) : NotFound(arg);
+                return _dialogs.LastOrDefault() is { } dialog && dialog.Buttons.FirstOrDefault(b => b.Trim() == arg) is { } pick ? Close(dialog, pick) : NotFound(arg);
             case "back":
                 return Back();
             case "menu":
@@ -274,6 +321,8 @@ public sealed partial class Phone
     {
         if (Window.Page is not Shell shell)
             return "no flyout menu on this page";
+        if (_drawer?.DrawerLockMode == AndroidX.DrawerLayout.Widget.DrawerLayout.LockModeLockedClosed && CurrentPage is { } page && !Shell.GetNavBarIsVisible(page))
+            return "the flyout is locked closed";
         shell.FlyoutIsPresented = true;
         if (title.Length == 0)
             return null;
@@ -329,19 +378,38 @@ public sealed partial class Phone
         return !handled && code == Keycode.Back ? Back() : null;
     }
 
+    // The user turns the device: the sensor reports its angle, and the screen follows unless the activity asked
+    // for a fixed orientation.
     private string? Rotate(string arg)
     {
         if (arg is not ("landscape" or "portrait"))
             return "usage: rotate landscape|portrait";
-        var orientation = arg == "landscape" ? Android.Content.Res.Orientation.Landscape : Android.Content.Res.Orientation.Portrait;
-        _application.Resources.Configuration.Orientation = orientation;
-        _activity.Resources.Configuration.Orientation = orientation;
-        _essentials.SetDisplay(arg == "portrait");
-        var display = _essentials.MainDisplayInfo;
-        ((IWindow)Window).FrameChanged(new Rect(0, 0, display.Width / display.Density, display.Height / display.Density));
-        OrientationEventListener.Report(arg == "landscape" ? 270 : 0);
+        _heldPortrait = arg == "portrait";
+        Orient();
+        OrientationEventListener.Report(_heldPortrait ? 0 : 270);
         return null;
     }
+
+    // The screen's orientation (a TV's never turns): the one the activity asks for, else the way the device is held.
+    private void Orient()
+    {
+        var portrait = _activity.RequestedOrientation switch
+        {
+            ScreenOrientation.Landscape or ScreenOrientation.SensorLandscape => false,
+            ScreenOrientation.Portrait or ScreenOrientation.SensorPortrait => true,
+            _ => _heldPortrait
+        };
+        if (IsTv || portrait == (_essentials.MainDisplayInfo.Orientation == Microsoft.Maui.Devices.DisplayOrientation.Portrait))
+            return;
+        var orientation = portrait ? Android.Content.Res.Orientation.Portrait : Android.Content.Res.Orientation.Landscape;
+        _application.Resources.Configuration.Orientation = orientation;
+        _activity.Resources.Configuration.Orientation = orientation;
+        _essentials.SetDisplay(portrait);
+        ((IWindow)Window).FrameChanged(ScreenBounds);
+        AttachCustomViews();
+    }
+
+    private Rect ScreenBounds => new(0, 0, _essentials.MainDisplayInfo.Width / _essentials.MainDisplayInfo.Density, _essentials.MainDisplayInfo.Height / _essentials.MainDisplayInfo.Density);
 
     // The user leaves the app (home): the activity pauses and stops, the window deactivates and stops (App.OnSleep),
     // and surfaces are destroyed.

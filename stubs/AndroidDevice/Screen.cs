@@ -18,6 +18,7 @@ public sealed partial class Phone
     private static readonly Dictionary<Type, FieldInfo[]> NameFields = new();
     private readonly Dictionary<ItemsView, List<(object Item, Element View)>> _items = new();
     private Dictionary<Element, string> _names = new();
+    private bool _screenKeptOn;
 
     // The page the user sees: the top modal page, else the shell's (or navigation page's) current page.
     public Page? CurrentPage => Window.Navigation.ModalStack.LastOrDefault() ?? Window.Page switch
@@ -142,12 +143,17 @@ public sealed partial class Phone
                     screen.AppendLine((pageShown || OpenFlyout == null ? "  " : "    ") + line);
             }
         }
+        if (!_paused)
+            screen.Append(Status());
         foreach (var popup in PopupWindow.Showing)
             screen.AppendLine("popup: " + string.Join(" ", NativeViews(popup.ContentView).OfType<TextView>().Where(t => !string.IsNullOrEmpty(t.Text))
                 .Select(t => t is Android.Widget.Button ? $"[{Show(t.Text!)}]" : Quote(t.Text!))));
         foreach (var dialog in _dialogs)
             screen.AppendLine((dialog.Buttons.Length == 0 ? "input " : "dialog ") + Quote(dialog.Title ?? "") +
                 (dialog.Message is { } text ? " " + Quote(text) : "") + string.Concat(dialog.Buttons.Select(b => $" [{Show(b)}]")));
+        // The screen kept on by the app (its window's KeepScreenOn flag) shows when that changes.
+        if (_activity.Window.Flags.HasFlag(WindowManagerFlags.KeepScreenOn) != _screenKeptOn)
+            Note((_screenKeptOn = !_screenKeptOn) ? "screen: kept on" : "screen: may sleep");
         lock (_notes)
         {
             foreach (var note in _notes)
@@ -183,7 +189,7 @@ public sealed partial class Phone
             ActivityIndicator { IsRunning: true } => "busy",
             GraphicsView => $"graphics{name}",
             _ when element.Handler?.PlatformView is SurfaceView view => $"video{name} " + (view.Holder.Surface is { } s
-                ? $"frames {s.FramesRendered} {s.FrameWidth}x{s.FrameHeight}" : "(no surface)"),
+                ? $"frames {s.FramesRendered} {s.FrameWidth}x{s.FrameHeight}" : "(no surface)") + Zoom(element),
             _ => null
         };
         if (line != null && element is VisualElement { IsEnabled: false })
@@ -191,6 +197,31 @@ public sealed partial class Phone
         if (line != null && element.Handler?.PlatformView is Android.Views.View { HasFocus: true })
             line += " (focused)";
         return line;
+    }
+
+    // How the view and its holders are scaled and moved, as the user sees the picture.
+    private static string Zoom(Element element)
+    {
+        double scale = 1, x = 0, y = 0;
+        for (var v = element as VisualElement; v != null; v = v.Parent as VisualElement)
+            (scale, x, y) = (scale * v.Scale, x + v.TranslationX, y + v.TranslationY);
+        return scale == 1 && x == 0 && y == 0 ? "" : FormattableString.Invariant($" zoom {scale:0.##}x pan {x:0},{y:0}");
+    }
+
+    // The system's state where it is not the default: orientation, hidden bars, locked flyout, sound playing.
+    private string Status()
+    {
+        var window = _activity.Window;
+        var status = new List<string>();
+        if (_activity.Resources.Configuration.Orientation == Android.Content.Res.Orientation.Landscape && !IsTv)
+            status.Add("landscape");
+        if (AndroidX.Core.View.WindowInsetsControllerCompat.HiddenBars.GetValueOrDefault(window) != 0)
+            status.Add("system bars hidden");
+        if (_drawer?.DrawerLockMode == AndroidX.DrawerLayout.Widget.DrawerLayout.LockModeLockedClosed)
+            status.Add("flyout swipe off");
+        if (Android.Media.AudioTrack.PlayingCount > 0)
+            status.Add("sound playing");
+        return status.Count == 0 ? "" : $"status: {string.Join(", ", status)}\n";
     }
 
     private static string Text(Label label) => label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? "";
@@ -250,7 +281,7 @@ public sealed partial class Phone
     private string? Tap(string what)
     {
         foreach (var popup in PopupWindow.Showing.Reverse())
-            foreach (var view in NativeViews(popup.ContentView).OfType<TextView>().Where(t => t.Text == what))
+            foreach (var view in NativeViews(popup.ContentView).OfType<TextView>().Where(t => Show(t.Text ?? "") == what))
                 for (Android.Views.View? v = view; v != null; v = v.Parent as Android.Views.View)
                     if (v.PerformClick())
                         return null;
@@ -280,6 +311,11 @@ public sealed partial class Phone
                     return null;
                 case InputView input:
                     input.Focus();
+                    return null;
+                case View view and IGraphicsView graphics:
+                    PointF[] centre = [new((float)view.Width / 2, (float)view.Height / 2)];
+                    graphics.StartInteraction(centre);
+                    graphics.EndInteraction(centre, true);
                     return null;
             }
             if (e.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None } list && _items.GetValueOrDefault(list)?.FirstOrDefault(r => r.View == e) is { View: not null } row)

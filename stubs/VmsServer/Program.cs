@@ -137,7 +137,11 @@ api.MapPost("/cameras/{id:guid}/ptz", (Guid id, PtzCommand cmd) =>
     if (Vms.Find(id) is not { } c)
         return Results.NotFound();
     var p = ptz.GetOrAdd(id, _ => new Ptz());
-    return p.Apply(c, cmd) is { } error ? Results.BadRequest(error) : Results.Json(p.State());
+    if (p.Apply(c, cmd) is { } error)
+        return Results.BadRequest(error);
+    var state = p.State();
+    Console.WriteLine($"ptz {c.Name} {cmd.Action}: {System.Text.Json.JsonSerializer.Serialize(state, System.Text.Json.JsonSerializerOptions.Web)}");
+    return Results.Json(state);
 });
 
 api.MapGet("/useractions", () => Vms.Data.Actions);
