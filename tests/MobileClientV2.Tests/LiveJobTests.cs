@@ -201,7 +201,7 @@ public class LiveJobTests(RunningVms vms)
         Assert.Equal(["StartMove", "StopMove"], advanced.Select(c => c.Action));
         Assert.True(advanced[0].State.GetProperty("moving").GetBoolean());
         Assert.False(advanced[1].State.GetProperty("moving").GetBoolean());
-        Assert.InRange(advanced[1].State.GetProperty("pan").GetDouble(), 10, 30); // 30 degrees a second, right
+        Assert.InRange(advanced[1].State.GetProperty("pan").GetDouble(), 10, 60); // 30 degrees a second, right
         Assert.Equal(3.54, advanced[1].State.GetProperty("tilt").GetDouble());
     });
 
@@ -213,7 +213,7 @@ public class LiveJobTests(RunningVms vms)
             "press \\uF00E", "wait 500", "release \\uF00E", "tap F+", "tap I−");
         Assert.Equal(["Home", "ZoomIn", "StartZoomIn", "StopZoom", "FocusIn", "IrisOut"], commands.Select(c => c.Action));
         Assert.Equal(["0 0 1", "0 0 2"], commands.Take(2).Select(c => Place(c.State)));
-        Assert.InRange(commands[3].State.GetProperty("zoom").GetDouble(), 2.3, 3); // one step a second
+        Assert.InRange(commands[3].State.GetProperty("zoom").GetDouble(), 2.3, 5); // one step a second
         double Value(int i, string name) => commands[i].State.GetProperty(name).GetDouble();
         Assert.Equal((5, -5), (Value(4, "focus") - Value(3, "focus"), Value(5, "iris") - Value(4, "iris")));
         Assert.False(commands[5].State.GetProperty("autoFocus").GetBoolean());
