@@ -198,7 +198,10 @@ public sealed partial class Phone
                 changed = true;
             }
             if (element.Handler?.PlatformView is SurfaceView view && !_paused)
+            {
                 onScreen.Add(view);
+                changed |= LayOut((VisualElement)element);
+            }
         }
         foreach (var view in _attached.Except(onScreen).ToList())
         {
@@ -217,6 +220,25 @@ public sealed partial class Phone
             changed = true;
         }
         return (IsTv && DropFocusOffScreen(visible)) | changed;
+    }
+
+    // A custom view and its holders up to the nearest one the app gave a size (else 16:9 across the display) are
+    // laid out filling that size (nothing else measures views here).
+    private bool LayOut(VisualElement view)
+    {
+        var chain = new List<VisualElement>();
+        for (var v = view; v is not (null or Page); v = v.Parent as VisualElement)
+        {
+            chain.Add(v);
+            if (v.WidthRequest >= 0 && v.HeightRequest >= 0)
+                break;
+        }
+        var width = ScreenBounds.Width;
+        var size = chain[^1] is { WidthRequest: >= 0, HeightRequest: >= 0 } top ? new Size(top.WidthRequest, top.HeightRequest) : new Size(width, width * 9 / 16);
+        var changed = chain.Any(v => v.Bounds.Size != size);
+        foreach (var v in chain)
+            v.Layout(new Rect(Point.Zero, size));
+        return changed;
     }
 
     private void AttachPage(Element element)
@@ -312,6 +334,8 @@ public sealed partial class Phone
     {
         if (Window.Page is not Shell shell)
             return "no flyout menu on this page";
+        if (_drawer?.DrawerLockMode == AndroidX.DrawerLayout.Widget.DrawerLayout.LockModeLockedClosed && CurrentPage is { } page && !Shell.GetNavBarIsVisible(page))
+            return "the flyout is locked closed";
         shell.FlyoutIsPresented = true;
         if (title.Length == 0)
             return null;

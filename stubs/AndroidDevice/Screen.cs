@@ -166,6 +166,8 @@ public sealed partial class Phone
                         string.Join(" ", elements.Skip(i + 1).TakeWhile(e => IsInside(e, elements[i])).Select(e => Describe(e, true)).OfType<string>())));
             }
         }
+        if (!_paused)
+            screen.Append(Status());
         foreach (var popup in PopupWindow.Showing)
             screen.AppendLine("popup: " + string.Join(" ", NativeViews(popup.ContentView).OfType<TextView>().Where(t => !string.IsNullOrEmpty(t.Text))
                 .Select(t => t is Android.Widget.Button ? $"[{Show(t.Text!)}]" : Quote(t.Text!))));
@@ -211,7 +213,7 @@ public sealed partial class Phone
             GraphicsView => $"graphics{name}",
             Image { Source: not null } => $"image{name}",
             _ when element.Handler?.PlatformView is SurfaceView view => $"video{name} " + (view.Holder.Surface is { } s
-                ? $"frames {s.FramesRendered} {s.FrameWidth}x{s.FrameHeight}" : "(no surface)"),
+                ? $"frames {s.FramesRendered} {s.FrameWidth}x{s.FrameHeight}" : "(no surface)") + Zoom(element),
             _ => null
         };
         if (line != null && element is VisualElement { IsEnabled: false })
@@ -222,6 +224,30 @@ public sealed partial class Phone
     }
 
     private static bool Focused(Element element) => element.Handler?.PlatformView is Android.Views.View { IsFocused: true };
+    // How the view and its holders are scaled and moved, as the user sees the picture.
+    private static string Zoom(Element element)
+    {
+        double scale = 1, x = 0, y = 0;
+        for (var v = element as VisualElement; v != null; v = v.Parent as VisualElement)
+            (scale, x, y) = (scale * v.Scale, x + v.TranslationX, y + v.TranslationY);
+        return scale == 1 && x == 0 && y == 0 ? "" : FormattableString.Invariant($" zoom {scale:0.##}x pan {x:0},{y:0}");
+    }
+
+    // The system's state where it is not the default: orientation, hidden bars, locked flyout, sound playing.
+    private string Status()
+    {
+        var window = _activity.Window;
+        var status = new List<string>();
+        if (_activity.Resources.Configuration.Orientation == Android.Content.Res.Orientation.Landscape && !IsTv)
+            status.Add("landscape");
+        if (AndroidX.Core.View.WindowInsetsControllerCompat.HiddenBars.GetValueOrDefault(window) != 0)
+            status.Add("system bars hidden");
+        if (_drawer?.DrawerLockMode == AndroidX.DrawerLayout.Widget.DrawerLayout.LockModeLockedClosed)
+            status.Add("flyout swipe off");
+        if (Android.Media.AudioTrack.PlayingCount > 0)
+            status.Add("sound playing");
+        return status.Count == 0 ? "" : $"status: {string.Join(", ", status)}\n";
+    }
 
     private static string Text(Label label) => label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? "";
 
@@ -311,6 +337,11 @@ public sealed partial class Phone
                     return null;
                 case InputView input:
                     input.Focus();
+                    return null;
+                case View view and IGraphicsView graphics:
+                    PointF[] centre = [new((float)view.Width / 2, (float)view.Height / 2)];
+                    graphics.StartInteraction(centre);
+                    graphics.EndInteraction(centre, true);
                     return null;
             }
             if (e.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None } list && _items.GetValueOrDefault(list)?.FirstOrDefault(r => r.View == e) is { View: not null } row)
