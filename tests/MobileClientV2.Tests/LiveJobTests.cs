@@ -76,24 +76,25 @@ public class LiveJobTests(RunningVms vms)
     [Fact]
     public void PauseStopsFramesAndResumeRestartsThem() => Using(Open("Warehouse"), phone =>
     {
-        phone.Run("wait 500");
-        var paused = Frames(phone.Run("tap PlayPauseButton"));
-        Assert.Contains("button PlayPauseButton \"\\uF04B\"", phone.Run("wait 500"));
-        Assert.Equal(paused, Frames(phone.Run("screen")));
         phone.Run("tap PlayPauseButton");
-        Assert.True(Frames(phone.Run("wait 1000")) > 0);
+        var paused = phone.Run("wait 500");
+        Assert.Contains("button PlayPauseButton \"\\uF04B\"", paused);
+        Assert.Equal(Frames(paused), Frames(phone.Run("wait 300")));
+        phone.Run("tap PlayPauseButton");
+        Assert.True(Frames(phone.Run("wait 1000")) > Frames(paused));
         Assert.Contains("button PlayPauseButton \"\\uF04C\"", phone.Run("screen"));
     });
 
     [Fact]
     public void AudioStartsAfterTheFirstFrameAndTogglesOffAndOn() => Using(Open("Parking"), phone =>
     {
-        Assert.Contains("sound playing", phone.Run("wait 500"));
+        Assert.Contains("sound playing", Until(phone, "sound playing"));
         Assert.Contains(vms.Requests, r => r.Contains("/api/v1/cameras/05366562-4337-4ac2-b366-272205b56503/audio?codec=PCM"));
         var off = phone.Run("tap AudioButton");
         Assert.DoesNotContain("sound playing", off);
         Assert.Contains("button AudioButton \"\\uF028\"", off);
-        Assert.Contains("sound playing", phone.Run("tap AudioButton"));
+        phone.Run("tap AudioButton");
+        Assert.Contains("sound playing", Until(phone, "sound playing"));
     });
 
     [Fact]
@@ -163,10 +164,14 @@ public class LiveJobTests(RunningVms vms)
         var flyout = phone.Run("menu");
         Assert.StartsWith("flyout:", flyout);
         Assert.DoesNotContain("video CameraView", flyout);
-        Assert.Matches(@"video CameraView frames [1-9]", phone.Run("back") + phone.Run("wait 800"));
-        phone.Run("pause");
-        Assert.Matches(@"video CameraView frames [0-5] ", phone.Run("resume"));
-        Assert.True(Frames(phone.Run("wait 800")) > 5);
+        phone.Run("back");
+        Assert.Contains("popup: \"Active", Until(phone, "popup: \"Active"));
+        var streams = vms.Requests.Count(r => r.Contains("/live?"));
+        Assert.StartsWith("(app in background)", phone.Run("pause"));
+        phone.Run("resume");
+        var resumed = Until(phone, "popup: \"Active");
+        Assert.True(vms.Requests.Count(r => r.Contains("/live?")) > streams);
+        Assert.True(Frames(phone.Run("wait 300")) > Frames(resumed));
 
         Assert.Contains("screen: may sleep", phone.Run("back"));
         phone.Run("menu " + Localizer.GetString("SettingsViewModel_Title"));
