@@ -18,9 +18,14 @@ public class TvJobTests(RunningVms vms)
             phone.Run(line);
     }
 
-    private void AddServer(Phone phone, string name, string host) => Run(phone, "menu " + T("ServersViewModel_Title"),
-        "tap AddServerButton", "type NameEntry " + name, $"type IPEntry {host}:{vms.Port}", "type UsernameEntry admin",
-        "type PasswordEntry admin123", "tap AddButton");
+    // Through the app's Servers page; the page closes once the server answered.
+    private void AddServer(Phone phone, string name, string host)
+    {
+        Run(phone, "menu " + T("ServersViewModel_Title"), "tap AddServerButton", "type NameEntry " + name,
+            $"type IPEntry {host}:{vms.Port}", "type UsernameEntry admin", "type PasswordEntry admin123", "tap AddButton");
+        for (var i = 0; i < 50 && phone.CurrentPage is AddServerPage; i++)
+            phone.Run("wait 100");
+    }
 
     private static void OnTv(Action<Phone> job)
     {
