@@ -106,7 +106,7 @@ public class CamerasJobTests(RunningVms vms)
 
             // So does a profile added from the grid.
             phone.Run("tap " + Localizer.GetString("CamerasViewModel_ProfilesSectionTitle"));
-            phone.Run("tap \\uF067");
+            OnPhone.Until(phone, "tap \\uF067", s => s.Contains("checkbox"));
             phone.Run("type NameEntry Gate");
             phone.Run("tap Parking");
             Assert.StartsWith("= [Gate]", OnPhone.Until(phone, "tap SaveButton", s => OnPhone.Tiles(s) is ["Parking"]));

@@ -17,14 +17,15 @@ public class LayoutsJobTests(RunningVms vms)
         return phone;
     }
 
-    // Adds a profile through the "+" button, ticking the cameras named; gives the screen after saving.
+    // Adds a profile through the "+" button, ticking the cameras named; gives the screen once the list shows it or
+    // the form its name error.
     private static string AddProfile(Phone phone, string name, params string[] cameras)
     {
-        phone.Run("tap AddProfileButton");
+        OnPhone.Until(phone, "tap AddProfileButton", s => s.Contains("checkbox"));
         phone.Run("type NameEntry " + name);
         foreach (var camera in cameras)
             phone.Run("tap " + camera);
-        return phone.Run("tap SaveButton");
+        return OnPhone.Until(phone, "tap SaveButton", s => s.Contains(s.StartsWith("modal") ? "NameErrorLabel" : $"\"{name}\""));
     }
 
     [Fact]
@@ -72,7 +73,7 @@ public class LayoutsJobTests(RunningVms vms)
         var phone = Start();
         try
         {
-            var form = phone.Run("tap AddProfileButton");
+            var form = OnPhone.Until(phone, "tap AddProfileButton", s => s.Contains("checkbox"));
             Assert.Contains("item 1: \"Office\"\n    item 2: checkbox [ ] \"Entrance\"", form);
             phone.Run("tap CancelButton");
             Assert.Contains($"item 1: \"Gate\" \"{Count}: 2\"", AddProfile(phone, "Gate", "Entrance", "Parking"));
@@ -95,13 +96,13 @@ public class LayoutsJobTests(RunningVms vms)
         try
         {
             AddProfile(phone, "Gate", "Parking");
-            var form = phone.Run("tap \\uF044");
+            var form = OnPhone.Until(phone, "tap \\uF044", s => s.Contains("checkbox [x]"));
             Assert.Contains("entry NameEntry", form);
             Assert.Contains("checkbox [ ] \"Entrance\"", form);
             Assert.Contains("checkbox [x] \"Parking\"", form);
             phone.Run("type NameEntry Gate 2");
             phone.Run("tap Entrance");
-            Assert.Contains($"item 1: \"Gate 2\" \"{Count}: 2\"", phone.Run("tap SaveButton"));
+            OnPhone.Until(phone, "tap SaveButton", s => s.Contains($"item 1: \"Gate 2\" \"{Count}: 2\""));
         }
         finally
         {
