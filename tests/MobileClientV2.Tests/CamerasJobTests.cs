@@ -61,9 +61,9 @@ public class CamerasJobTests(RunningVms vms)
             phone.Run("toggle SharedProfilesSwitch");
             OnPhone.Until(phone, OnPhone.Menu("CamerasViewModel_AllCamerasTitle"), s => OnPhone.Tiles(s).Count == 4);
             phone.Run("tap " + Localizer.GetString("ServersViewModel_Title"));
-            Assert.StartsWith("= [Office]", OnPhone.Until(phone, "tap Office", s => OnPhone.Tiles(s).Count == 4));
+            OnPhone.Until(phone, "tap Office", s => s.StartsWith("= [Office]") && OnPhone.Tiles(s).Count == 4);
             phone.Run("tap " + Localizer.GetString("CamerasViewModel_ProfilesSectionTitle"));
-            Assert.StartsWith("= [Outdoor]", OnPhone.Until(phone, "tap Outdoor", s => OnPhone.Tiles(s).Count == 3));
+            OnPhone.Until(phone, "tap Outdoor", s => s.StartsWith("= [Outdoor]") && OnPhone.Tiles(s).Count == 3);
             phone.Stop();
 
             phone = Phone.Start(data);
