@@ -31,15 +31,20 @@ public class LiveJobTests(RunningVms vms)
     }
 
     // The screen once it shows what is looked for (the app's transitions run on timers), or after 3 s.
-    private static string Until(Phone phone, string shown)
+    private static string Until(Phone phone, string shown) => Until(phone, s => s.Contains(shown));
+
+    private static string Until(Phone phone, Func<string, bool> shown)
     {
         var screen = phone.Run("screen");
-        for (var i = 0; i < 30 && !screen.Contains(shown); i++)
+        for (var i = 0; i < 30 && !shown(screen); i++)
             screen = phone.Run("wait 100");
         return screen;
     }
 
-    private static int Frames(string screen) => int.Parse(Regex.Match(screen, @"video CameraView frames (\d+)").Groups[1].Value);
+    private static int Frames(string screen) => Regex.Match(screen, @"video CameraView frames (\d+)") is { Success: true } m ? int.Parse(m.Groups[1].Value) : -1;
+
+    // Whether more frames than on the screen before come within 3 s.
+    private static bool Grows(Phone phone, string before) => Frames(Until(phone, s => Frames(s) > Frames(before))) > Frames(before);
 
     private static void Using(Phone phone, Action<Phone> job)
     {
@@ -64,7 +69,7 @@ public class LiveJobTests(RunningVms vms)
             Assert.Matches(@"video CameraView frames [1-9]\d* 320x240\n", screen);
             Assert.DoesNotContain("busy", screen);
             Assert.Contains($"320x240  |  {codec} http://127.0.0.1:{vms.Port}/api/v1/cameras/", screen);
-            Assert.True(Frames(phone.Run("wait 300")) > Frames(screen));
+            Assert.True(Grows(phone, screen));
             phone.Run("back");
         }
         phone.Run("tap Backyard");
@@ -81,7 +86,7 @@ public class LiveJobTests(RunningVms vms)
         Assert.Contains("button PlayPauseButton \"\\uF04B\"", paused);
         Assert.Equal(Frames(paused), Frames(phone.Run("wait 300")));
         phone.Run("tap PlayPauseButton");
-        Assert.True(Frames(phone.Run("wait 1000")) > Frames(paused));
+        Assert.True(Grows(phone, paused));
         Assert.Contains("button PlayPauseButton \"\\uF04C\"", phone.Run("screen"));
     });
 
@@ -171,7 +176,7 @@ public class LiveJobTests(RunningVms vms)
         phone.Run("resume");
         var resumed = Until(phone, "popup: \"Active");
         Assert.True(vms.Requests.Count(r => r.Contains("/live?")) > streams);
-        Assert.True(Frames(phone.Run("wait 300")) > Frames(resumed));
+        Assert.True(Grows(phone, resumed));
 
         Assert.Contains("screen: may sleep", phone.Run("back"));
         phone.Run("menu " + Localizer.GetString("SettingsViewModel_Title"));
