@@ -3,8 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using MobileClientV2.Device;
+using MobileClientV2.Models;
 using MobileClientV2.ViewModels;
 using MobileClientV2.Views;
+using SQLite;
 
 namespace MobileClientV2.Tests;
 
@@ -20,11 +22,10 @@ public class CamerasJobTests(RunningVms vms)
     [Fact]
     public void GridShowsEachCameraWithItsStateAndFramesFromStreamsOrSnapshots()
     {
-        var phone = OnPhone.Start(out _);
+        var streams = Requests("/mjpeg?fps=8&width=480&height=270");
+        var phone = OnPhone.Start(out _, ("Office", vms.Port));
         try
         {
-            OnPhone.AddServer(phone, "Office", vms.Port);
-            var streams = Requests("/mjpeg?fps=8&width=480&height=270");
             var screen = OnPhone.Until(phone, OnPhone.Menu("CamerasViewModel_AllCamerasTitle"),
                 s => new[] { "Entrance", "Parking", "Warehouse" }.All(camera => OnPhone.Frames(s, camera) > 1));
             Assert.Equal($"\"{Localizer.GetString("ServerDetailViewModel_CameraIsDisabled")}\" ", OnPhone.Tile(screen, "Backyard"));
@@ -53,10 +54,9 @@ public class CamerasJobTests(RunningVms vms)
     [Fact]
     public void ChosenSourceIsShownAndRestoredAfterARestart()
     {
-        var phone = OnPhone.Start(out var data);
+        var phone = OnPhone.Start(out var data, ("Office", vms.Port));
         try
         {
-            OnPhone.AddServer(phone, "Office", vms.Port);
             OnPhone.Settings(phone);
             phone.Run("toggle SharedProfilesSwitch");
             OnPhone.Until(phone, OnPhone.Menu("CamerasViewModel_AllCamerasTitle"), s => OnPhone.Tiles(s).Count == 4);
@@ -81,10 +81,9 @@ public class CamerasJobTests(RunningVms vms)
     public void ColumnsSearchAddingFromTheGridAndNextSource()
     {
         using var branch = new OwnVms();
-        var phone = OnPhone.Start(out _);
+        var phone = OnPhone.Start(out _, ("Office", vms.Port));
         try
         {
-            OnPhone.AddServer(phone, "Office", vms.Port);
             OnPhone.Until(phone, OnPhone.Menu("CamerasViewModel_AllCamerasTitle"), s => OnPhone.Tiles(s).Count == 4);
             // One column: streams opened from then on are larger.
             var large = Requests("/mjpeg?fps=10&width=640&height=360");
@@ -98,7 +97,8 @@ public class CamerasJobTests(RunningVms vms)
             // A server added from the grid becomes its source; the next one is Office.
             phone.Run("tap " + Localizer.GetString("ServersViewModel_Title"));
             phone.Run("tap \\uF067");
-            OnPhone.FillServer(phone, "Branch", branch.Port);
+            foreach (var line in new[] { "NameEntry Branch", $"IPEntry 127.0.0.1:{branch.Port}", "UsernameEntry admin", "PasswordEntry admin123" })
+                phone.Run("type " + line);
             var screen = OnPhone.Until(phone, "tap AddButton", s => s.StartsWith("= [Branch]") && OnPhone.Tiles(s).Count == 4);
             Assert.Equal(["B Entrance", "B Parking", "B Warehouse", "B Backyard"], OnPhone.Tiles(screen));
             Assert.StartsWith("= [Office]", OnPhone.Until(phone, "tap " + Localizer.GetString("CamerasViewModel_NextServer"),
@@ -120,10 +120,9 @@ public class CamerasJobTests(RunningVms vms)
     [Fact]
     public void TileOpensItsCameraAndBackRestartsTheGrid()
     {
-        var phone = OnPhone.Start(out _);
+        var phone = OnPhone.Start(out _, ("Office", vms.Port));
         try
         {
-            OnPhone.AddServer(phone, "Office", vms.Port);
             OnPhone.Until(phone, OnPhone.Menu("CamerasViewModel_AllCamerasTitle"), s => OnPhone.Frames(s, "Entrance") > 0);
             var screen = OnPhone.Until(phone, "tap Entrance", s => s.Contains("video CameraView frames"));
             Assert.StartsWith("< [Entrance]", screen);
@@ -143,11 +142,9 @@ public class CamerasJobTests(RunningVms vms)
     public void OfflineServerTilesShowTheErrorAndStreamWhenItIsBack()
     {
         using var branch = new OwnVms();
-        var phone = OnPhone.Start(out var data);
+        var phone = OnPhone.Start(out var data, ("Office", vms.Port), ("Branch", branch.Port));
         try
         {
-            OnPhone.AddServer(phone, "Office", vms.Port);
-            OnPhone.AddServer(phone, "Branch", branch.Port);
             OnPhone.Until(phone, OnPhone.Menu("CamerasViewModel_AllCamerasTitle"), s => OnPhone.Frames(s, "B Entrance") > 0);
             phone.Stop();
             branch.Stop();
@@ -168,10 +165,9 @@ public class CamerasJobTests(RunningVms vms)
     [Fact]
     public void BackgroundStopsTheStreamsAndResumeRestartsThem()
     {
-        var phone = OnPhone.Start(out _);
+        var phone = OnPhone.Start(out _, ("Office", vms.Port));
         try
         {
-            OnPhone.AddServer(phone, "Office", vms.Port);
             OnPhone.Until(phone, OnPhone.Menu("CamerasViewModel_AllCamerasTitle"), s => OnPhone.Frames(s, "Entrance") > 0);
             var cameras = ((CamerasViewModel)phone.CurrentPage!.BindingContext).AllCameras;
             var streams = Requests("/mjpeg?");
@@ -193,7 +189,17 @@ public class CamerasJobTests(RunningVms vms)
 // What a user does on the device stand-in, for the job tests.
 static class OnPhone
 {
-    public static Phone Start(out string data) => Phone.Start(data = Directory.CreateTempSubdirectory().FullName);
+    // A phone installed fresh whose app data then got these servers (user admin), as if added on the Servers page:
+    // started again, it opens on the grid.
+    public static Phone Start(out string data, params (string Name, int Port)[] servers)
+    {
+        data = Directory.CreateTempSubdirectory().FullName;
+        Phone.Start(data).Stop();
+        using (var db = new SQLiteConnection(Path.Combine(data, "files", "Configuration.db")))
+            foreach (var (name, port) in servers)
+                db.Insert(new Server { Name = name, IP = "127.0.0.1", Port = port, Protocol = "http", Username = "admin", Password = "admin123", IsAvailable = true });
+        return Phone.Start(data);
+    }
 
     public static string Menu(string titleKey) => "menu " + Localizer.GetString(titleKey);
 
@@ -201,20 +207,6 @@ static class OnPhone
     public static void Settings(Phone phone) => Until(phone, Menu("SettingsViewModel_Title"),
         screen => screen.Contains($"\"{Localizer.GetString("SettingsViewModel_MjpegMode")}\"") || screen.Contains($"\"{Localizer.GetString("SettingsViewModel_PreviewMode")}\""));
 
-    // Adds a server through the app's Servers page.
-    public static void AddServer(Phone phone, string name, int port, string user = "admin", string password = "admin123")
-    {
-        phone.Run(Menu("ServersViewModel_Title"));
-        phone.Run("tap AddServerButton");
-        FillServer(phone, name, port, user, password);
-        Until(phone, "tap AddButton", screen => screen.StartsWith("= ["));
-    }
-
-    public static void FillServer(Phone phone, string name, int port, string user = "admin", string password = "admin123")
-    {
-        foreach (var line in new[] { "NameEntry " + name, $"IPEntry 127.0.0.1:{port}", "UsernameEntry " + user, "PasswordEntry " + password })
-            phone.Run("type " + line);
-    }
 
     // Runs the line, then looks at the screen until it shows what is wanted (20 s at most).
     public static string Until(Phone phone, string line, Func<string, bool> wanted)

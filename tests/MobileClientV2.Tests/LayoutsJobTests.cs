@@ -11,8 +11,7 @@ public class LayoutsJobTests(RunningVms vms)
     // A phone with the server Office added and the Layouts page open.
     private Phone Start()
     {
-        var phone = OnPhone.Start(out _);
-        OnPhone.AddServer(phone, "Office", vms.Port);
+        var phone = OnPhone.Start(out _, ("Office", vms.Port));
         phone.Run(OnPhone.Menu("LayoutsViewModel_Title"));
         return phone;
     }

@@ -11,11 +11,9 @@ public class UserActionsJobTests(RunningVms vms)
     public void ListShowsEachServersEnabledActionsAndRefreshes()
     {
         using var branch = new OwnVms();
-        var phone = OnPhone.Start(out _);
+        var phone = OnPhone.Start(out _, ("Office", vms.Port), ("Branch", branch.Port));
         try
         {
-            OnPhone.AddServer(phone, "Office", vms.Port);
-            OnPhone.AddServer(phone, "Branch", branch.Port);
             var screen = OnPhone.Until(phone, OnPhone.Menu("UserActionsViewModel_Title"), s => s.Contains("item 4"));
             var open = ("Open gate", "Opens the parking gate for 10 seconds");
             var lights = ("Yard lights", "Switches the yard lights on");
@@ -36,10 +34,9 @@ public class UserActionsJobTests(RunningVms vms)
     public void TappedActionRunsOrIsReportedNotCompletedWhenTheServerRefusesIt()
     {
         using var branch = new OwnVms();
-        var phone = OnPhone.Start(out _);
+        var phone = OnPhone.Start(out _, ("Branch", branch.Port));
         try
         {
-            OnPhone.AddServer(phone, "Branch", branch.Port);
             OnPhone.Until(phone, OnPhone.Menu("UserActionsViewModel_Title"), s => s.Contains("Yard lights"));
             var ok = Localizer.GetString("Common_Ok");
             var done = $"dialog \"{Localizer.GetString("Common_Success")}\" \"{Localizer.GetString("UserActionsViewModel_Completed")}\" [{ok}]";
