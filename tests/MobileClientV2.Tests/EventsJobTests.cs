@@ -92,6 +92,8 @@ public class EventsJobTests(RunningVms vms)
             screen = phone.Run("tap BackToFiltersButton");
             Assert.Contains($"button {Quote(T("Common_Search"))}", screen);
             Assert.DoesNotContain(T("Common_SelectCameras"), screen);
+            // The button fades out; a busy machine may need the fade's time.
+            screen = phone.Run("wait 1000");
             Assert.DoesNotContain("BackToFiltersButton", screen);
         }
         finally
