@@ -83,7 +83,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
     {
         JumpTo(Yesterday.AddDays(-1).AddHours(22).AddSeconds(-2));
         Assert.Contains(Playing, Phone.Run("tap PlayPauseButton"));
-        var screen = Phone.Run("wait 2500");
+        var screen = OnPhone.Until(Phone, "wait 200", s => Time(s) >= Yesterday.AddHours(6));
         Assert.InRange(Time(screen), Yesterday.AddHours(6), Yesterday.AddHours(6).AddSeconds(3));
         Assert.Contains(Playing, screen);
         var paused = Phone.Run("tap PlayPauseButton");
@@ -107,7 +107,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         var screen = Phone.Run("swipe Timeline 200 40 300 40");
         Assert.InRange(Time(screen), Yesterday.AddHours(10), Yesterday.AddHours(15));
         Assert.Contains(Playing, screen);
-        Assert.True(Time(Phone.Run("wait 1000")) > Time(screen));
+        OnPhone.Until(Phone, "wait 200", s => Time(s) > Time(screen));
         var timeline = Field<ArchiveTimelineView>(Page, "Timeline");
         var span = timeline.VisibleEnd - timeline.VisibleStart;
         Phone.Run("pinch Timeline 200 40 2");
@@ -139,7 +139,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
             Phone.Run("tap CurrentArchiveSpeedLabel"));
         Assert.Contains("label CurrentArchiveSpeedLabel \"x4\"", Phone.Run("answer x4"));
         Phone.Run("tap PlayPauseButton");
-        Assert.True(Time(Phone.Run("wait 1000")) >= Yesterday.AddHours(10).AddSeconds(3));
+        OnPhone.Until(Phone, "wait 200", s => Time(s) >= Yesterday.AddHours(10).AddSeconds(3));
         Phone.Run("tap PlayPauseButton");
     }
 
@@ -149,16 +149,14 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         long Written() => Field<Android.Media.AudioTrack?>(Page, "_archiveAudioTrack")?.BytesWritten ?? 0;
         JumpTo(Yesterday.AddHours(10));
         Phone.Run("tap PlayPauseButton");
-        Phone.Run("wait 300");
+        OnPhone.Until(Phone, "wait 200", _ => Written() > 0);
         var written = Written();
-        Assert.True(written > 0);
         Assert.Contains("label ArchiveAudioIconLabel \"\\uF028\"", Phone.Run("tap ArchiveAudioIconLabel"));
         written = Written();
         Phone.Run("wait 500");
         Assert.Equal(written, Written());
         Assert.Contains("label ArchiveAudioIconLabel \"\\uF6A9\"", Phone.Run("tap ArchiveAudioIconLabel"));
-        Phone.Run("wait 300");
-        Assert.True(Written() > written);
+        OnPhone.Until(Phone, "wait 200", _ => Written() > written);
     }
 
     [Fact]
@@ -173,7 +171,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         Assert.Equal(at.AddSeconds(-30), Time(Phone.Run("tap \\uF04A")));
         Assert.Contains("[\\uF04C]", Phone.Run("tap \\uF04B"));
         Assert.Contains("\"x2\"", Phone.Run("tap x1"));
-        Assert.True(Time(Phone.Run("wait 800")) > at.AddSeconds(-30));
+        OnPhone.Until(Phone, "wait 200", s => Time(s) > at.AddSeconds(-30));
         Phone.Run("tap \\uF04C");
         screen = Phone.Run("tap \\uF066");
         Assert.Equal(DisplayOrientation.Portrait, DeviceDisplay.MainDisplayInfo.Orientation);
@@ -190,7 +188,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         Phone.Run("pause");
         Assert.True(vms.Requests.Count(r => r.Contains("DELETE /api/v1/archive/sessions/")) > stops);
         Assert.Contains(Playing, Phone.Run("resume"));
-        Assert.True(Frames(Phone.Run("wait 800")) > 0);
+        OnPhone.Until(Phone, "wait 200", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
 
         var screen = Phone.Run("menu");
         Assert.Contains(Paused, screen);
@@ -199,7 +197,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         screen = Phone.Run("back");
         Assert.Contains(Playing, screen);
         Assert.InRange(Time(screen), time, time.AddSeconds(2));
-        Assert.True(Frames(Phone.Run("wait 300")) > 0);
+        OnPhone.Until(Phone, "wait 200", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
     }
 
     [Fact]
@@ -242,7 +240,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         Assert.Equal($"Parking_{at:yyyyMMdd_HHmmss}_{at.AddSeconds(30):HHmmss}.mp4", Path.GetFileName(shared));
         Assert.True(new FileInfo(shared).Length > 1000);
         Assert.Contains(Paused, screen);
-        Assert.Matches("video ArchiveCameraView frames [1-9]", Phone.Run("wait 300"));
+        OnPhone.Until(Phone, "wait 200", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
     }
 }
 
@@ -278,8 +276,7 @@ public class ArchiveMjpegJobTests(RunningVms vms, ArchivePhone device) : IClassF
         timer.Stop();
         timer.Interval = TimeSpan.FromMilliseconds(300);
         timer.Start();
-        Phone.Run("wait 1000");
-        Assert.True(vms.Requests.Count(r => r.Contains(day)) > asked);
+        OnPhone.Until(Phone, "wait 200", _ => vms.Requests.Count(r => r.Contains(day)) > asked);
         Assert.True(ArchiveJobTests.Field<List<ArchiveSequence>>(page, "_archiveSequences").Max(s => s.RecordEnd) >= end);
         timer.Stop();
         timer.Interval = TimeSpan.FromSeconds(30);

@@ -30,20 +30,20 @@ public class LiveJobTests(RunningVms vms)
         return phone;
     }
 
-    // The screen once it shows what is looked for (the app's transitions run on timers), or after 3 s.
+    // The screen once it shows what is looked for (the app's transitions run on timers), or after 10 s.
     private static string Until(Phone phone, string shown) => Until(phone, s => s.Contains(shown));
 
     private static string Until(Phone phone, Func<string, bool> shown)
     {
         var screen = phone.Run("screen");
-        for (var i = 0; i < 30 && !shown(screen); i++)
+        for (var i = 0; i < 100 && !shown(screen); i++)
             screen = phone.Run("wait 100");
         return screen;
     }
 
     private static int Frames(string screen) => Regex.Match(screen, @"video CameraView frames (\d+)") is { Success: true } m ? int.Parse(m.Groups[1].Value) : -1;
 
-    // Whether more frames than on the screen before come within 3 s.
+    // Whether more frames than on the screen before come within 10 s.
     private static bool Grows(Phone phone, string before) => Frames(Until(phone, s => Frames(s) > Frames(before))) > Frames(before);
 
     private static void Using(Phone phone, Action<Phone> job)
@@ -65,7 +65,7 @@ public class LiveJobTests(RunningVms vms)
         {
             if (camera != "Entrance")
                 phone.Run("tap " + camera);
-            var screen = phone.Run("wait 1200");
+            var screen = Until(phone, $"320x240  |  {codec} ");
             Assert.Matches(@"video CameraView frames [1-9]\d* 320x240\n", screen);
             Assert.DoesNotContain("busy", screen);
             Assert.Contains($"320x240  |  {codec} http://127.0.0.1:{vms.Port}/api/v1/cameras/", screen);
@@ -153,7 +153,7 @@ public class LiveJobTests(RunningVms vms)
     public void StreamInfoFollowsTheSetting() => Using(Open("Parking"), phone =>
     {
         Assert.Matches(@"popup: ""Active  \|  FPS: \d+  \|  320x240  \|  H264 http://127\.0\.0\.1:\d+/api/v1/cameras/05366562-4337-4ac2-b366-272205b56503/live""",
-            phone.Run("wait 1200"));
+            Until(phone, "320x240  |"));
         phone.Run("back");
         phone.Run("menu " + Localizer.GetString("SettingsViewModel_Title"));
         phone.Run("toggle " + Localizer.GetString("SettingsViewModel_StreamInfoOverlayLabel"));

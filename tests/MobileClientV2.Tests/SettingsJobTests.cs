@@ -102,7 +102,7 @@ public class SettingsJobTests(RunningVms vms)
             Assert.Contains("\"Outdoor\"", phone.Run("menu " + T("LayoutsViewModel_Title")));
 
             phone.Run("menu " + T("CamerasViewModel_AllCamerasTitle"));
-            var camera = phone.Run("tap Entrance") + phone.Run("wait 1000");
+            var camera = phone.Run("tap Entrance") + OnPhone.Until(phone, "wait 200", s => Regex.IsMatch(s, "frames [1-9]"));
             Assert.Matches("frames [1-9]", camera);
             Assert.DoesNotContain("popup:", camera);
             Assert.DoesNotContain("screen: kept on", camera);
