@@ -223,7 +223,10 @@ public sealed partial class Phone
     }
 
     // A custom view and its holders up to the nearest one the app gave a size (else 16:9 across the display) are
-    // laid out filling that size (nothing else measures views here).
+    // laid out filling that size (nothing else measures views here). The page's own layout passes, which measure these
+    // views as empty, are undone each time; only a size not given before counts as a change.
+    private readonly Dictionary<VisualElement, Size> _laidOut = [];
+
     private bool LayOut(VisualElement view)
     {
         var chain = new List<VisualElement>();
@@ -235,7 +238,8 @@ public sealed partial class Phone
         }
         var width = ScreenBounds.Width;
         var size = chain[^1] is { WidthRequest: >= 0, HeightRequest: >= 0 } top ? new Size(top.WidthRequest, top.HeightRequest) : new Size(width, width * 9 / 16);
-        var changed = chain.Any(v => v.Bounds.Size != size);
+        var changed = chain.Any(v => v.Bounds.Size != size) && !(_laidOut.TryGetValue(view, out var given) && given == size);
+        _laidOut[view] = size;
         foreach (var v in chain)
             v.Layout(new Rect(Point.Zero, size));
         return changed;

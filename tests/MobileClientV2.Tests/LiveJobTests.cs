@@ -139,7 +139,9 @@ public class LiveJobTests(RunningVms vms)
     public void SwipeChangesCameraAndPinchZoomsPansAndResets() => Using(Open("Entrance"), phone =>
     {
         Assert.StartsWith("< [Parking]", phone.Run("swipe VideoTouchLayer 300 100 50 100"));
+        Until(phone, s => !s.Contains("busy")); // swipes while the camera switches are refused
         Assert.StartsWith("< [Entrance]", phone.Run("swipe VideoTouchLayer 50 100 300 100"));
+        Until(phone, s => !s.Contains("busy"));
         Assert.Contains("zoom 3x pan -13,18", phone.Run("pinch VideoTouchLayer 200 100 3"));
         Assert.Contains("zoom 3x pan -63,-2", phone.Run("swipe VideoGlobalTouchLayer 200 100 150 80"));
         Assert.Contains("zoom 5x", phone.Run("pinch VideoGlobalTouchLayer 200 100 9"));
