@@ -249,7 +249,9 @@ api.MapGet("/archive/exports/{eid}/file", (string eid) =>
     : (DateTime.UtcNow - e.Created).TotalSeconds < Archive.ExportSeconds ? Results.Conflict("export still running")
     : Results.Bytes(e.File, e.Format == "mjpeg" ? "image/jpeg" : "video/" + e.Format));
 
-Console.WriteLine($"VMS stand-in on {urls}, data {Path.GetFullPath(dataDir)}, user action log {Path.GetFullPath(log)}");
+// Said once it listens: the tests wait for this line before their first request.
+app.Lifetime.ApplicationStarted.Register(() =>
+    Console.WriteLine($"VMS stand-in on {urls}, data {Path.GetFullPath(dataDir)}, user action log {Path.GetFullPath(log)}"));
 app.Run();
 return 0;
 
