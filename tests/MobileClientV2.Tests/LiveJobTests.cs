@@ -127,11 +127,12 @@ public class LiveJobTests(RunningVms vms)
         Assert.DoesNotContain("landscape", Until(phone, "FullscreenButton \"\\uF065\"\n"));
 
         // Turned: landscape; back holds portrait until the phone is held upright, then it turns freely again.
-        Assert.Contains("status: landscape, system bars hidden", phone.Run("rotate landscape"));
+        phone.Run("rotate landscape"); // the screen turns once the app hands the orientation back after the exit
+        Assert.Contains("status: landscape, system bars hidden", Until(phone, "status: landscape"));
         phone.Run("back");
         Assert.DoesNotContain("landscape", Until(phone, "FullscreenButton"));
         phone.Run("rotate portrait");
-        phone.Run("wait 800");
+        Until(phone, "FullscreenButton \"\\uF065\"\n"); // enabled again once the hold ends
         Assert.Contains("status: landscape", phone.Run("rotate landscape"));
     });
 
