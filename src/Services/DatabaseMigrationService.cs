@@ -217,7 +217,7 @@ public class DatabaseMigrationService
             ID = oldSetting.ID,
             ClientID = oldSetting.ClientID.FromDBGuid(),
             IsMjpegForced = oldSetting.ForceMjpegInFullScreen.FromDBBool(),
-            Language = LanguageTypeEnum.System,
+            Language = oldSetting.Language.FromDBLang(),
             IsDebugLogEnabled = false,
             IsPreviewMode = false,
             IsMtlsEnabled = false,
@@ -250,7 +250,7 @@ public class DatabaseMigrationService
 
         using var dbNew = new SQLiteConnection(newDBPath, true);
         dbNew.CreateTable<TNew>();
-        dbNew.InsertAll(newItems, true);
+        dbNew.InsertAll(newItems, "OR REPLACE", true);
     }
 
     private void MigrateProfiles(string oldDBPath, string newDBPath)
@@ -337,7 +337,7 @@ public class DatabaseMigrationService
                     ServerID = null
                 };
 
-                newDb.Insert(profile);
+                newDb.InsertOrReplace(profile);
 
                 Console.WriteLine(
                     $"[DB MIGRATION] Profile migrated: " +
