@@ -112,6 +112,11 @@ namespace MobileClientV2.Services
         public bool IsStarted => _isStarted;
 
         /// <summary>
+        /// The collection the monitor follows; a server added to it is probed from the next cycle.
+        /// </summary>
+        public ObservableCollection<Server>? Servers => _serversSource;
+
+        /// <summary>
         /// Получает владельца коллекции серверов.
         /// </summary>
         public void SetServers(

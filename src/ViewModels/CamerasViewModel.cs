@@ -1090,6 +1090,7 @@ public partial class CamerasViewModel : ObservableObject
 			if (server is null) return;
 
 			await _configService.AddServerAsync(server);
+			_monitorService.Servers?.Add(server);
 
 			var source = CamerasPageSource.FromServer(server);
 

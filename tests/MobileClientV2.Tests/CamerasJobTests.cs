@@ -117,6 +117,29 @@ public class CamerasJobTests(RunningVms vms)
         }
     }
 
+    // The availability monitor, started by the grid, also watches a server added from the grid: stopped, it is lost.
+    [Fact]
+    public void ServerAddedFromTheGridIsWatchedByTheMonitor()
+    {
+        using var branch = new OwnVms();
+        var phone = OnPhone.Start(out _, ("Office", vms.Port));
+        try
+        {
+            OnPhone.Until(phone, OnPhone.Menu("CamerasViewModel_AllCamerasTitle"), s => OnPhone.Tiles(s).Count == 4);
+            phone.Run("tap " + Localizer.GetString("ServersViewModel_Title"));
+            phone.Run("tap \\uF067");
+            foreach (var line in new[] { "NameEntry Branch", $"IPEntry 127.0.0.1:{branch.Port}", "UsernameEntry admin", "PasswordEntry admin123" })
+                phone.Run("type " + line);
+            OnPhone.Until(phone, "tap AddButton", s => s.StartsWith("= [Branch]"));
+            branch.Stop();
+            OnPhone.Until(phone, "wait 10000", s => s.Contains($"toast: Branch: {Localizer.GetString("Common_ConnectionLost")}"));
+        }
+        finally
+        {
+            phone.Stop();
+        }
+    }
+
     [Fact]
     public void TileOpensItsCameraAndBackRestartsTheGrid()
     {
