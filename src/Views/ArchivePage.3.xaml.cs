@@ -645,7 +645,7 @@ public partial class ArchivePage : ContentPage
         if (sequences == null || sequences.Count == 0)
             return time;
 
-        // Ends count as inside here, whereas FindSequenceForTime treats the end as exclusive.
+        // Ends count as inside here, as in FindSequenceForTime.
         var inside = sequences.FirstOrDefault(sequence =>
             time >= sequence.RecordStart && time <= sequence.RecordEnd);
 
@@ -744,7 +744,7 @@ public partial class ArchivePage : ContentPage
     private ArchiveSequence? FindSequenceForTime(DateTime time)
     {
         return _archiveSequences
-            .Where(sequence => time >= sequence.RecordStart && time < sequence.RecordEnd)
+            .Where(sequence => time >= sequence.RecordStart && time <= sequence.RecordEnd)
             .OrderBy(sequence => sequence.RecordStart)
             .FirstOrDefault();
     }

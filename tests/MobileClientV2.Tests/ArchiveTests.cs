@@ -117,10 +117,11 @@ public class ArchiveTests
     {
         using var vms = new FakeVms((Day.AddHours(10), Day.AddHours(11)), (Day.AddHours(56), Day.AddHours(57)));
         var page = NewPage(vms);
-        await Call<Task>(page, "ChangeDateAsync", Day, Day.AddHours(11).AddSeconds(-2), Enums.ArchiveDateNavigationDirection.None, false);
+        await Call<Task>(page, "ChangeDateAsync", Day, Day.AddHours(11).AddMinutes(2), Enums.ArchiveDateNavigationDirection.None, false);
 
-        // The local clock passes the end of the recording: the next one is two days later.
-        Play(page, Day.AddHours(11).AddSeconds(-2), 1, TimeSpan.FromSeconds(3));
+        // A time in the gap snaps to the recording's end; played from there, the clock goes on at the next recording,
+        // two days later.
+        Play(page, Day.AddHours(11), 1, TimeSpan.FromSeconds(1));
         Call<object>(page, "OnArchivePlaybackTimerTick", null, EventArgs.Empty);
 
         await Until(() => PlaybackTime(page) == Day.AddHours(56));
