@@ -133,7 +133,14 @@ public partial class SettingsPage : ContentPage
 
     private async void OnSelectMtlsCertificateTapped(object sender, TappedEventArgs e)
     {
-        await _vm.SelectMtlsCertificateAsync();
+        try
+        {
+            await _vm.SelectMtlsCertificateAsync();
+        }
+        catch (InvalidOperationException ex)
+        {
+            await DisplayAlert(Localizer.GetString("Common_Error"), ex.Message, Localizer.GetString("Common_Ok"));
+        }
     }
 
     private async void OnArchiveSeekStepButtonTapped(object sender, EventArgs e)

@@ -229,8 +229,9 @@ public class ClientCertificateJobTests(ClientCertificateVms certs) : IClassFixtu
 {
     private static string T(string key) => SettingsJobTests.T(key);
 
-    // The certificate picked is copied into the app data folder (a cancelled pick keeps it), and with its password
-    // the server that requires a client certificate is added through the Servers page and answers.
+    // A picked file that is not a .pfx is refused with the app's message; the certificate picked is copied into the
+    // app data folder (a cancelled pick keeps it), and with its password the server that requires a client
+    // certificate is added through the Servers page and answers.
     [Fact]
     public async Task PickedCertificateIsCopiedAndOpensTheServerThatRequiresIt()
     {
@@ -240,6 +241,11 @@ public class ClientCertificateJobTests(ClientCertificateVms certs) : IClassFixtu
         {
             phone.Run("menu " + T("SettingsViewModel_Title"));
             phone.Run("toggle " + T("SettingsViewModel_ClientCertificateLabel"));
+            var p12 = Path.ChangeExtension(certs.Pfx, ".p12");
+            File.Copy(certs.Pfx, p12, true);
+            phone.Run("tap " + T("SettingsViewModel_CertificateNotSelectedLabel"));
+            Assert.Contains($"dialog \"{T("Common_Error")}\" \"{T("CertificateStorageService_PfxTint")}\"", phone.Run(p12));
+            phone.Run("answer " + T("Common_Ok"));
             phone.Run("tap " + T("SettingsViewModel_CertificateNotSelectedLabel"));
             Assert.Contains("\"client_certificate.pfx\"", phone.Run(certs.Pfx));
             var copy = Path.Combine(data, "files", "client_certificate.pfx");
