@@ -244,6 +244,7 @@ public partial class AppShell : Shell
 
     private void OnTvFlyoutItemKeyPress(object? sender, Android.Views.View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not Android.Views.View nativeView ||
             !_tvFlyoutNativeItems.TryGetValue(nativeView, out var item))
             return;
@@ -691,6 +692,7 @@ public partial class AppShell : Shell
 
     private void OnToolbarNavigationKeyPress(object? sender, Android.Views.View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (e.Event?.Action == Android.Views.KeyEventActions.Up && IsTvSelectKey(e.KeyCode))
         {
             e.Handled = true;

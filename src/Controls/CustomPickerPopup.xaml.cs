@@ -333,6 +333,7 @@ namespace MobileClientV2.Controls
 
         private void OnTvItemsListKeyPress(object? sender, View.KeyEventArgs e)
         {
+            e.Handled = false;
             if (CompleteTvSelectActionOnKeyUp(e))
             {
                 return;
@@ -389,6 +390,7 @@ namespace MobileClientV2.Controls
 
         private void OnTvPopupButtonKeyPress(object? sender, View.KeyEventArgs e)
         {
+            e.Handled = false;
             if (sender is not View nativeButton)
             {
                 return;

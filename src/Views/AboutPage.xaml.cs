@@ -99,6 +99,7 @@ namespace MobileClientV2.Views {
 
         /// <summary>在页面根容器上捕获方向键，将焦点引导到内容卡片</summary>
         private void OnPageRootKeyPress(object? sender, View.KeyEventArgs e) {
+            e.Handled = false;
             // Only the first key-down is acted on; held keys (RepeatCount > 0) and key-up are
             // ignored so one press moves focus one step.
             if (e.Event?.Action != KeyEventActions.Down) return;
@@ -244,6 +245,7 @@ namespace MobileClientV2.Views {
 
         /// <summary>处理方向键导航和确认键触发操作</summary>
         private void OnAboutActionCardKeyPress(object? sender, View.KeyEventArgs e) {
+            e.Handled = false;
             if (sender is not View nativeCard ||
                 !_tvActionCards.TryGetValue(nativeCard, out var card)) {
                 return;

@@ -162,6 +162,7 @@ public partial class LayoutsPage : ContentPage
 
     private void OnPageRootKeyPress(object? sender, View.KeyEventArgs e)
     {
+        e.Handled = false;
         // Only the first Down event is acted on. Held keys send repeats with RepeatCount above 0,
         // and those must not step through several targets.
         if (e.Event is null || e.Event.Action != global::Android.Views.KeyEventActions.Down || e.Event.RepeatCount > 0)
@@ -345,6 +346,7 @@ public partial class LayoutsPage : ContentPage
 
     private void OnProfileCardKeyPress(object? sender, View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not View nativeCard)
             return;
 
@@ -539,6 +541,7 @@ public partial class LayoutsPage : ContentPage
 
     private void OnEditButtonKeyPress(object? sender, View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not View nativeButton)
             return;
 
@@ -599,6 +602,7 @@ public partial class LayoutsPage : ContentPage
 
     private void OnDeleteButtonKeyPress(object? sender, View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not View nativeButton)
             return;
 
@@ -743,6 +747,7 @@ public partial class LayoutsPage : ContentPage
 
     private void OnAddProfileButtonKeyPress(object? sender, View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not View nativeButton)
             return;
 

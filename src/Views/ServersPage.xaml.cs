@@ -123,6 +123,9 @@ public partial class ServersPage : ContentPage
 
     private void OnPageRootKeyPress(object? sender, Android.Views.View.KeyEventArgs e)
     {
+        // Android hands the event in marked handled; a key not acted on below is given back, so Back
+        // and Android's default focus search still get it.
+        e.Handled = false;
         // Only the first key-down is acted on; holding a direction key produces repeats with
         // RepeatCount above zero, and those are ignored so focus does not race through the list.
         if (e.Event?.Action != Android.Views.KeyEventActions.Down || e.Event.RepeatCount > 0)
@@ -221,6 +224,7 @@ public partial class ServersPage : ContentPage
     /// </summary>
     private void OnServerCardKeyPress(object? sender, Android.Views.View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not Android.Views.View nativeView
             || !_serverCardViews.TryGetValue(nativeView, out var card)
             || card.BindingContext is not Server server)
@@ -363,6 +367,7 @@ public partial class ServersPage : ContentPage
 
     private void OnEditButtonKeyPress(object? sender, Android.Views.View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not Android.Views.View nativeView
             || !_editButtonViews.TryGetValue(nativeView, out var button)
             || button.BindingContext is not Server server)
@@ -413,6 +418,7 @@ public partial class ServersPage : ContentPage
 
     private void OnDeleteButtonKeyPress(object? sender, Android.Views.View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not Android.Views.View nativeView
             || !_deleteButtonViews.TryGetValue(nativeView, out var button)
             || button.BindingContext is not Server server)
@@ -524,6 +530,7 @@ public partial class ServersPage : ContentPage
 
     private void OnAddServerButtonKeyPress(object? sender, Android.Views.View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (e.Event?.Action == Android.Views.KeyEventActions.Up && IsTvSelectKey(e.KeyCode))
         {
             e.Handled = true;

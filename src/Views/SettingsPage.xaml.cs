@@ -199,6 +199,7 @@ public partial class SettingsPage : ContentPage
 
     private void OnPageRootKeyPress(object? sender, View.KeyEventArgs e)
     {
+        e.Handled = false;
         // Only the first key-down counts. Holding a key sends repeats, which would otherwise move
         // focus once per repeat.
         if (e.Event!.Action != KeyEventActions.Down || e.Event.RepeatCount > 0)
@@ -363,6 +364,7 @@ public partial class SettingsPage : ContentPage
 
     private void OnTvSettingCardKeyPress(object? sender, View.KeyEventArgs e)
     {
+        e.Handled = false;
         if (sender is not View nativeCard || !_tvSettingCards.TryGetValue(nativeCard, out var card))
             return;
 

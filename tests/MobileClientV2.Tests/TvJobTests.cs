@@ -108,10 +108,10 @@ public class TvJobTests(RunningVms vms)
         }
     }
 
-    // Back first reaches the picker's own key handling, which closes it; on the server's cameras, where no listener
-    // holds the focus, it goes to the activity and leaves the page.
+    // Back first reaches the picker's own key handling, which closes it; where the flyout's or a page's key handler
+    // holds the focus, Back goes on to the app: it leaves Settings, closes the flyout and leaves the server's cameras.
     [Fact]
-    public void BackClosesThePickerThenLeavesAPushedPage() => OnTv(phone =>
+    public void BackClosesThePickerAndTheFlyoutAndLeavesFocusedPages() => OnTv(phone =>
     {
         AddServer(phone, "Office", "127.0.0.1");
         Run(phone, "menu " + T("SettingsViewModel_Title"), "key DpadDown", "key DpadCenter", "key DpadDown");
@@ -120,7 +120,11 @@ public class TvJobTests(RunningVms vms)
         Assert.DoesNotContain("ItemsList", closed);
         Assert.Contains("(focused) LanguagePickerCard", closed);
         Assert.Equal(culture, Localizer.GetCultureInfo().Name);
-        Run(phone, "menu " + T("ServersViewModel_Title"), "key DpadDown");
+        Assert.StartsWith("(app in background)", phone.Run("key Back"));
+        Run(phone, "resume", "menu " + T("ServersViewModel_Title"), "key DpadUp");
+        Assert.StartsWith("flyout:", phone.Run("key DpadCenter"));
+        Assert.DoesNotContain("flyout:", phone.Run("key Back"));
+        Run(phone, "wait 200", "key DpadDown");
         Assert.StartsWith("< [", phone.Run("key DpadCenter"));
         Assert.IsType<CamerasPage>(phone.CurrentPage);
         Assert.StartsWith($"= [{T("ServersViewModel_Title")}]", phone.Run("key Back"));
