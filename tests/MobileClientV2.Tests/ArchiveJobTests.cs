@@ -25,8 +25,12 @@ public sealed class ArchivePhone : IDisposable
                 _phone.Run(line);
             for (var i = 0; i < 25 && _phone.Window.Navigation.ModalStack.Count > 0; i++)
                 _phone.Run("wait 200");
-            foreach (var line in before.Concat(["menu " + Localizer.GetString("CamerasViewModel_AllCamerasTitle"), "tap " + camera, "tap ArchiveLabel"]))
+            foreach (var line in before)
                 _phone.Run(line);
+            // The grid shows its tiles once the server answered.
+            OnPhone.Until(_phone, "menu " + Localizer.GetString("CamerasViewModel_AllCamerasTitle"), s => OnPhone.Tiles(s).Contains(camera));
+            _phone.Run("tap " + camera);
+            _phone.Run("tap ArchiveLabel");
         }
         var screen = _phone.Run("resume");
         for (var i = 0; i < 3 && Regex.IsMatch(screen, "^(dialog|input|popup:|flyout:)|ExportOkLabel|_timeEntry", RegexOptions.Multiline); i++)
@@ -65,7 +69,8 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
 
     internal static int Frames(string screen) => int.Parse(Regex.Match(screen, @"video ArchiveCameraView frames (\d+)").Groups[1].Value);
 
-    // Through the calendar popup: pages back to the month, picks the day, types the time, OK; playback stops there.
+    // Through the calendar popup: pages back to the month, picks the day, types the time, OK; playback stops there,
+    // its stream open again.
     private string JumpTo(DateTime time)
     {
         var shown = Time(Phone.Run("screen"));
@@ -75,14 +80,14 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         if (shown.Date != time.Date)
             Phone.Run("tap " + time.Day);
         Phone.Run("type _timeEntry " + time.ToString("HH:mm:ss", CultureInfo.InvariantCulture));
-        return Phone.Run("tap OkButton");
+        return OnPhone.Until(Phone, "tap OkButton", s => s.Contains("video ArchiveCameraView"));
     }
 
     [Fact]
     public void PlayMovesTheClockAndGoesOnAtTheNextDaysRecordingPauseStopsIt()
     {
         JumpTo(Yesterday.AddDays(-1).AddHours(22).AddSeconds(-2));
-        Assert.Contains(Playing, Phone.Run("tap PlayPauseButton"));
+        OnPhone.Until(Phone, "tap PlayPauseButton", s => s.Contains(Playing));
         var screen = OnPhone.Until(Phone, "wait 200", s => Time(s) >= Yesterday.AddHours(6));
         Assert.InRange(Time(screen), Yesterday.AddHours(6), Yesterday.AddHours(6).AddSeconds(3));
         Assert.Contains(Playing, screen);
@@ -103,7 +108,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
     public void ScrubbingTheTimelineMovesPlaybackThereAndPlaysOnPinchZooms()
     {
         JumpTo(Yesterday.AddHours(16));
-        Phone.Run("tap PlayPauseButton");
+        OnPhone.Until(Phone, "tap PlayPauseButton", s => s.Contains(Playing));
         var screen = Phone.Run("swipe Timeline 200 40 300 40");
         Assert.InRange(Time(screen), Yesterday.AddHours(10), Yesterday.AddHours(15));
         Assert.Contains(Playing, screen);
@@ -118,14 +123,14 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
     public void CalendarMarksDaysWithRecordingsAndCancelRestoresPlayback()
     {
         JumpTo(Yesterday.AddHours(10));
-        Phone.Run("tap PlayPauseButton");
+        OnPhone.Until(Phone, "tap PlayPauseButton", s => s.Contains(Playing));
         var before = Time(Phone.Run("wait 300"));
         Assert.DoesNotContain("video ArchiveCameraView", Phone.Run("tap CurrentArchiveTimeLabel"));
         var picker = Field<Element>(Field<Element>(Page, "ArchiveDateTimePickerPopup"), "DateTimePicker");
         var marked = Field<Button[]>(picker, "_dayButtons").Where(b => b.IsVisible && b.FontAttributes == FontAttributes.Bold).Select(b => int.Parse(b.Text));
         var recorded = Enumerable.Range(-4, 5).Select(d => DateTime.Today.AddDays(d)).Where(d => d.Month == DateTime.Today.Month && d.AddHours(6) < DateTime.Now);
         Assert.Equal(recorded.Select(d => d.Day), marked);
-        var screen = Phone.Run("tap CancelButton");
+        var screen = OnPhone.Until(Phone, "tap CancelButton", s => s.Contains(Playing));
         Assert.InRange(Time(screen), before, before.AddSeconds(1));
         Assert.Contains(Playing, screen);
         Assert.Contains("video ArchiveCameraView", screen);
@@ -138,7 +143,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         Assert.Contains($"dialog \"{T("ArchivePage_SpeedLabel")}: x1\" [     x0.5] [✓  x1] [     x2] [     x4] [     x8] [     x16] [     x32] [     x64]",
             Phone.Run("tap CurrentArchiveSpeedLabel"));
         Assert.Contains("label CurrentArchiveSpeedLabel \"x4\"", Phone.Run("answer x4"));
-        Phone.Run("tap PlayPauseButton");
+        OnPhone.Until(Phone, "tap PlayPauseButton", s => s.Contains(Playing));
         OnPhone.Until(Phone, "wait 200", s => Time(s) >= Yesterday.AddHours(10).AddSeconds(3));
         Phone.Run("tap PlayPauseButton");
     }
@@ -148,7 +153,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
     {
         long Written() => Field<Android.Media.AudioTrack?>(Page, "_archiveAudioTrack")?.BytesWritten ?? 0;
         JumpTo(Yesterday.AddHours(10));
-        Phone.Run("tap PlayPauseButton");
+        OnPhone.Until(Phone, "tap PlayPauseButton", s => s.Contains(Playing));
         OnPhone.Until(Phone, "wait 200", _ => Written() > 0);
         var written = Written();
         Assert.Contains("label ArchiveAudioIconLabel \"\\uF028\"", Phone.Run("tap ArchiveAudioIconLabel"));
@@ -169,7 +174,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         Assert.Contains($"popup: \"{at:dd.MM.yyyy HH:mm:ss}\" [\\uF6A9] [\\uF04A] [\\uF04B] [\\uF04E] \"x1\" [\\uF066]", screen);
         Assert.DoesNotContain("CurrentArchiveTimeLabel", screen);
         Assert.Equal(at.AddSeconds(-30), Time(Phone.Run("tap \\uF04A")));
-        Assert.Contains("[\\uF04C]", Phone.Run("tap \\uF04B"));
+        OnPhone.Until(Phone, "tap \\uF04B", s => s.Contains("[\\uF04C]"));
         Assert.Contains("\"x2\"", Phone.Run("tap x1"));
         OnPhone.Until(Phone, "wait 200", s => Time(s) > at.AddSeconds(-30));
         Phone.Run("tap \\uF04C");
@@ -183,19 +188,18 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
     public void LeavingTheAppOrOpeningTheFlyoutStopsPlaybackComingBackRestoresIt()
     {
         JumpTo(Yesterday.AddHours(10));
-        Phone.Run("tap PlayPauseButton");
+        OnPhone.Until(Phone, "tap PlayPauseButton", s => s.Contains(Playing));
         var stops = vms.Requests.Count(r => r.Contains("DELETE /api/v1/archive/sessions/"));
         Phone.Run("pause");
         Assert.True(vms.Requests.Count(r => r.Contains("DELETE /api/v1/archive/sessions/")) > stops);
-        Assert.Contains(Playing, Phone.Run("resume"));
+        OnPhone.Until(Phone, "resume", s => s.Contains(Playing));
         OnPhone.Until(Phone, "wait 200", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
 
         var screen = Phone.Run("menu");
         Assert.Contains(Paused, screen);
         Assert.DoesNotContain("video ArchiveCameraView", screen);
         var time = Time(screen);
-        screen = Phone.Run("back");
-        Assert.Contains(Playing, screen);
+        screen = OnPhone.Until(Phone, "back", s => s.Contains(Playing));
         Assert.InRange(Time(screen), time, time.AddSeconds(2));
         OnPhone.Until(Phone, "wait 200", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
     }
@@ -206,7 +210,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         var at = Yesterday.AddHours(10);
         JumpTo(at);
         Assert.Contains($"dialog \"{T("ArchivePage_ActionsTitle")}\" [{T("ArchivePage_SaveCurrentFrame")}] [{T("ArchivePage_ExportVideo")}]", Phone.Run("tap \\uF141"));
-        var shared = Regex.Match(Phone.Run("answer " + T("ArchivePage_SaveCurrentFrame")), "shared: (.+)").Groups[1].Value.Trim();
+        var shared = Regex.Match(OnPhone.Until(Phone, "answer " + T("ArchivePage_SaveCurrentFrame"), s => s.Contains("shared: ")), "shared: (.+)").Groups[1].Value.Trim();
         Assert.Equal($"Parking_{at:yyyyMMdd_HHmmss}.jpg", Path.GetFileName(shared));
         var saved = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(shared))!, "cache", Path.GetFileName(shared)));
         Assert.Equal([0xFF, 0xD8], saved[..2]);
