@@ -99,9 +99,9 @@ namespace MobileClientV2
         /// </summary>
         public static LanguageTypeEnum GetSupportedSystemLanguage()
         {
-            // Reads the current UI culture, so after SetCulture this returns the app language
-            // rather than the original OS language.
-            var currentLanguage = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            // Reads the OS UI culture, which SetCulture does not change, so after SetCulture this
+            // still returns the OS language rather than the app language.
+            var currentLanguage = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
 
             return currentLanguage switch
             {

@@ -76,9 +76,8 @@ public static class CameraEventTypeExtension
             return CameraEventType.External;
 
         // Matching ignores case, so "motion" and "MOTION" both give Motion. Enum.TryParse also
-        // accepts numeric text, so a string like "3" parses to whatever value 3 is, even if no
-        // member is defined for it.
-        if(Enum.TryParse<CameraEventType>(eventType, true, out var result))
+        // accepts numeric text, so a string like "3" is kept only when a member is defined for it.
+        if(Enum.TryParse<CameraEventType>(eventType, true, out var result) && Enum.IsDefined(result))
             return result;
 
         return CameraEventType.External;

@@ -170,6 +170,8 @@ public class Camera : ObservableObject
                 OnPropertyChanged(nameof(IsReconnecting));
                 OnPropertyChanged(nameof(HasError));
                 OnPropertyChanged(nameof(IsSnapshotLoading));
+                OnPropertyChanged(nameof(CanUseAudio));
+                OnPropertyChanged(nameof(CanUsePTZ));
             }
         }
     }

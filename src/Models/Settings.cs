@@ -74,10 +74,10 @@ public class Settings
     public string MtlsCertificatePassword { get; set; } = string.Empty;
 
     /// <summary>
-    /// Invalid server certificates are accepted by default.
+    /// Invalid server certificates are refused by default.
     /// </summary>
     [NotNull, Column("allowinvalidservercertificate")]
-    public bool AllowInvalidServerCertificate { get; set; } = true;
+    public bool AllowInvalidServerCertificate { get; set; }
 
     [Column("loadsharedviewprofiles")]
     public bool IsSharedViewProfilesNeedToLoad { get; set; }

@@ -877,7 +877,7 @@ namespace MobileClientV2.Services
 
         private void SetCameraErrorIfEmpty(Camera cam, string error, int version, CancellationToken token)
         {
-            if (!IsCurrent(version, token)) return;
+            if (!IsCurrent(version, token) || DateTime.UtcNow < _suppressErrorsUntil) return;
 
             cam.IsReconnecting = false;
 

@@ -154,7 +154,7 @@ public class DatabaseMigrationService
                 IsMtlsEnabled = false,
                 MtlsCertificatePath = string.Empty,
                 MtlsCertificatePassword = string.Empty,
-                AllowInvalidServerCertificate = true,
+                AllowInvalidServerCertificate = false,
                 IsSharedViewProfilesNeedToLoad = false,
                 ShowStreamInfoOverlay = true,
                 KeepScreenOnWhileViewing = true,

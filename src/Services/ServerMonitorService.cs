@@ -1003,6 +1003,8 @@ namespace MobileClientV2.Services
 
             try
             {
+                // A start still running its first poll ends before the locks are disposed.
+                await _startLock.WaitAsync().ConfigureAwait(false);
                 if (_monitorTask is not null)
                 {
                     // Awaited before the locks are disposed. The loop catches its own exceptions,

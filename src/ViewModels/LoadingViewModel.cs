@@ -12,6 +12,7 @@ namespace MobileClientV2.ViewModels
         private readonly DatabaseMigrationService _migrationService;
         private readonly Action<StartupSection> _onFinished;
         private readonly IStatusBarService _statusBarService;
+        private readonly EventHandler _cultureChanged;
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -42,7 +43,7 @@ namespace MobileClientV2.ViewModels
             var color = (Color)Application.Current!.Resources["PrimaryStatusBar"];
             _statusBarService.SetStatusBarColor(color);
 
-            Localizer.CultureChanged += (_, _) =>
+            Localizer.CultureChanged += _cultureChanged = (_, _) =>
             {
                 StatusText = Localizer.GetString("LoadingViewModel_Loading");
             };
@@ -71,6 +72,7 @@ namespace MobileClientV2.ViewModels
                 : StartupSection.Servers;
 
             StatusText = Localizer.GetString("LoadingViewModel_Finished");
+            Localizer.CultureChanged -= _cultureChanged;
 
             _onFinished(startupSection);
         }

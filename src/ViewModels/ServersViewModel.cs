@@ -109,10 +109,10 @@ public partial class ServersViewModel : ObservableObject
         try
         {
             IsLoading = true;
-            // The list is cleared before the await, so it stays empty while the configuration
-            // loads.
-            Servers.Clear();
             var items = await _configService.GetServersAsync();
+            // The list is cleared after the await, so a load that overlaps another does not add
+            // the servers twice.
+            Servers.Clear();
             // Sorting ignores case, so "alpha" comes before "Beta" and not after "Zeta".
             var sortedItems = items.OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase);
             foreach (var s in sortedItems)

@@ -161,6 +161,22 @@ public class CamerasTests(RunningVms vms) : IDisposable
         vm.CamerasCollectionMonitorStop();
     }
 
+    // The availability monitor stopped while its first poll waits to try a refused server again: that start ends
+    // cleanly, not on the monitor's disposed locks.
+    [Fact]
+    public async Task MonitorStoppedDuringItsFirstPollEndsItsStartCleanly()
+    {
+        var refused = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        refused.Start();
+        refused.Stop();
+        var monitor = new ServerMonitorService();
+        monitor.SetServers([new Server { Name = "Gone", IP = "127.0.0.1", Port = ((System.Net.IPEndPoint)refused.LocalEndpoint).Port }]);
+        var start = monitor.InitializeAsync();
+        await Task.Delay(300);
+        monitor.Dispose();
+        await start;
+    }
+
     [Fact]
     public async Task ProfilesSavedElsewhereReachTheSourceListsOnTheNextLoad()
     {

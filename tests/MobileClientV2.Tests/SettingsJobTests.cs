@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Reflection;
 using System.Resources;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -9,6 +10,7 @@ using MobileClientV2.Models;
 using MobileClientV2.Platforms.Android;
 using MobileClientV2.Services;
 using MobileClientV2.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Storage;
 using SQLite;
 
@@ -150,17 +152,21 @@ public class SettingsJobTests(RunningVms vms)
         }
     }
 
-    // System is the phone's language when the app has it, else Russian, as None and unknown values are; an unknown
-    // code given as text is English.
+    // System is the phone's language when the app has it, else Russian, as None and unknown values are, even after
+    // another language was set; an unknown code given as text is English.
     [Fact]
     public void LanguagesNormaliseSystemAndUnknownValues()
     {
         var before = (CultureInfo.CurrentUICulture, Localizer.GetCultureInfo().Name);
+        // The phone's language: the process's default culture, which SetCulture leaves alone.
+        var phoneLanguage = typeof(CultureInfo).GetField("s_userDefaultCulture", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var phoneBefore = phoneLanguage.GetValue(null);
         try
         {
-            CultureInfo.CurrentUICulture = new CultureInfo("tr-TR");
+            phoneLanguage.SetValue(null, new CultureInfo("tr-TR"));
+            Localizer.SetCulture(LanguageTypeEnum.English);
             Assert.Equal(LanguageTypeEnum.Turkish, Localizer.NormalizeLanguage(LanguageTypeEnum.System));
-            CultureInfo.CurrentUICulture = new CultureInfo("de-DE");
+            phoneLanguage.SetValue(null, new CultureInfo("de-DE"));
             Assert.Equal(LanguageTypeEnum.Russian, Localizer.NormalizeLanguage(LanguageTypeEnum.System));
             Assert.Equal(LanguageTypeEnum.Russian, Localizer.NormalizeLanguage((LanguageTypeEnum)42));
             Assert.Equal("ru", Localizer.ToCulture(LanguageTypeEnum.None).Name);
@@ -171,6 +177,7 @@ public class SettingsJobTests(RunningVms vms)
         }
         finally
         {
+            phoneLanguage.SetValue(null, phoneBefore);
             Localizer.SetCulture(before.Item2);
             CultureInfo.CurrentUICulture = before.Item1;
         }
@@ -239,6 +246,11 @@ public class ClientCertificateJobTests(ClientCertificateVms certs) : IClassFixtu
         var phone = Phone.Start(data);
         try
         {
+            // The stand-in's server certificate is self-signed, which the app accepts only when allowed.
+            var config = phone.App.Handler!.MauiContext!.Services.GetRequiredService<ConfigurationService>();
+            var allowed = await config.GetSettingsAsync();
+            allowed.AllowInvalidServerCertificate = true;
+            await config.UpdateSettingsAsync(allowed);
             phone.Run("menu " + T("SettingsViewModel_Title"));
             phone.Run("toggle " + T("SettingsViewModel_ClientCertificateLabel"));
             var p12 = Path.ChangeExtension(certs.Pfx, ".p12");
@@ -271,14 +283,19 @@ public class ClientCertificateJobTests(ClientCertificateVms certs) : IClassFixtu
         }
     }
 
-    // Without a certificate, with none picked or with a wrong password the server cannot be reached: the check
-    // says so and does not throw; with the right password it answers.
+    // A self-signed server certificate is refused unless allowed. Without a client certificate, with none picked or
+    // with a wrong password the server cannot be reached: the check says so and does not throw; with the right
+    // password it answers.
     [Fact]
     public async Task NoOrUnreadableCertificateIsAnUnreachableServer()
     {
         var (config, api) = await TestApp.StartAsync();
         var server = certs.Vms.Server("Secure");
         var settings = await config.GetSettingsAsync();
+        (settings.IsMtlsEnabled, settings.MtlsCertificatePath, settings.MtlsCertificatePassword) = (true, certs.Pfx, "secret");
+        await config.UpdateSettingsAsync(settings);
+        Assert.True((await api.CheckAuthorizationAsync(server)).ServerUnreachable);
+        settings.AllowInvalidServerCertificate = true;
         foreach (var (enabled, path, password) in new[] { (false, certs.Pfx, "secret"), (true, "", ""), (true, certs.Pfx, "wrong") })
         {
             (settings.IsMtlsEnabled, settings.MtlsCertificatePath, settings.MtlsCertificatePassword) = (enabled, path, password);
