@@ -40,6 +40,29 @@ public class BitstreamParserTests
         Assert.Equal("0910", Convert.ToHexString(after.Single()));
     }
 
+    [Theory]
+    [InlineData("h264")]
+    [InlineData("h265")]
+    public void NalsAreTakenFromEachReadWhenItIsParsed(string codec)
+    {
+        var h264 = new H264NalParser();
+        var h265 = new H265NalParser();
+        IEnumerable<byte[]> Parse(byte[] data) => codec == "h264" ? h264.Parse(data, data.Length) : h265.Parse(data, data.Length);
+
+        // One read buffer, refilled before the NALs of the earlier read are looked at.
+        var buffer = Stream[..14];
+        var first = Parse(buffer);
+        Stream.AsSpan(14).CopyTo(buffer);
+        var second = Parse(buffer);
+        Assert.Equal(new[] { "6742", "688B", "654C4D00000301" }, first.Concat(second).Select(Convert.ToHexString));
+
+        // Taking only the first NAL of a read does not give the same NALs again with the next read.
+        h264.Reset();
+        h265.Reset();
+        Assert.Equal("6742", Convert.ToHexString(Parse(Stream[..16]).First()));
+        Assert.Equal("654C4D00000301", Convert.ToHexString(Parse(Stream[16..]).Single()));
+    }
+
     [Fact]
     public void ReadsNalTypes()
     {

@@ -23,6 +23,7 @@ namespace MobileClientV2.Graphics.H265
             _length += length;
 
             var starts = new List<int>();
+            var nals = new List<byte[]>();
 
             // Find NAL start codes: 0x00 0x00 0x01 or 0x00 0x00 0x00 0x01
             for (int i = 0; i < _length - 3; i++)
@@ -46,7 +47,7 @@ namespace MobileClientV2.Graphics.H265
             // With fewer than two start codes no NAL is known to be complete, and all bytes are
             // kept.
             if (starts.Count < 2)
-                yield break;
+                return nals;
 
             for (int i = 0; i < starts.Count - 1; i++)
             {
@@ -64,7 +65,7 @@ namespace MobileClientV2.Graphics.H265
                 byte[] nal = new byte[nalLength];
                 Buffer.BlockCopy(_buffer, nalStart, nal, 0, nalLength);
 
-                yield return nal;
+                nals.Add(nal);
             }
 
             int lastStart = starts.Last();
@@ -76,6 +77,7 @@ namespace MobileClientV2.Graphics.H265
                 Buffer.BlockCopy(_buffer, lastStart, _buffer, 0, remaining);
 
             _length = remaining;
+            return nals;
         }
 
         public static int GetNalType(byte[] nal)

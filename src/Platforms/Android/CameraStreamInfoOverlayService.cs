@@ -109,6 +109,7 @@ namespace MobileClientV2.Platforms.Android
                 // Resets the caches so the new popup is positioned even if the geometry matches
                 // the previous popup's.
                 _lastText = null;
+                _lastWarning = false;
 
                 _lastX = int.MinValue;
                 _lastY = int.MinValue;
@@ -133,8 +134,6 @@ namespace MobileClientV2.Platforms.Android
         {
             MainActivity.Instance?.RunOnUiThread(() =>
             {
-                // _lastWarning is not reset by Hide or Show, so after a re-show a colour that
-                // matches the previous warning value is not reapplied.
                 if (_popup == null || _textView == null)
                     return;
 
