@@ -51,7 +51,7 @@ public class MainApplication : MauiApplication
                     }
                     else
                     {
-                        var editorClass = entryEditText.Class;
+                        var editorClass = Java.Lang.Class.FromType(typeof(global::Android.Widget.TextView));
 
 
                         // Reads the private cursor resource id from the TextView so the same

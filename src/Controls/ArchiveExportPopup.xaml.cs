@@ -35,6 +35,15 @@ public partial class ArchiveExportPopup : ContentView
 
         // Подписка на смену языка
         Localizer.CultureChanged += Localizer_CultureChanged;
+        // Dropped while the popup is out of the window, so a closed page is not kept by the static
+        // event; on return it subscribes again and applies a change it missed.
+        Unloaded += (_, _) => Localizer.CultureChanged -= Localizer_CultureChanged;
+        Loaded += (_, _) =>
+        {
+            Localizer.CultureChanged -= Localizer_CultureChanged;
+            Localizer.CultureChanged += Localizer_CultureChanged;
+            Localizer_CultureChanged(this, EventArgs.Empty);
+        };
     }
 
     // Явный метод показа

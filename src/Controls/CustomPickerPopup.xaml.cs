@@ -47,9 +47,11 @@ namespace MobileClientV2.Controls
             base.OnParentSet();
 
             // Only a removal from the visual tree unsubscribes; being re-parented keeps the
-            // culture subscription and native key hooks.
+            // native key hooks and subscribes to culture changes again.
             if (Parent is not null)
             {
+                Localizer.CultureChanged -= Localizer_CultureChanged;
+                Localizer.CultureChanged += Localizer_CultureChanged;
                 return;
             }
 
@@ -76,6 +78,9 @@ namespace MobileClientV2.Controls
 
         public Task<string?> ShowAsync(string title, IEnumerable<string> items, string? selectedItem = null)
         {
+            // A showing still open hands its own task back, so its awaiting caller is not dropped.
+            if (_tcs != null) return _tcs.Task;
+
             // A select press left pending from a previous showing must not complete this new one.
             ResetTvSelectAction();
             // Continuations run asynchronously so an awaiting caller does not resume inside the

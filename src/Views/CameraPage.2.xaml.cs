@@ -468,7 +468,7 @@ public partial class CameraPage : ContentPage
         .SetContentType(AudioContentType.Speech)
         .Build();
 
-        _audioTrack = new AudioTrack.Builder()
+        var audioTrack = _audioTrack = new AudioTrack.Builder()
             .SetAudioAttributes(audioAttributes)
             .SetAudioFormat(audioFormat)
             .SetBufferSizeInBytes(
@@ -476,10 +476,10 @@ public partial class CameraPage : ContentPage
             .SetTransferMode(AudioTrackMode.Stream)
             .Build();
 
-        _audioTrack.Play();
+        audioTrack.Play();
 
         // The first chunk was read before the track existed, so it is written here and not lost.
-        _audioTrack.Write(
+        audioTrack.Write(
             buffer,
             0,
             firstRead);
@@ -498,7 +498,7 @@ public partial class CameraPage : ContentPage
                 break;
             }
 
-            _audioTrack.Write(buffer, 0, read);
+            audioTrack.Write(buffer, 0, read);
         }
     }
 
@@ -982,7 +982,7 @@ public partial class CameraPage : ContentPage
         // В обычном видеорежиме закруглены верхние углы видеоконтейнера.
         VideoContainer.StrokeShape = new RoundRectangle
         {
-            CornerRadius = new CornerRadius(VideoTapMoveTolerance, VideoTapMoveTolerance, 0, 0)
+            CornerRadius = new CornerRadius(20, 20, 0, 0)
         };
 
         // 4. VideoContainer растягивается по ширине

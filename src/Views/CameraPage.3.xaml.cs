@@ -735,6 +735,7 @@ namespace MobileClientV2.Views
             // Bumping this version lets pending landscape work see that the page is leaving
             // landscape.
             Interlocked.Increment(ref _cameraLandscapeVersion);
+            Interlocked.Increment(ref _fullscreenTransitionVersion);
             _overlayMenuService?.Hide();
             FullscreenButton.IsEnabled = false;
             // The hold starts before the orientation request, so the page stays in portrait while

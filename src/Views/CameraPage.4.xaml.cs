@@ -457,7 +457,7 @@ public partial class CameraPage : ContentPage
         _lastFrameTime = DateTime.MinValue;
         _lastFpsUpdate = DateTime.MinValue;
         _currentFps = 0;
-        _fpsSamples.Clear();
+        lock (_fpsSamples) _fpsSamples.Clear();
 
         _streamInfoOverlayService?.Hide();
 
@@ -501,12 +501,15 @@ public partial class CameraPage : ContentPage
                     frameStatus = "Active";
                     frameColor = GetMauiOverlayColorHex("CameraFrameOverlayActiveFrameColor");
 
-                    _fpsSamples.Enqueue(fps);
+                    lock (_fpsSamples)
+                    {
+                        _fpsSamples.Enqueue(fps);
 
-                    // Keeps a rolling window of the last 5 active seconds. For samples 24, 25, 26
-                    // the shown fps is 25. Seconds with no frames add no sample.
-                    while (_fpsSamples.Count > 5)
-                        _fpsSamples.Dequeue();
+                        // Keeps a rolling window of the last 5 active seconds. For samples 24, 25, 26
+                        // the shown fps is 25. Seconds with no frames add no sample.
+                        while (_fpsSamples.Count > 5)
+                            _fpsSamples.Dequeue();
+                    }
                 }
 
                 MainThread.BeginInvokeOnMainThread(() =>
@@ -530,13 +533,16 @@ public partial class CameraPage : ContentPage
                         return;
                     }
 
-                    if (_fpsSamples.Count > 0)
+                    lock (_fpsSamples)
                     {
-                        _currentFps = (int)Math.Round(_fpsSamples.Average());
-                    }
-                    else
-                    {
-                        _currentFps = 0;
+                        if (_fpsSamples.Count > 0)
+                        {
+                            _currentFps = (int)Math.Round(_fpsSamples.Average());
+                        }
+                        else
+                        {
+                            _currentFps = 0;
+                        }
                     }
 
                     Android.Views.View? anchorView = null;

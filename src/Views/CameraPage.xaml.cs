@@ -125,6 +125,7 @@ public partial class CameraPage : ContentPage
     private bool _normalShellTabBarVisible = true;
     private bool _normalNavigationBarVisible = true;
     private int _fullscreenTransitionVersion;
+    private EventHandler? _onCultureChanged;
     private Android.Views.OrientationEventListener? _portraitReleaseOrientationListener;
     private CancellationTokenSource? _portraitReleaseCts;
     private bool _isWaitingForPhysicalPortrait;
@@ -338,9 +339,9 @@ public partial class CameraPage : ContentPage
         VideoGlobalTouchLayer.EndInteraction += OnVideoEndInteraction;
         VideoGlobalTouchLayer.CancelInteraction += OnVideoCancelInteraction;
 
-        // This handler is attached with a lambda and never detached, so it stays subscribed for as
-        // long as the Localizer lives.
-        Localizer.CultureChanged += (s, e) =>
+        // This handler is kept in a field, so OnDisappearing can detach it and OnAppearing attach it
+        // again.
+        Localizer.CultureChanged += _onCultureChanged = (s, e) =>
         {
             SurveillanceLabel.Text = Localizer.GetString("CameraPage_BottomSurveillanceLabel");
             ArchiveLabel.Text = Localizer.GetString("CameraPage_BottomArchiveLabel");
@@ -369,6 +370,11 @@ public partial class CameraPage : ContentPage
 
         MainActivity.AppResumed -= OnAppResumed;
         MainActivity.AppResumed += OnAppResumed;
+
+        // A culture change while the page was away is applied here.
+        Localizer.CultureChanged -= _onCultureChanged;
+        Localizer.CultureChanged += _onCultureChanged;
+        _onCultureChanged?.Invoke(this, EventArgs.Empty);
 
         if (_overlayMenuService != null)
         {
@@ -445,6 +451,7 @@ public partial class CameraPage : ContentPage
         MainActivity.FlyoutSlideChanged -= OnFlyoutSlideChanged;
         MainActivity.AppPaused -= OnAppPaused;
         MainActivity.AppResumed -= OnAppResumed;
+        Localizer.CultureChanged -= _onCultureChanged;
 
         _pageAppeared = false;
         _isNavigatingAwayFromCamera = true;

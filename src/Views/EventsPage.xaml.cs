@@ -341,7 +341,8 @@ public partial class EventsPage : ContentPage
             }
             finally
             {
-                _ignoreCollectionScroll = false;
+                // A back-to-filters scroll still running (its button disabled) clears the flag itself.
+                _ignoreCollectionScroll = !BackToFiltersButton.IsEnabled;
             }
 
             await UpdateBackToFiltersButtonAsync();

@@ -40,6 +40,7 @@ namespace Java.Lang
     {
         private readonly Type _type;
         internal Class(Type type) => _type = type;
+        public static Class FromType(Type type) => new Class(type);
         // No Java fields exist here: the lookup fails as it does on a class without the field.
         public Reflect.Field GetDeclaredField(string name) => throw new NoSuchFieldException(name);
     }

@@ -324,6 +324,7 @@ public class ArchiveOverlayMenuService : IArchiveOverlayMenuService
             {
                 // Stops touches during the fade so controls cannot fire on a closing overlay.
                 popup.Touchable = false;
+                popup.Update();
             }
             catch
             {

@@ -309,6 +309,7 @@ namespace MobileClientV2.Platforms.Android
                 {
                     // Stops taps on the fading bar from firing commands.
                     popup.Touchable = false;
+                    popup.Update();
                 }
                 catch
                 {
