@@ -297,7 +297,7 @@ namespace MobileClientV2.Controls
             // then, not summed per event, so rounding does not drift over a long drag.
             var totalDeltaX = point.X - _startTouch.X;
 
-            if (Math.Abs(totalDeltaX) < PanStartTolerance)
+            if (Math.Abs(totalDeltaX) < PanStartTolerance && !_scrubStartedRaised)
             {
                 _lastTouch = point;
                 return;

@@ -566,11 +566,13 @@ public partial class ArchivePage
             });
         };
 
+        var decoder = _decoder;
+        var playbackToken = _playbackCts.Token;
         _ = Task.Run(async () =>
         {
             try
             {
-                await _decoder.StartDecoding(null, _playbackCts.Token);
+                await decoder.StartDecoding(null, playbackToken);
             }
             catch (OperationCanceledException)
             {
@@ -1070,7 +1072,7 @@ public partial class ArchivePage
 
         var filePath = System.IO.Path.Combine(
             FileSystem.CacheDirectory,
-            fileName);
+            string.Join("_", fileName.Split(System.IO.Path.GetInvalidFileNameChars())));
 
         await File.WriteAllBytesAsync(
             filePath,

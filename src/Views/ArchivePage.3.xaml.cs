@@ -77,7 +77,7 @@ public partial class ArchivePage : ContentPage
         // The name holds the start date and time and only the end time, so ranges ending on
         // another day share the same format.
         var fileName = $"{_camera.Name}_{start:yyyyMMdd_HHmmss}_{end:HHmmss}.mp4";
-        var filePath = Path.Combine(FileSystem.CacheDirectory, fileName);
+        var filePath = Path.Combine(FileSystem.CacheDirectory, string.Join("_", fileName.Split(Path.GetInvalidFileNameChars())));
         await File.WriteAllBytesAsync(filePath, bytes);
 
         await Share.Default.RequestAsync(new ShareFileRequest
@@ -135,7 +135,7 @@ public partial class ArchivePage : ContentPage
 
         // Round-trip (ISO) text is tried first. UTC results are converted to local time, because
         // all timeline math uses local time.
-        if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var invariant))
+        if (DateTime.TryParseExact(value, "yyyy-MM-ddTHH:mm:ss.FFFFFFFK", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var invariant))
             return invariant.Kind == DateTimeKind.Utc ? invariant.ToLocalTime() : invariant;
 
         // Text in the device's culture format is the second choice. Unparseable text gives

@@ -962,7 +962,7 @@ public partial class ArchivePage : ContentPage
             new Microsoft.Maui.Controls.Shapes
                 .RoundRectangle
             {
-                CornerRadius = ArchiveVideoTapMoveTolerance
+                CornerRadius = 18
             };
 
         ArchiveCameraView.SetFillMode(false);

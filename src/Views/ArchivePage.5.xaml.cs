@@ -37,8 +37,7 @@ public partial class ArchivePage : ContentPage
         ArchiveVideoContainer.VerticalOptions = LayoutOptions.Center;
         ArchiveCameraView.HorizontalOptions = LayoutOptions.Fill;
         ArchiveCameraView.VerticalOptions = LayoutOptions.Fill;
-        // The video corner radius reuses the tap move tolerance value.
-        ArchiveVideoBorder.StrokeShape = new RoundRectangle { CornerRadius = (float)ArchiveVideoTapMoveTolerance };
+        ArchiveVideoBorder.StrokeShape = new RoundRectangle { CornerRadius = 18 };
         UpdateArchiveVideoSize();
     }
 
@@ -83,7 +82,7 @@ public partial class ArchivePage : ContentPage
             }
             else
             {
-                _flyoutRestoreCts?.Cancel();
+                if (_pausedByFlyout) _flyoutRestoreCts?.Cancel();
 
                 // Only playback that this handler paused is resumed; otherwise a close would start
                 // video the user had stopped.
@@ -91,6 +90,7 @@ public partial class ArchivePage : ContentPage
                     return;
 
                 _pausedByFlyout = false;
+                var token = (_flyoutRestoreCts = new CancellationTokenSource()).Token;
 
                 try
                 {
@@ -98,6 +98,7 @@ public partial class ArchivePage : ContentPage
                     ArchiveCameraView.InputTransparent = false;
 					// Gives the view time to become visible again before the stream restarts.
 					await Task.Delay(250);
+					if (token.IsCancellationRequested) return;
 
 					if (_hasArchiveForSelectedDate && _archiveSequences.Count > 0)
                     {
@@ -115,6 +116,7 @@ public partial class ArchivePage : ContentPage
                 }
                 catch
                 {
+                    ShowNoArchiveData();
                 }
                 finally
                 {

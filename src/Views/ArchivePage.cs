@@ -152,6 +152,7 @@ namespace MobileClientV2.Views
                         Height <= 0 ||
                         Width > Height)
                     {
+                        if (!token.IsCancellationRequested) _archivePortraitReleaseCts = null;
                         return;
                     }
 
@@ -463,6 +464,7 @@ namespace MobileClientV2.Views
 
             _pageAppeared = true;
             await LoadArchiveSeekStepAsync();
+            if (!_pageAppeared) return;
 
             await _screenAwakeService.EnterAsync(_screenAwakeOwner);
             // Each handler is removed before it is added, so appearing again does not
@@ -492,6 +494,7 @@ namespace MobileClientV2.Views
             // here.
             if (_loadedDate != _selectedDate)
                 await ChangeDateAsync(_selectedDate, null, ArchiveDateNavigationDirection.None, false);
+            if (!_pageAppeared) return;
 
             // Scheduled again after the date load, because that load can change the layout after
             // the first update was queued.

@@ -43,7 +43,7 @@ public partial class ArchivePage : ContentPage
         ArchiveVideoBorder.Padding = 0;
         ArchiveVideoBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
         {
-            CornerRadius = ArchiveVideoTapMoveTolerance
+            CornerRadius = 18
         };
 
         ArchiveCameraView.SetFillMode(false);

@@ -204,6 +204,56 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         OnPhone.Until(Phone, "wait 200", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
     }
 
+    // The flyout let go and pulled open again within the 250 ms before playback comes back.
+    [Fact]
+    public void FlyoutClosedAndOpenedAgainAtOnceKeepsPlaybackStoppedUntilItClosesForGood()
+    {
+        JumpTo(Yesterday.AddHours(10));
+        Phone.Run("menu");
+        var shell = (Shell)Phone.Window.Page!;
+        Page.Dispatcher.DispatchAsync(() => { shell.FlyoutIsPresented = false; shell.FlyoutIsPresented = true; }).Wait();
+        Assert.DoesNotContain("video ArchiveCameraView", Phone.Run("wait 600"));
+        OnPhone.Until(Phone, "back", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
+    }
+
+    // Leaving fullscreen locks the screen upright until the phone is held so; a layout still wider than tall when the
+    // release looks again only puts it off to the next portrait layout.
+    [Fact]
+    public void LeavingFullscreenUnlocksTheScreenOnceUprightAfterALateWideLayout()
+    {
+        JumpTo(Yesterday.AddHours(10));
+        Phone.Run("tap ArchiveFullscreenButton");
+        Android.Views.OrientationEventListener.Report(270); // the phone still sideways as fullscreen is left
+        Phone.Run("tap \\uF066");
+        Android.Views.OrientationEventListener.Report(0); // then upright
+        Page.Dispatcher.DispatchAsync(() => Page.Layout(new Rect(0, 0, 800, 400))).Wait();
+        Thread.Sleep(500);
+        Phone.Run("screen"); // laid out upright again
+        Phone.Run("wait 500");
+        Phone.Run("rotate landscape");
+        Assert.Equal(DisplayOrientation.Landscape, DeviceDisplay.MainDisplayInfo.Orientation);
+        OnPhone.Until(Phone, "rotate portrait", s => s.Contains("CurrentArchiveTimeLabel"));
+    }
+
+    // The archive opened and left at once, before it read its settings: nothing it sets up for its time on screen stays.
+    [Fact]
+    public void ArchiveLeftWhileItStillLoadsKeepsNoRefreshTimer()
+    {
+        Phone.Run("back");
+        ArchivePage? left = null;
+        EventHandler<Page> leave = (_, page) =>
+        {
+            if (page is ArchivePage archive && left == null)
+                (left = archive).Dispatcher.Dispatch(() => archive.Navigation.PopAsync());
+        };
+        Phone.App.PageAppearing += leave;
+        Phone.Run("tap ArchiveLabel");
+        Phone.App.PageAppearing -= leave;
+        Phone.Run("wait 1000");
+        Assert.Null(Field<IDispatcherTimer?>(left!, "_archiveSequencesRefreshTimer"));
+        OnPhone.Until(Phone, "tap ArchiveLabel", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
+    }
+
     [Fact]
     public void CurrentFrameIsSavedAndShared()
     {
