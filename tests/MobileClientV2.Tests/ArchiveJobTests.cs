@@ -229,7 +229,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         Page.Dispatcher.DispatchAsync(() => Page.Layout(new Rect(0, 0, 800, 400))).Wait();
         Thread.Sleep(500);
         Phone.Run("screen"); // laid out upright again
-        Phone.Run("wait 500");
+        OnPhone.Until(Phone, "wait 200", s => s.Contains("button ArchiveFullscreenButton \"\\uF065\"\n")); // released
         Phone.Run("rotate landscape");
         Assert.Equal(DisplayOrientation.Landscape, DeviceDisplay.MainDisplayInfo.Orientation);
         OnPhone.Until(Phone, "rotate portrait", s => s.Contains("CurrentArchiveTimeLabel"));
