@@ -244,13 +244,14 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         EventHandler<Page> leave = (_, page) =>
         {
             if (page is ArchivePage archive && left == null)
-                (left = archive).Dispatcher.Dispatch(() => archive.Navigation.PopAsync());
+                (left = archive).Dispatcher.Dispatch(archive.SendDisappearing);
         };
         Phone.App.PageAppearing += leave;
         Phone.Run("tap ArchiveLabel");
         Phone.App.PageAppearing -= leave;
         Phone.Run("wait 1000");
         Assert.Null(Field<IDispatcherTimer?>(left!, "_archiveSequencesRefreshTimer"));
+        Phone.Run("back");
         OnPhone.Until(Phone, "tap ArchiveLabel", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
     }
 
