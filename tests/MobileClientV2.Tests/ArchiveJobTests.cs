@@ -80,7 +80,7 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
         if (shown.Date != time.Date)
             Phone.Run("tap " + time.Day);
         Phone.Run("type _timeEntry " + time.ToString("HH:mm:ss", CultureInfo.InvariantCulture));
-        return OnPhone.Until(Phone, "tap OkButton", s => s.Contains("video ArchiveCameraView"));
+        return OnPhone.Until(Phone, "tap OkButton", s => Regex.IsMatch(s, "video ArchiveCameraView frames [1-9]"));
     }
 
     [Fact]
@@ -109,9 +109,8 @@ public class ArchiveJobTests(RunningVms vms, ArchivePhone device) : IClassFixtur
     {
         JumpTo(Yesterday.AddHours(16));
         OnPhone.Until(Phone, "tap PlayPauseButton", s => s.Contains(Playing));
-        var screen = Phone.Run("swipe Timeline 200 40 300 40");
+        var screen = OnPhone.Until(Phone, "swipe Timeline 200 40 300 40", s => s.Contains(Playing));
         Assert.InRange(Time(screen), Yesterday.AddHours(10), Yesterday.AddHours(15));
-        Assert.Contains(Playing, screen);
         OnPhone.Until(Phone, "wait 200", s => Time(s) > Time(screen));
         var timeline = Field<ArchiveTimelineView>(Page, "Timeline");
         var span = timeline.VisibleEnd - timeline.VisibleStart;
