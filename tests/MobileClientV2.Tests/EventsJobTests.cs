@@ -115,8 +115,9 @@ public class EventsJobTests(RunningVms vms)
             var screen = Until(phone, s => Regex.Matches(s, @"item \d+: image").Count == 20);
             Assert.All(vm.Events, e => Assert.Equal(framed.Contains(e), screen.Contains($": image {Quote(e.TypeDescription)} {Quote(e.CameraName)} {Quote(e.ShortDescription)} {Quote(Time(e.Time))}")));
 
-            screen = phone.Run("tap image@2");
-            var ev = framed[1];
+            var boxed = framed.FindIndex(e => e.Rect.Width > 0); // a "Connection restored" frame has no box
+            screen = phone.Run($"tap image@{boxed + 1}");
+            var ev = framed[boxed];
             Assert.Contains(string.Join("\n  ", "", $"label {Quote(ev.CameraName)}", $"label {Quote(ev.TypeDescription)}", "label \"\\uF00D\"", "image",
                 $"label {Quote(ev.LongDescription)}", $"label {Quote(ev.Time.ToString("dd.MM.yyyy HH:mm:ss"))}"), screen);
             var frame = ((EventsPage)phone.CurrentPage!).FindByName<EventDetailsPopup>("EventDetailsPopup").GetVisualTreeDescendants().OfType<EventFrameView>().Single();

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Android.Content.PM;
 using System.Text.RegularExpressions;
 using MobileClientV2.Device;
 using MobileClientV2.Models;
@@ -127,7 +128,8 @@ public class LiveJobTests(RunningVms vms)
         Assert.DoesNotContain("landscape", Until(phone, "FullscreenButton \"\\uF065\"\n"));
 
         // Turned: landscape; back holds portrait until the phone is held upright, then it turns freely again.
-        phone.Run("rotate landscape"); // the screen turns once the app hands the orientation back after the exit
+        Until(phone, _ => MainActivity.Instance!.RequestedOrientation == ScreenOrientation.User); // the portrait hold is lifted 300 ms after the exit
+        phone.Run("rotate landscape");
         Assert.Contains("status: landscape, system bars hidden", Until(phone, "status: landscape"));
         phone.Run("back");
         Assert.DoesNotContain("landscape", Until(phone, "FullscreenButton"));
