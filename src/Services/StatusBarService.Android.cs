@@ -56,8 +56,7 @@ namespace MobileClientV2.Services
 
         private static void ApplyAndroidAppearance(Color color)
         {
-            var activity = MainActivity.Instance
-                           ?? MainActivity.Instance;
+            var activity = MainActivity.Instance;
             var window = activity?.Window;
             if (activity == null || window == null)
             {
