@@ -18,6 +18,6 @@ public class InverseBoolConverter : Microsoft.Maui.Controls.IValueConverter
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
-        return value is bool b && !b; ;
+        return value is bool b && !b;
     }
 }
