@@ -16,7 +16,7 @@ public partial class AboutViewModel : ObservableObject
 
     // Titles for UI Elements
     [ObservableProperty] private string aboutAppInfoTitle = Localizer.GetString("AboutViewModel_AboutApplicationInfo");
-    [ObservableProperty] private string androidClientTitle = $"{Localizer.GetString("AboutViewModel_AndoidClientTitle")} {"Mivolor VMS"}";
+    [ObservableProperty] private string androidClientTitle = $"{Localizer.GetString("AboutViewModel_AndoidClientTitle")} Mivolor VMS";
     [ObservableProperty] private string versionTitle = Localizer.GetString("AboutViewModel_VersionTitle");
     [ObservableProperty] private string websiteTitle = Localizer.GetString("AboutViewModel_WebsiteTitle");
     [ObservableProperty] private string emailTitle = Localizer.GetString("AboutViewModel_EmailTitle");
@@ -61,7 +61,7 @@ public partial class AboutViewModel : ObservableObject
             PageTitle = Localizer.GetString("AboutViewModel_Title");
             // Must match the field initializer, or the title's format changes after a language
             // switch.
-            AndroidClientTitle = $"{Localizer.GetString("AboutViewModel_AndoidClientTitle")} {"Mivolor VMS"}";
+            AndroidClientTitle = $"{Localizer.GetString("AboutViewModel_AndoidClientTitle")} Mivolor VMS";
             VersionTitle = Localizer.GetString("AboutViewModel_VersionTitle");
             WebsiteTitle = Localizer.GetString("AboutViewModel_WebsiteTitle");
             EmailTitle = Localizer.GetString("AboutViewModel_EmailTitle");
