@@ -15,7 +15,7 @@ public class BoolToColorConverter : Microsoft.Maui.Controls.IMultiValueConverter
             return Colors.Gray;
 
         // Anything that is not a bool, including null, counts as false.
-        bool isFav = values[0] is bool b && b;
+        bool flag = values[0] is bool b && b;
         Color colorTrue = Colors.White;
         Color colorFalse = Colors.Gray;
 
@@ -24,7 +24,7 @@ public class BoolToColorConverter : Microsoft.Maui.Controls.IMultiValueConverter
         if(values[2] is Color f)
             colorFalse = f;
 
-        return isFav ? colorTrue : colorFalse;
+        return flag ? colorTrue : colorFalse;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

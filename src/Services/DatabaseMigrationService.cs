@@ -379,11 +379,11 @@ public class DatabaseMigrationService
         IReadOnlyCollection<CameraOld> cameras,
         IReadOnlyCollection<CameraProfileOld> profileCameras)
     {
-        var server = servers.FirstOrDefault(b =>
+        var server = servers.FirstOrDefault(oldServer =>
             (!string.IsNullOrWhiteSpace(profile.ServerName)
-                && string.Equals(profile.ServerName.Trim(), b.Name?.Trim(), StringComparison.OrdinalIgnoreCase))
+                && string.Equals(profile.ServerName.Trim(), oldServer.Name?.Trim(), StringComparison.OrdinalIgnoreCase))
             || (!string.IsNullOrWhiteSpace(profile.Name)
-                && string.Equals(profile.Name.Trim(), b.Name?.Trim(), StringComparison.OrdinalIgnoreCase)));
+                && string.Equals(profile.Name.Trim(), oldServer.Name?.Trim(), StringComparison.OrdinalIgnoreCase)));
 
         if (server == null)
             return false;
