@@ -401,7 +401,7 @@ namespace MobileClientV2.ViewModels
                             continue;
                         }
 
-                        // deleteMissing drops local cameras the server no longer reports, which
+                        // isCompleteCameraList drops local cameras the server no longer reports, which
                         // can lower profile camera counts.
                         await _configurationService.SyncServerCamerasAsync(
                             result.Server,
