@@ -114,8 +114,8 @@ public partial class EventsViewModel : ObservableObject
     public partial DateTime SelectedDateTimeTo { get; set; } = DateTime.Now;
 
     private CancellationTokenSource? _cts;
-    private string _selectedIntervalResourceKey = "EventsViewModel_Interval10min";
-    private string _selectedIntervalText = Localizer.GetString("EventsViewModel_Interval10min");
+    private string _selectedIntervalResourceKey = DefaultIntervalResourceKey;
+    private string _selectedIntervalText = Localizer.GetString(DefaultIntervalResourceKey);
 
     public string SelectedIntervalText
     {
@@ -132,7 +132,7 @@ public partial class EventsViewModel : ObservableObject
 
     public bool HasSelectedInterval => !string.IsNullOrWhiteSpace(SelectedIntervalText);
 
-    private string _selectedInterval = Localizer.GetString("EventsViewModel_Interval10min");
+    private string _selectedInterval = Localizer.GetString(DefaultIntervalResourceKey);
     public string SelectedInterval
     {
         get => _selectedInterval;
