@@ -32,12 +32,12 @@ public class MainActivity : MauiAppCompatActivity
         Instance = this;
 
         var primaryColor = Resources.GetColor(Resource.Color.color_primary, Theme);
-        // Despite the name, the colour is the theme primary colour, used for the window background
+        // The colour is the theme primary colour, used for the window background
         // and system bars.
-        var transparentColor = new Android.Graphics.Color((int)primaryColor);
-        Window.SetBackgroundDrawable(new Android.Graphics.Drawables.ColorDrawable(transparentColor));
-        Window.SetStatusBarColor(transparentColor);
-        Window.SetNavigationBarColor(transparentColor);
+        var windowColor = new Android.Graphics.Color((int)primaryColor);
+        Window.SetBackgroundDrawable(new Android.Graphics.Drawables.ColorDrawable(windowColor));
+        Window.SetStatusBarColor(windowColor);
+        Window.SetNavigationBarColor(windowColor);
 
         // Resizes the layout when the keyboard opens so focused text fields stay visible.
         Window?.SetSoftInputMode(SoftInput.AdjustResize);

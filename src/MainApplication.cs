@@ -51,12 +51,12 @@ public class MainApplication : MauiApplication
                     }
                     else
                     {
-                        var editorClass = Java.Lang.Class.FromType(typeof(global::Android.Widget.TextView));
+                        var textViewClass = Java.Lang.Class.FromType(typeof(global::Android.Widget.TextView));
 
 
                         // Reads the private cursor resource id from the TextView so the same
                         // drawable can be loaded and tinted.
-                        var cursorField = editorClass.GetDeclaredField("mCursorDrawableRes");
+                        var cursorField = textViewClass.GetDeclaredField("mCursorDrawableRes");
                         cursorField.Accessible = true;
                         int cursorRes = cursorField.GetInt(entryEditText);
 
@@ -69,7 +69,7 @@ public class MainApplication : MauiApplication
                         // drawable fills both slots.
                         Drawable[] drawables = { drawable, drawable };
 
-                        var editorField = editorClass.GetDeclaredField("mEditor");
+                        var editorField = textViewClass.GetDeclaredField("mEditor");
                         editorField.Accessible = true;
                         var editorInstance = editorField.Get(entryEditText);
 
