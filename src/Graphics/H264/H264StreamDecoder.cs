@@ -1595,7 +1595,7 @@ namespace MobileClientV2.Graphics.H264
                 // Codes with n leading zeros start at 2^n - 1; e.g. bits 00101 give n = 2, suffix
                 // 01, value 3 + 1 = 4.
                 return
-                    (uint)((1u << leadingZeroBits) - 1u) +
+                    ((1u << leadingZeroBits) - 1u) +
                     suffix;
             }
         }

@@ -486,7 +486,7 @@ public class ArchiveOverlayMenuService : IArchiveOverlayMenuService
         timeLabel.SetTypeface(Typeface.DefaultBold, TypefaceStyle.Bold);
 
         var background = new GradientDrawable();
-        background.SetColor((int)Color.Argb(150, 0, 0, 0));
+        background.SetColor(Color.Argb(150, 0, 0, 0));
         background.SetCornerRadius(14f);
         timeLabel.Background = background;
 
