@@ -1434,7 +1434,7 @@ namespace MobileClientV2.Graphics.H264
 
                     // -2 is MediaCodec.INFO_OUTPUT_FORMAT_CHANGED; it is only logged and draining
                     // continues.
-                    case -2:
+                    case MediaCodec.InfoOutputFormatChanged:
                         Console.WriteLine(
                             $"[H264] Output format changed: " +
                             $"{codec.OutputFormat}");
