@@ -211,7 +211,7 @@ public partial class ArchivePage : ContentPage
         float dy = p.Y - _archiveVideoStartTouch.Y;
 
         // Movement under 2 units on both axes is treated as jitter.
-        if (Math.Abs(dx) < 2 && Math.Abs(dy) < 2)
+        if (Math.Abs(dx) < ArchiveVideoPanMoveTolerance && Math.Abs(dy) < ArchiveVideoPanMoveTolerance)
             return;
 
         // 倍率1倍ではパンしない。
@@ -348,7 +348,7 @@ public partial class ArchivePage : ContentPage
             return;
 
         // Zoom is held between 1x and 5x.
-        double targetScale = Math.Clamp(_archiveVideoPinchStartScale * pinchFactor, 1d, 5d);
+        double targetScale = Math.Clamp(_archiveVideoPinchStartScale * pinchFactor, MinArchiveVideoScale, MaxArchiveVideoScale);
         PointF currentCenter = GetArchiveVideoCenter(first, second);
 
         double width = ArchiveVideoContainer.Width;

@@ -681,8 +681,8 @@ public partial class ArchivePage : ContentPage
     {
         var tasks = new List<Task<List<ArchiveSequence>>>();
 
-        for (var offset = -1;
-             offset <= 1;
+        for (var offset = -ArchiveTimelinePreloadRadiusDays;
+             offset <= ArchiveTimelinePreloadRadiusDays;
              offset++)
         {
             var day = centerTime.Date.AddDays(offset);

@@ -38,7 +38,7 @@ namespace MobileClientV2.Views
         /// </summary>
         private static bool IsArchivePhysicalPortrait(int orientation)
         {
-            if (orientation == -1)
+            if (orientation == Android.Views.OrientationEventListener.OrientationUnknown)
                 return false;
 
             // Accepts a 60-degree window around upright, wrapping past zero: 20 and 345 are

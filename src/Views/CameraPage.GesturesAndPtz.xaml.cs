@@ -63,7 +63,7 @@ namespace MobileClientV2.Views
 
             // Ignores jitter below 2 units on both axes, so a resting finger does not count as a
             // drag.
-            if (Math.Abs(dx) < 2 && Math.Abs(dy) < 2)
+            if (Math.Abs(dx) < VideoPanMoveTolerance && Math.Abs(dy) < VideoPanMoveTolerance)
                 return;
 
             _wasDragged = true;
@@ -364,7 +364,7 @@ namespace MobileClientV2.Views
 
             // Zoom stays between 1x and 5x. Pinching in below 1 snaps to 1, and
             // ClampVideoTranslation then recentres.
-            var newScale = Math.Clamp(rawScale, 1.0, 5.0);
+            var newScale = Math.Clamp(rawScale, MinVideoScale, MaxVideoScale);
             var center = GetVideoCenter(first, second);
 
             var width = VideoZoomContainer.Width;
@@ -903,7 +903,7 @@ namespace MobileClientV2.Views
             {
                 await SendPtzAsync(
                     PtzAction.StartMove,
-                    speed: 3,
+                    speed: PtzMoveSpeed,
                     angle: GetPtzAngle(simpleAction));
             }
             else

@@ -22,7 +22,7 @@ public partial class CameraPage : ContentPage
         // release. Basic PTZ sends a single zoom command and needs no stop.
         if (IsAdvancedPTZ)
         {
-            await SendPtzAsync(Enums.PtzAction.StartZoomIn, speed: 2);
+            await SendPtzAsync(Enums.PtzAction.StartZoomIn, speed: PtzZoomSpeed);
         }
         else
         {
@@ -34,7 +34,7 @@ public partial class CameraPage : ContentPage
     {
         if (IsAdvancedPTZ)
         {
-            await SendPtzAsync(Enums.PtzAction.StartZoomOut, speed: 2);
+            await SendPtzAsync(Enums.PtzAction.StartZoomOut, speed: PtzZoomSpeed);
         }
         else
         {
@@ -105,7 +105,7 @@ public partial class CameraPage : ContentPage
     private async void OnPresetDownClicked(object sender, EventArgs e)
     {
         // Preset numbers stay in the range 1 to MaxPresetNumber. Presses at either end do nothing.
-        if (_selectedPresetNumber > 1)
+        if (_selectedPresetNumber > MinPresetNumber)
         {
             _selectedPresetNumber--;
             UpdatePresetLabel();
@@ -507,7 +507,7 @@ public partial class CameraPage : ContentPage
 
                         // Keeps a rolling window of the last 5 active seconds. For samples 24, 25, 26
                         // the shown fps is 25. Seconds with no frames add no sample.
-                        while (_fpsSamples.Count > 5)
+                        while (_fpsSamples.Count > FpsSampleCount)
                             _fpsSamples.Dequeue();
                     }
                 }
