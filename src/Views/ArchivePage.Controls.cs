@@ -97,7 +97,7 @@ public partial class ArchivePage : ContentPage
         ArchiveVideoBorder = new Border
         {
             Margin = new Thickness(12, 16, 12, 0),
-            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(ArchiveVideoTapMoveTolerance) },
+            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(18) },
             StrokeThickness = 0,
             Content = new Grid
             {
@@ -247,7 +247,7 @@ public partial class ArchivePage : ContentPage
         {
             CornerRadius = 16,
             FontFamily = "FASolid",
-            FontSize = ArchiveVideoTapMoveTolerance,
+            FontSize = 18,
             Text = "\uF04A"
         };
         back10Button.SetDynamicResource(VisualElement.BackgroundColorProperty, "Primary");
@@ -271,7 +271,7 @@ public partial class ArchivePage : ContentPage
         {
             CornerRadius = 16,
             FontFamily = "FASolid",
-            FontSize = ArchiveVideoTapMoveTolerance,
+            FontSize = 18,
             Text = "\uF04E"
         };
         forward10Button.SetDynamicResource(VisualElement.BackgroundColorProperty, "Primary");
@@ -283,7 +283,7 @@ public partial class ArchivePage : ContentPage
         {
             CornerRadius = 16,
             FontFamily = "FASolid",
-            FontSize = ArchiveVideoTapMoveTolerance,
+            FontSize = 18,
             Text = "\uF141"
         };
         moreButton.SetDynamicResource(VisualElement.BackgroundColorProperty, "Primary");
