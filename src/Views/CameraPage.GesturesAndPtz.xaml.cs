@@ -85,11 +85,11 @@ namespace MobileClientV2.Views
             // Checks both flags, because a pinch can end after its fingers lifted one by one. In
             // that case _videoIsPinching is already cleared by the single-finger path, but
             // _videoWasPinching is still set.
-            var vVideoWasPinching = _videoWasPinching || _videoIsPinching;
+            var wasPinching = _videoWasPinching || _videoIsPinching;
 
             // После zoom/pinch любой End — это конец жеста, не tap.
             // Не добавляем 300-700 мс задержки: сбрасываем double-tap state и touch-режим сразу.
-            if (vVideoWasPinching)
+            if (wasPinching)
             {
                 // Clearing the last tap makes sure a tap right after a pinch cannot pair up into a
                 // double tap.
@@ -118,10 +118,10 @@ namespace MobileClientV2.Views
             }
             // A tap must stay within VideoTapMoveTolerance and finish within VideoDoubleTapMs. The
             // double-tap window is reused as the tap duration limit.
-            var vVideoIsTap = distance <= VideoTapMoveTolerance &&
+            var isTap = distance <= VideoTapMoveTolerance &&
                               duration.TotalMilliseconds <= VideoDoubleTapMs;
 
-            if (vVideoIsTap)
+            if (isTap)
                 HandleVideoTap(point);
 
             _videoGestureActive = false;
