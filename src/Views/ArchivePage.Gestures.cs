@@ -565,8 +565,8 @@ public partial class ArchivePage : ContentPage
         float windowY = globalLocation[1] + point.Y * density;
 
         return new PointF(
-            (float)((windowX - containerLocation[0]) / density),
-            (float)((windowY - containerLocation[1]) / density));
+            (windowX - containerLocation[0]) / density,
+            (windowY - containerLocation[1]) / density);
     }
 
     /// <summary>

@@ -592,8 +592,8 @@ namespace MobileClientV2.Views
             var absoluteY = globalLocation[1] + point.Y * density;
 
             return new PointF(
-                (float)((absoluteX - zoomLocation[0]) / density),
-                (float)((absoluteY - zoomLocation[1]) / density));
+                (absoluteX - zoomLocation[0]) / density,
+                (absoluteY - zoomLocation[1]) / density);
         }
         private void OnFullscreenClicked(object? sender, EventArgs e)
         {
