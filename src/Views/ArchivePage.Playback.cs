@@ -485,13 +485,11 @@ public partial class ArchivePage : ContentPage
             if (Volatile.Read(ref _desiredArchiveServerSpeed) != 0)
                 return false;
 
-            var ok = await _archiveStreamClient.UpdateArchiveStreamSpeedAsync(
+            return await _archiveStreamClient.UpdateArchiveStreamSpeedAsync(
                 _server,
                 sessionId,
                 speed,
                 CancellationToken.None);
-
-            return ok;
         }
         catch (Exception ex)
         {

@@ -27,8 +27,7 @@ public partial class ArchivePage
 {
     private void ApplyCachedArchiveSequences(DateTime centerTime, bool updateTimelineRange = false)
     {
-        var sequences = GetCachedArchiveSequencesSnapshot();
-        _archiveSequences = sequences;
+        _archiveSequences = GetCachedArchiveSequencesSnapshot();
         _selectedDate = centerTime.Date;
         _loadedDate = centerTime.Date;
         // The flag reflects only the cached recordings of the centre day, not the whole loaded
