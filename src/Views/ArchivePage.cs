@@ -18,7 +18,7 @@ namespace MobileClientV2.Views
 {
     public partial class ArchivePage : ContentPage
     {
-        #region ArchivePage
+        #region Portrait orientation hold
         /// <summary>
         /// Trusts the activity's configuration first; only when it reports neither landscape nor
         /// portrait does the page fall back to its own size, so a square or undefined layout counts
