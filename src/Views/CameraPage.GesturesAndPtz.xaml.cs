@@ -63,7 +63,7 @@ namespace MobileClientV2.Views
 
             // Ignores jitter below 2 units on both axes, so a resting finger does not count as a
             // drag.
-            if (Math.Abs(dx) < 2 && Math.Abs(dy) < 2)
+            if (Math.Abs(dx) < VideoPanMoveTolerance && Math.Abs(dy) < VideoPanMoveTolerance)
                 return;
 
             _wasDragged = true;
@@ -85,11 +85,11 @@ namespace MobileClientV2.Views
             // Checks both flags, because a pinch can end after its fingers lifted one by one. In
             // that case _videoIsPinching is already cleared by the single-finger path, but
             // _videoWasPinching is still set.
-            var vVideoWasPinching = _videoWasPinching || _videoIsPinching;
+            var wasPinching = _videoWasPinching || _videoIsPinching;
 
             // После zoom/pinch любой End — это конец жеста, не tap.
             // Не добавляем 300-700 мс задержки: сбрасываем double-tap state и touch-режим сразу.
-            if (vVideoWasPinching)
+            if (wasPinching)
             {
                 // Clearing the last tap makes sure a tap right after a pinch cannot pair up into a
                 // double tap.
@@ -118,10 +118,10 @@ namespace MobileClientV2.Views
             }
             // A tap must stay within VideoTapMoveTolerance and finish within VideoDoubleTapMs. The
             // double-tap window is reused as the tap duration limit.
-            var vVideoIsTap = distance <= VideoTapMoveTolerance &&
+            var isTap = distance <= VideoTapMoveTolerance &&
                               duration.TotalMilliseconds <= VideoDoubleTapMs;
 
-            if (vVideoIsTap)
+            if (isTap)
                 HandleVideoTap(point);
 
             _videoGestureActive = false;
@@ -364,7 +364,7 @@ namespace MobileClientV2.Views
 
             // Zoom stays between 1x and 5x. Pinching in below 1 snaps to 1, and
             // ClampVideoTranslation then recentres.
-            var newScale = Math.Clamp(rawScale, 1.0, 5.0);
+            var newScale = Math.Clamp(rawScale, MinVideoScale, MaxVideoScale);
             var center = GetVideoCenter(first, second);
 
             var width = VideoZoomContainer.Width;
@@ -592,8 +592,8 @@ namespace MobileClientV2.Views
             var absoluteY = globalLocation[1] + point.Y * density;
 
             return new PointF(
-                (float)((absoluteX - zoomLocation[0]) / density),
-                (float)((absoluteY - zoomLocation[1]) / density));
+                (absoluteX - zoomLocation[0]) / density,
+                (absoluteY - zoomLocation[1]) / density);
         }
         private void OnFullscreenClicked(object? sender, EventArgs e)
         {
@@ -903,7 +903,7 @@ namespace MobileClientV2.Views
             {
                 await SendPtzAsync(
                     PtzAction.StartMove,
-                    speed: 3,
+                    speed: PtzMoveSpeed,
                     angle: GetPtzAngle(simpleAction));
             }
             else
