@@ -150,7 +150,7 @@ public partial class LayoutsPage : ContentPage
 
         // DefaultFocusHighlightEnabled exists only from API 26 (O) on. The page draws its own
         // highlights instead.
-        if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
         {
             nativeRoot.DefaultFocusHighlightEnabled = false;
         }
@@ -277,7 +277,7 @@ public partial class LayoutsPage : ContentPage
             cardGroup.DescendantFocusability = global::Android.Views.DescendantFocusability.BeforeDescendants;
         }
 
-        if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
         {
             nativeCard.DefaultFocusHighlightEnabled = false;
         }
@@ -467,7 +467,7 @@ public partial class LayoutsPage : ContentPage
             nativeButton.Id = View.GenerateViewId();
         }
 
-        if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
         {
             nativeButton.DefaultFocusHighlightEnabled = false;
         }
@@ -697,7 +697,7 @@ public partial class LayoutsPage : ContentPage
             nativeButton.Id = View.GenerateViewId();
         }
 
-        if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
         {
             nativeButton.DefaultFocusHighlightEnabled = false;
         }
