@@ -213,7 +213,7 @@ public partial class AppShell : Shell
             viewGroup.DescendantFocusability = Android.Views.DescendantFocusability.BlockDescendants;
         // DefaultFocusHighlightEnabled exists only from API 26; the default highlight is disabled
         // because ApplyTvFlyoutItemVisual draws its own focus stroke.
-        if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+        if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
             nativeView.DefaultFocusHighlightEnabled = false;
 
         nativeView.KeyPress += OnTvFlyoutItemKeyPress;
@@ -625,7 +625,7 @@ public partial class AppShell : Shell
         toolbarButton.Enabled = true;
         if (toolbarButton.Id == Android.Views.View.NoId)
             toolbarButton.Id = Android.Views.View.GenerateViewId();
-        if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+        if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
             toolbarButton.DefaultFocusHighlightEnabled = false;
         toolbarButton.FocusChange += OnToolbarNavigationFocusChanged;
         toolbarButton.KeyPress += OnToolbarNavigationKeyPress;
