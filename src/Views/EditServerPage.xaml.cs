@@ -111,12 +111,12 @@ public partial class EditServerPage : ContentPage
     /// </summary>
     private bool IsEntriesValidated()
     {
-        bool result = false;
+        bool isError = false;
 
         if (string.IsNullOrWhiteSpace(NameEntry.Text))
         {
             NameErrorIcon.IsVisible = true;
-            result = true;
+            isError = true;
         }
         else
         {
@@ -126,7 +126,7 @@ public partial class EditServerPage : ContentPage
         if (string.IsNullOrWhiteSpace(IPEntry.Text))
         {
             IPErrrorIcon.IsVisible = true;
-            result = true;
+            isError = true;
         }
         else
         {
@@ -136,14 +136,14 @@ public partial class EditServerPage : ContentPage
         if (string.IsNullOrWhiteSpace(UsernameEntry.Text))
         {
             UsernameErrorIcon.IsVisible = true;
-            result = true;
+            isError = true;
         }
         else
         {
             UsernameErrorIcon.IsVisible = false;
         }
 
-        if (result)
+        if (isError)
             return false;
 
 
