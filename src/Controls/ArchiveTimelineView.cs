@@ -675,12 +675,12 @@ namespace MobileClientV2.Controls
 
                 // Labels that would overlap the centre marker are skipped, along with any that
                 // would overlap the previous label.
-                if (MathF.Abs(x - centerX) < labelWidth / 2f + 4f)
+                if (MathF.Abs(x - centerX) < labelWidth / 2f + TickLabelGap)
                 {
                     continue;
                 }
 
-                if (labelLeft < previousLabelRight + 4f)
+                if (labelLeft < previousLabelRight + TickLabelGap)
                 {
                     continue;
                 }
