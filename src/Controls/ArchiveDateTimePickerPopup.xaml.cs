@@ -102,7 +102,7 @@ public partial class ArchiveDateTimePickerPopup : ContentView
 		}
 		catch (Exception ex)
 		{
-			Console.WriteLine($"[ARCHIVE CALENDAR] " + $"Month loading failed: {ex}");
+			Console.WriteLine($"[ARCHIVE CALENDAR] Month loading failed: {ex}");
 		}
 		finally
 		{
