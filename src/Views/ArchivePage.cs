@@ -345,7 +345,7 @@ namespace MobileClientV2.Views
         private bool _pausedByAppLifecycle;
         private bool _wasPlayingBeforeAppPause;
 
-        #region Archieve video gestures
+        #region Archive video gestures
         private const double MinArchiveVideoScale = 1.0;
         private const double MaxArchiveVideoScale = 5.0;
 

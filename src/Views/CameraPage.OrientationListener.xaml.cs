@@ -70,7 +70,7 @@ private sealed class PhysicalOrientationEventListener : OrientationEventListener
         PtzAdvancedLabel.Text = Localizer.GetString("CameraPage_AdvancedPTZLabel");
     }
 
-private async Task HideAireOverlayWhenPTZStopsAsync(int cameraIndex, CancellationToken token)
+private async Task HideOverlayWhenPTZStopsAsync(int cameraIndex, CancellationToken token)
 {
     try
     {
